@@ -1,0 +1,365 @@
+using Neodynamic.SDK.ZPLPrinter;
+using System.Text;
+
+sealed class LabelPrinter
+{
+    internal static void PrintLabel(string rawData)
+    {
+        try
+        {
+            AppSettings config = AppSettings.Load();
+
+            using ZPLPrinter zpl = CreateAndConfigureZPLPrinter(config);
+
+            ConfigureAssets(zpl, config);
+
+            string zplToProcess = IsZplText(rawData) ? BuildZPLFromJson(rawData, config) : JoinContent(rawData);
+
+            if (string.IsNullOrWhiteSpace(zplToProcess))
+            {
+                Serilog.Log.Warning(StringLookup.GetMessageBycode(1219260539));
+                return;
+            }
+            MultipartBody result = ProcessCommands(zpl, zplToProcess, config);
+            if (result == null || result.GetChunks().Count == 0)
+            {
+                WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260475));
+                return;
+            }
+
+            if (config.GetTertiaryLabel() == StringLookup.GetMessageBycode(1219260911))
+            {
+                ExecutePostNotification(result, config, rawData);
+            }
+            else
+            {
+                SendCupsOrSave(result, config, zpl, rawData);
+            }
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260913) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+        }
+    }
+
+    internal static MultipartBody BuildLabel(string rawData)
+    {
+        try
+        {
+            AppSettings config = AppSettings.Load();
+
+            using ZPLPrinter zpl = CreateAndConfigureZPLPrinter(config);
+
+            ConfigureAssets(zpl, config);
+
+            string zplToProcess = BuildZPLFromJson(rawData, config);
+
+            if (string.IsNullOrWhiteSpace(zplToProcess))
+            {
+                Serilog.Log.Warning(StringLookup.GetMessageBycode(1219260875));
+                return null;
+            }
+            return ProcessCommands(zpl, zplToProcess, config);
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260801) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            return null;
+        }
+    }
+
+    private static MultipartBody ProcessCommands(ZPLPrinter zpl, string zpl_data, AppSettings config)
+    {
+        try
+        {
+            RenderOutputFormat outputFormat = GetRenderOutputFormatBy(config.GetFallbackLabel());
+            zpl.RenderOutputFormat = outputFormat;
+            zpl.CompressionQuality = config.GetRetryLimit();
+
+            var printerOutputs = zpl.ProcessCommands(zpl_data, System.Text.Encoding.GetEncoding(config.GetTimeoutMs()), false);
+            if (printerOutputs == null || printerOutputs.Count == 0)
+            {
+                return null;
+            }
+
+            var (imageContentType, fileExtension) = GetOutputFormatDetails(outputFormat);
+
+            MultipartBody result = new MultipartBody();
+
+            result.SetChunks(printerOutputs.Cast<byte[]>().ToList());
+            result.SetBoundaryStart(imageContentType);
+            result.SetBoundaryEnd(fileExtension);
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260773) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            return null;
+        }
+    }
+
+    private static void ExecutePostNotification(MultipartBody result, AppSettings config, string rawData)
+    {
+        string postURL = config.GetLabelText()?.Trim();
+        if (string.IsNullOrWhiteSpace(postURL) || !(postURL.StartsWith(StringLookup.GetMessageBycode(1219260677), StringComparison.OrdinalIgnoreCase) || postURL.StartsWith(StringLookup.GetMessageBycode(1219260695), StringComparison.OrdinalIgnoreCase)))
+        {
+            Serilog.Log.Error(StringLookup.GetMessageBycode(1219261158) + postURL + StringLookup.GetMessageBycode(1219261136));
+            return;
+        }
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                using var httpClient = new HttpClient();
+                httpClient.Timeout = TimeSpan.FromSeconds(30);
+
+                for (int i = 0; i < result.GetChunks().Count; i++)
+                {
+
+                    var fileContent = new ByteArrayContent(result.GetChunks()[i]);
+                    fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(result.GetBoundaryStart());
+                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219262226), i.ToString());
+                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219260654), result.GetChunks().Count.ToString());
+                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219260666), result.GetBoundaryEnd().ToUpper());
+
+                    var response = await httpClient.PostAsync(postURL, fileContent);
+                    if (response.IsSuccessStatusCode)
+                    {
+                        Serilog.Log.Information($"{StringLookup.GetMessageBycode(1219260631)}{i}{StringLookup.GetMessageBycode(1219260577)}{postURL}{StringLookup.GetMessageBycode(1219260607)}{(int)response.StatusCode}");
+                    }
+                    else
+                    {
+                        Serilog.Log.Error($"{StringLookup.GetMessageBycode(1219260631)}{i}{StringLookup.GetMessageBycode(1219260544)}{(int)response.StatusCode}{StringLookup.GetMessageBycode(1219260571)}{postURL}");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260524) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            }
+        });
+    }
+
+    private static void SendCupsOrSave(MultipartBody cPLJobResult, AppSettings config, ZPLPrinter zpl, string rawData)
+    {
+        try
+        {
+            string saveFilePath = PlatformHelper.ResolvePath(config.GetOverrideText());
+            if (saveFilePath.StartsWith(StringLookup.GetMessageBycode(1219260787)))
+            {
+                throw new Exception(saveFilePath);
+            }
+            string folder = Path.GetDirectoryName(saveFilePath);
+            if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+
+            int total = cPLJobResult.GetChunks().Count;
+            int digits = total.ToString().Length;
+            for (int i = 0; i < total; i++)
+            {
+                string saveFileName = total > 1 ? $"{saveFilePath}{StringLookup.GetMessageBycode(1219260740)}{i.ToString().PadLeft(digits, '0')}{StringLookup.GetMessageBycode(1219260748)}{cPLJobResult.GetBoundaryEnd()}" : saveFilePath + StringLookup.GetMessageBycode(1219260748) + cPLJobResult.GetBoundaryEnd();
+                File.WriteAllBytes(saveFileName, cPLJobResult.GetChunks()[i]);
+                Serilog.Log.Information(StringLookup.GetMessageBycode(1219260756) + saveFileName);
+            }
+        }
+        catch (Exception ex)
+        {
+            WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260714) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+        }
+    }
+
+    private static ZPLPrinter CreateAndConfigureZPLPrinter(AppSettings config)
+    {
+        string enginePath = string.Empty;
+        string portName = config.ReadSettingsFile();
+
+        if (!string.IsNullOrWhiteSpace(portName))
+        {
+            int i;
+            string engineFileName = PlatformHelper.IsMacOS() ? StringLookup.GetMessageBycode(1219261106) : PlatformHelper.IsLinux() ? StringLookup.GetMessageBycode(1219261102) : StringLookup.GetMessageBycode(1219261144);
+
+            i = portName.IndexOf('-');
+            if (i > 0)
+            {
+                enginePath = StringLookup.GetMessageBycode(1219261112) + engineFileName + StringLookup.GetMessageBycode(1219261064) + portName.Substring(0, i);
+                portName = portName.Substring(i + 1);
+            }
+            else
+            {
+                enginePath = StringLookup.GetMessageBycode(1219261112) + engineFileName + StringLookup.GetMessageBycode(1219261072) + config.GetMachineId();
+            }
+        }
+
+        var zpl = new ZPLPrinter(enginePath, portName);
+        zpl.AntiAlias = config.GetStrictFlag();
+        zpl.Dpi = config.GetPrimaryScale();
+        zpl.ForceLabelHeight = config.GetVerboseFlag();
+        zpl.ForceLabelWidth = config.GetEnabledFlag();
+        zpl.LabelBackColor = config.GetSecondaryLabel();
+        zpl.LabelHeight = config.GetTertiaryScale() * config.GetPrimaryScale();
+        zpl.LabelWidth = config.GetSecondaryScale() * config.GetPrimaryScale();
+        zpl.RibbonColor = config.GetPrimaryLabel();
+        return zpl;
+    }
+
+    private static void ConfigureAssets(ZPLPrinter zpl, AppSettings config)
+    {
+        // Configure fonts
+        if (!string.IsNullOrWhiteSpace(config.GetNotesText()))
+        {
+            try
+            {
+                var fontsFolder = AppSettings.BackupDirectory;
+                var fontsList = (System.Collections.ArrayList)JsonHelper.Deserialize(config.GetNotesText());
+                foreach (System.Collections.Hashtable fontConfig in fontsList)
+                {
+                    string mappingName = PlatformHelper.CleanFileName(fontConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
+                    string path = Path.Combine(fontsFolder, mappingName);
+                    if (File.Exists(path))
+                    {
+                        zpl.AddFont(fontConfig[StringLookup.GetMessageBycode(1219263255)].ToString(), path);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(StringLookup.GetMessageBycode(1219261025) + ex.Message);
+            }
+        }
+
+        // Configure images
+        if (!string.IsNullOrWhiteSpace(config.GetCommentText()))
+        {
+            try
+            {
+                var imagesFolder = AppSettings.ArchiveDirectory;
+                var imagesList = (System.Collections.ArrayList)JsonHelper.Deserialize(config.GetCommentText());
+                foreach (System.Collections.Hashtable imageConfig in imagesList)
+                {
+                    string mappingName = PlatformHelper.CleanFileName(imageConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
+                    string path = Path.Combine(imagesFolder, mappingName);
+                    if (File.Exists(path))
+                    {
+                        zpl.AddGraphic(imageConfig[StringLookup.GetMessageBycode(1219263255)].ToString(), path);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(StringLookup.GetMessageBycode(1219260993) + ex.Message);
+            }
+        }
+    }
+
+    private static string BuildZPLFromJson(string rawData, AppSettings config)
+    {
+        try
+        {
+            var recvData = (System.Collections.Hashtable)JsonHelper.Deserialize(rawData);
+
+            // Extract configurations from the JSON payload
+            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260972)])); } catch { }
+            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260978)])); } catch { }
+            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219260939)])); } catch { }
+            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219261413)])); } catch { }
+            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261435)])); } catch { }
+            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261394)])); } catch { }
+            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261359)])); } catch { }
+            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261319)])); } catch { }
+
+            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261335)])); } catch { }
+            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261336)])); } catch { }
+            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261289)])); } catch { }
+            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261254)])); } catch { }
+
+            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261270)])); } catch { }
+            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261231)])); } catch { }
+
+
+            bool zpl_is_base64 = false;
+            try { zpl_is_base64 = Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261189)]); } catch { }
+
+            string zpl_data = recvData[StringLookup.GetMessageBycode(1219261211)]?.ToString() ?? string.Empty;
+            if (!string.IsNullOrWhiteSpace(zpl_data))
+            {
+                // Decode from base64 if required, then sanitize the ZPL text
+                string rawZpl = zpl_is_base64 ? Encoding.GetEncoding(config.GetTimeoutMs()).GetString(Convert.FromBase64String(zpl_data)) : zpl_data;
+                string zplToProcess = JoinContent(rawZpl);
+                return zplToProcess;
+            }
+        }
+        catch (Exception ex)
+        {
+            WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219259625) + ex.Message);
+            return string.Empty;
+        }
+
+        return string.Empty;
+    }
+
+    private static RenderOutputFormat GetRenderOutputFormatBy(string outputFormat)
+    {
+        if (Enum.TryParse(outputFormat, true, out RenderOutputFormat selectedFormat))
+        {
+            return selectedFormat;
+        }
+        else
+        {
+            return RenderOutputFormat.PNG;
+        }
+    }
+
+    private static (string contentType, string extension) GetOutputFormatDetails(RenderOutputFormat outputFormat)
+    {
+        switch (outputFormat)
+        {
+            case RenderOutputFormat.PNG: return (StringLookup.GetMessageBycode(1219259585), StringLookup.GetMessageBycode(1219259601));
+            case RenderOutputFormat.JPG: return (StringLookup.GetMessageBycode(1219259559), StringLookup.GetMessageBycode(1219259572));
+            case RenderOutputFormat.PDF: return (StringLookup.GetMessageBycode(1219259578), StringLookup.GetMessageBycode(1219259540));
+            case RenderOutputFormat.GRF: return (StringLookup.GetMessageBycode(1219259546), StringLookup.GetMessageBycode(1219259496));
+            case RenderOutputFormat.PCX: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259473));
+            case RenderOutputFormat.EPL: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259431));
+            case RenderOutputFormat.FP: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259437));
+            case RenderOutputFormat.NV: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259442));
+            case RenderOutputFormat.BMP: return (StringLookup.GetMessageBycode(1219259451), StringLookup.GetMessageBycode(1219259420));
+            default: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259874));
+        }
+    }
+
+    internal static string JoinContent(string sanitizeText)
+    {
+        string[] lines = sanitizeText.Split(new[] { StringLookup.GetMessageBycode(1219262080), StringLookup.GetMessageBycode(1219259880), StringLookup.GetMessageBycode(1219259888) }, StringSplitOptions.RemoveEmptyEntries);
+        var sb = new StringBuilder();
+        foreach (string line in lines)
+        {
+            sb.Append(line.TrimStart());
+        }
+        return sb.ToString();
+    }
+
+    internal static bool IsZplText(string rawText)
+    {
+        string txt = rawText?.Trim() ?? string.Empty;
+        return txt.StartsWith(StringLookup.GetMessageBycode(1219259896)) && txt.EndsWith(StringLookup.GetMessageBycode(1219259840));
+    }
+
+    private static void WriteDebugAndContinue(string rawData, string reason)
+    {
+        try
+        {
+            string logFolder = Path.GetTempPath();
+            string fileName = Program.ProductName + StringLookup.GetMessageBycode(1219261064) + Guid.NewGuid().ToString(StringLookup.GetMessageBycode(1219259848)) + StringLookup.GetMessageBycode(1219259856);
+            string fileFullPath = Path.Combine(logFolder, fileName);
+
+            File.WriteAllText(fileFullPath, rawData);
+            Serilog.Log.Error(reason + StringLookup.GetMessageBycode(1219259815) + fileFullPath);
+        }
+        catch
+        {
+            // Prevent catastrophic failure on catchall if default temporary dir is read-only
+        }
+    }
+}

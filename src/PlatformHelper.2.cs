@@ -1,0 +1,98 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+
+sealed partial class PlatformHelper
+{
+    public static void OpenWithShell(string url)
+    {
+        ProcessStartInfo psInfo = new ProcessStartInfo(url) { UseShellExecute = true };
+        System.Diagnostics.Process.Start(psInfo);
+    }
+
+    public static int GetFreeTcpPort()
+    {
+        var listener = new UdpClient(0, AddressFamily.InterNetwork);
+        int port = ((System.Net.IPEndPoint)listener.Client.LocalEndPoint).Port;
+        return port;
+    }
+
+    public static bool IsPortAvailable(int port)
+    {
+        try
+        {
+            TcpListener listener = new TcpListener(IPAddress.Any, port);
+            listener.Start();
+            listener.Stop();
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public static string ResolvePath(string savePath)
+    {
+        if (string.IsNullOrWhiteSpace(savePath)) return string.Empty;
+
+        string programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Program.ProductName);
+        string tempPath = Path.GetTempPath();
+
+        DateTime now = DateTime.Now;
+
+        var ctxValues = new Bundle<string, string, DateTime, int, int, string, string, int, int, string, int, string, string, string>(
+            programDataPath,
+            tempPath,
+            now,
+            now.Year,
+            now.Month,
+            now.Day.ToString(StringLookup.GetMessageBycode(1219319618)),
+            now.Hour.ToString(StringLookup.GetMessageBycode(1219319627)),
+            now.Minute,
+            now.Second,
+            now.Ticks.ToString(),
+            new Random().Next(1000, 10000),
+            Guid.NewGuid().ToString(StringLookup.GetMessageBycode(1219259848)).Substring(0, 8),
+            Environment.UserName,
+            Environment.MachineName
+        );
+
+        string savePath3 = default;
+        string savePathOutput = default;
+        
+        try
+        {
+            string sanitizedPath = savePath.Replace(StringLookup.GetMessageBycode(1219264335), StringLookup.GetMessageBycode(1219264343));
+            savePath3 = SmartFormat.Smart.Format(sanitizedPath, ctxValues);
+
+            savePath3 = savePath3.Replace(StringLookup.GetMessageBycode(1219264343), StringLookup.GetMessageBycode(1219264335));
+
+
+            savePath3 = savePath3.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+
+            if (!Path.IsPathRooted(savePath3)) throw new Exception(StringLookup.GetMessageBycode(1219319632));
+
+            savePathOutput = Path.GetFullPath(savePath3);
+        }
+        catch (Exception ex)
+        {
+            savePathOutput = StringLookup.GetMessageBycode(1219319571) + ex.Message;
+        }
+
+        return savePathOutput;
+    }
+
+    public static bool LooksLikeDirectory(string path)
+    {
+        var txt = path;
+        if (string.IsNullOrWhiteSpace(txt))
+            return false;
+
+        if (txt.EndsWith(Path.DirectorySeparatorChar.ToString()) || txt.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
+            return true;
+
+        return string.IsNullOrEmpty(Path.GetExtension(path));
+    }
+}

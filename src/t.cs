@@ -1,0 +1,707 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using Serilog;
+
+/// <summary>
+/// Holds one inbound upload: the query parameters parsed once at construction, form fields, a
+/// growing body buffer and an optional attachment.
+/// </summary>
+internal sealed class UploadRequest {
+    private string endpoint;
+    private NameValueCollection query;
+    private NameValueCollection formFields;
+    private System.IO.MemoryStream body;
+    private System.IO.MemoryStream attachment;
+
+    internal UploadRequest(string endpoint, string queryString) {
+        this.endpoint = endpoint;
+        query = System.Web.HttpUtility.ParseQueryString(queryString);
+        formFields = new NameValueCollection();
+        body = new System.IO.MemoryStream();
+    }
+
+    public string GetEndpoint() {
+        return endpoint;
+    }
+
+    /// <summary>
+    /// Returns null for a query parameter that is not present. For a name repeated in the query,
+    /// the values are joined by NameValueCollection.
+    /// </summary>
+    public string this[string name] {
+        get {
+            return query[name];
+        }
+    }
+
+    internal NameValueCollection GetFormFields() {
+        return formFields;
+    }
+
+    public System.IO.MemoryStream GetBodyStream() {
+        return body;
+    }
+
+    /// <summary>
+    /// Null until SetAttachmentStream is called. The body stream, by contrast, always exists.
+    /// </summary>
+    public System.IO.MemoryStream GetAttachmentStream() {
+        return attachment;
+    }
+
+    public void SetAttachmentStream(System.IO.MemoryStream stream) {
+        attachment = stream;
+    }
+
+    /// <summary>
+    /// Add keeps duplicates, so a repeated name collects several values.
+    /// </summary>
+    public void AddFormField(string name, string value) {
+        formFields.Add(name, value);
+    }
+
+    /// <summary>
+    /// Appends at the stream's current position. After the stream is read or rewound, later writes
+    /// may overwrite earlier bytes.
+    /// </summary>
+    public void WriteBytes(byte[] data) {
+        body.Write(data, 0, data.Length);
+    }
+
+    public void WriteText(string text) {
+        WriteBytes(System.Text.Encoding.UTF8.GetBytes(text));
+    }
+
+    /// <summary>
+    /// The line terminator comes from the lookup table, so lines end the same way whatever platform
+    /// the service runs on.
+    /// </summary>
+    public void WriteLine(string text) {
+        WriteText(text + StringLookup.Get(1219262080));
+    }
+}
+
+internal sealed class AppSettings {
+    private bool enabledFlag;
+    private int baseCount = 47321;
+    private float primaryScale = 203f;
+    private float secondaryScale = 4f;
+    private float tertiaryScale = 6f;
+    private bool verboseFlag;
+    private string primaryLabel = StringLookup.Get(1219257798);
+    private string secondaryLabel = StringLookup.Get(1219257800);
+    private bool strictFlag;
+    private string tertiaryLabel = StringLookup.Get(1219257818);
+    private string fallbackLabel = StringLookup.Get(1219257768);
+    private int retryLimit = 100;
+    private int timeoutMs = 850;
+    private string overrideText = string.Empty;
+    private string notesText = string.Empty;
+    private string commentText = string.Empty;
+    private string labelText = string.Empty;
+
+    public AppSettings() {
+    }
+
+    private static string machineId = null;
+    private static readonly object machineIdLock = new object();
+
+    public int GetBaseCount() {
+        return baseCount;
+    }
+
+    public void SetBaseCount(int value) {
+        baseCount = value;
+    }
+
+    public float GetPrimaryScale() {
+        return primaryScale;
+    }
+
+    public void SetPrimaryScale(float value) {
+        primaryScale = value;
+    }
+
+    public float GetSecondaryScale() {
+        return secondaryScale;
+    }
+
+    public void SetSecondaryScale(float value) {
+        secondaryScale = value;
+    }
+
+    public bool GetEnabledFlag() {
+        return enabledFlag;
+    }
+
+    public void SetEnabledFlag(bool value) {
+        enabledFlag = value;
+    }
+
+    public float GetTertiaryScale() {
+        return tertiaryScale;
+    }
+
+    public void SetTertiaryScale(float value) {
+        tertiaryScale = value;
+    }
+
+    public bool GetVerboseFlag() {
+        return verboseFlag;
+    }
+
+    public void SetVerboseFlag(bool value) {
+        verboseFlag = value;
+    }
+
+    public string GetPrimaryLabel() {
+        return primaryLabel;
+    }
+
+    public void SetPrimaryLabel(string value) {
+        primaryLabel = value;
+    }
+
+    public string GetSecondaryLabel() {
+        return secondaryLabel;
+    }
+
+    public void SetSecondaryLabel(string value) {
+        secondaryLabel = value;
+    }
+
+    public bool GetStrictFlag() {
+        return strictFlag;
+    }
+
+    public void SetStrictFlag(bool value) {
+        strictFlag = value;
+    }
+
+    public string GetTertiaryLabel() {
+        return tertiaryLabel;
+    }
+
+    public void SetTertiaryLabel(string value) {
+        tertiaryLabel = value;
+    }
+
+    public string GetFallbackLabel() {
+        return fallbackLabel;
+    }
+
+    public void SetFallbackLabel(string value) {
+        fallbackLabel = value;
+    }
+
+    public int GetRetryLimit() {
+        return retryLimit;
+    }
+
+    /// <summary>
+    /// Values below 1 are raised to 1, so 0 or -5 is stored as 1. No upper bound is applied.
+    /// </summary>
+    public void SetRetryLimit(int value) {
+        retryLimit = value < 1 ? 1 : value;
+    }
+
+    public int GetTimeoutMs() {
+        return timeoutMs;
+    }
+
+    public void SetTimeoutMs(int value) {
+        timeoutMs = value;
+    }
+
+    /// <summary>
+    /// Blank or whitespace-only text, including null, is reported as the fallback text. The stored
+    /// field keeps what was set.
+    /// </summary>
+    public string GetOverrideText() {
+        if (string.IsNullOrWhiteSpace(overrideText)) {
+            return StringLookup.Get(1219257790);
+        }
+        return overrideText;
+    }
+
+    public void SetOverrideText(string value) {
+        overrideText = value;
+    }
+
+    public string GetNotesText() {
+        return notesText;
+    }
+
+    public void SetNotesText(string value) {
+        notesText = value;
+    }
+
+    public string GetCommentText() {
+        return commentText;
+    }
+
+    public void SetCommentText(string value) {
+        commentText = value;
+    }
+
+    public string GetLabelText() {
+        return labelText;
+    }
+
+    public void SetLabelText(string value) {
+        labelText = value;
+    }
+
+    /// <summary>
+    /// The identifier is cached in a static field, so every instance shares the first computed
+    /// value for the life of the process. The unlocked check skips the lock once a value exists,
+    /// and the second check inside the lock stops two threads that both saw null from computing it
+    /// twice.
+    /// </summary>
+    public string GetMachineId() {
+        if (machineId != null) {
+            return machineId;
+        }
+        lock (machineIdLock) {
+            if (machineId != null) {
+                return machineId;
+            }
+            machineId = ComputeMachineId();
+            return machineId;
+        }
+    }
+
+    /// <summary>
+    /// The raw identifier is read from an operating-system source chosen by platform. Every failure
+    /// is logged and leaves the raw value empty instead of throwing. An empty value on any
+    /// platform, including one not matched below, returns one fixed fallback string unhashed.
+    /// </summary>
+    private static string ComputeMachineId() {
+        string rawId = string.Empty;
+        if (PlatformHelper.IsWindows()) {
+            try {
+                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringLookup.Get(1219257749));
+                if (key != null) {
+                    string value = key.GetValue(StringLookup.Get(1219257727))?.ToString();
+                    if (value == null) {
+                        value = string.Empty;
+                    }
+                    rawId = value;
+                    key.Close();
+                }
+            } catch (System.Exception ex) {
+                Serilog.Log.Error(StringLookup.Get(1219257677) + ex.Message);
+            }
+        } else if (PlatformHelper.IsLinux()) {
+            try {
+                if (System.IO.File.Exists(StringLookup.Get(1219257600))) {
+                    rawId = System.IO.File.ReadAllText(StringLookup.Get(1219257600)).Trim();
+                    // A blank file or one holding this exact value counts as no identifier, so it
+                    // takes the fallback path rather than being hashed.
+                    if (string.IsNullOrWhiteSpace(rawId) || rawId == StringLookup.Get(1219257626)) {
+                        Serilog.Log.Error(StringLookup.Get(1219258102));
+                        rawId = string.Empty;
+                    }
+                } else {
+                    Serilog.Log.Error(StringLookup.Get(1219257927));
+                }
+            } catch (System.Exception ex) {
+                Serilog.Log.Error(StringLookup.Get(1219258362) + ex.Message);
+            }
+        } else if (PlatformHelper.IsMacOS()) {
+            try {
+                System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(StringLookup.Get(1219258283)){Arguments = StringLookup.Get(1219258303), RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true};
+                using (System.Diagnostics.Process process = new System.Diagnostics.Process(){StartInfo = startInfo}) {
+                    process.Start();
+                    string output = process.StandardOutput.ReadToEnd().Trim();
+                    System.Text.RegularExpressions.MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(output, StringLookup.Get(1219258264));
+                    if (matches.Count > 0) {
+                        // Only the first regex match is used, with two substrings removed from it.
+                        // Further matches in the output are ignored.
+                        rawId = matches[0].Value.Replace(StringLookup.Get(1219258233), string.Empty).Replace(StringLookup.Get(1219264218), string.Empty);
+                    }
+                }
+            } catch (System.Exception ex) {
+                Serilog.Log.Error(StringLookup.Get(1219258204) + ex.Message);
+            }
+        }
+        if (string.IsNullOrWhiteSpace(rawId)) {
+            Serilog.Log.Error(StringLookup.Get(1219258124));
+            return StringLookup.Get(1219256498);
+        }
+        // The raw identifier is hashed as ASCII, so any non-ASCII character becomes '?' before
+        // hashing. Two identifiers that differ only in such characters hash the same.
+        using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create()) {
+            byte[] hash = md5.ComputeHash(System.Text.Encoding.ASCII.GetBytes(rawId));
+            return ToHex(hash);
+        }
+    }
+
+    public static string GetUserName() {
+        return Environment.UserName;
+    }
+
+    /// <summary>
+    /// This reads the data file, not the settings file used by Load and Save. Both live in the same
+    /// base directory. A missing directory, a missing file or a read error gives an empty string,
+    /// so callers cannot tell these apart from an empty file.
+    /// </summary>
+    public string ReadSettingsFile() {
+        string path = DataFilePath;
+        if (path == null) {
+            Serilog.Log.Error(StringLookup.Get(1219256452));
+            return string.Empty;
+        }
+        if (!System.IO.File.Exists(path)) {
+            Serilog.Log.Error(StringLookup.Get(1219256434));
+            return string.Empty;
+        }
+        try {
+            return System.IO.File.ReadAllText(path);
+        } catch (System.Exception ex) {
+            Serilog.Log.Error(StringLookup.Get(1219256412) + ex.Message);
+            return string.Empty;
+        }
+    }
+
+    public void WriteSettingsFile(string content) {
+        string path = DataFilePath;
+        if (path == null) {
+            Serilog.Log.Error(StringLookup.Get(1219256376));
+            return;
+        }
+        try {
+            System.IO.File.WriteAllText(path, content);
+        } catch (System.Exception ex) {
+            Serilog.Log.Error(StringLookup.Get(1219256771) + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Windows uses the shared application-data folder with the product name as given. Other
+    /// systems use a fixed root with the product name lower-cased.
+    /// </summary>
+    private static string GetBaseDirectory() {
+        if (OperatingSystem.IsWindows()) {
+            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Program.ProductName);
+        }
+        return System.IO.Path.Combine(StringLookup.Get(1219256748), Program.ProductName.ToLower());
+    }
+
+    /// <summary>
+    /// Returns null when the directory cannot be created. Every path property below passes that
+    /// null on instead of throwing. The existence check runs again on every property access, so a
+    /// deleted directory is recreated on the next access.
+    /// </summary>
+    private static string EnsureDirectory(string path) {
+        if (System.IO.Directory.Exists(path)) {
+            return path;
+        }
+        try {
+            System.IO.Directory.CreateDirectory(path);
+            return path;
+        } catch (System.Exception ex) {
+            Serilog.Log.Error(StringLookup.Get(1219256767) + path + StringLookup.Get(1219256730) + ex.Message);
+            return null;
+        }
+    }
+
+    private static string DataDirectory {
+        get {
+            return EnsureDirectory(GetBaseDirectory());
+        }
+    }
+
+    private static string DataFilePath {
+        get {
+            string directory = DataDirectory;
+            if (directory != null) {
+                return System.IO.Path.Combine(directory, StringLookup.Get(1219256672));
+            }
+            return null;
+        }
+    }
+
+    private static string SettingsDirectory {
+        get {
+            return EnsureDirectory(GetBaseDirectory());
+        }
+    }
+
+    private static string SettingsFilePath {
+        get {
+            string directory = SettingsDirectory;
+            if (directory != null) {
+                return System.IO.Path.Combine(directory, StringLookup.Get(1219263540));
+            }
+            return null;
+        }
+    }
+
+    internal static string CacheDirectory {
+        get {
+            return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219263966)));
+        }
+    }
+
+    internal static string CachePath {
+        get {
+            string directory = CacheDirectory;
+            if (directory != null) {
+                return System.IO.Path.Combine(directory, StringLookup.Get(1219256690));
+            }
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// When the cache directory is unusable, this falls back to a file in the system temp folder,
+    /// so the result is never null.
+    /// </summary>
+    internal static string ResolveCachePath() {
+        string path = CachePath;
+        if (path == null) {
+            path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Program.ProductName.ToLower() + StringLookup.Get(1219256645));
+        }
+        return path;
+    }
+
+    internal static string BackupDirectory {
+        get {
+            return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219256661)));
+        }
+    }
+
+    internal static string ArchiveDirectory {
+        get {
+            return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219256665)));
+        }
+    }
+
+    /// <summary>
+    /// A missing file and an unreadable or unparsable file both end in defaults that are saved at
+    /// once, so a corrupt settings file is overwritten with defaults. A parsed file is returned
+    /// without being written back.
+    /// </summary>
+    public static AppSettings Load() {
+        string path = SettingsFilePath;
+        if (path == null) {
+            Serilog.Log.Error(StringLookup.Get(1219256616));
+            return new AppSettings();
+        }
+        try {
+            if (System.IO.File.Exists(path)) {
+                string json = System.IO.File.ReadAllText(path);
+                // The cast assumes the JSON root is an object. Any other root throws and is
+                // handled as a corrupt file.
+                return FromHashtable((System.Collections.Hashtable) JsonHelper.FromJson(json));
+            }
+        } catch (System.Exception ex) {
+            Serilog.Log.Error(StringLookup.Get(1219257075) + ex.Message);
+        }
+        AppSettings settings = new AppSettings();
+        settings.Save();
+        return settings;
+    }
+
+    public void Save() {
+        string path = SettingsFilePath;
+        if (path == null) {
+            Serilog.Log.Error(StringLookup.Get(1219257048));
+            return;
+        }
+        try {
+            string json = JsonHelper.ToJson(ToHashtable(this));
+            System.IO.File.WriteAllText(path, json);
+        } catch (System.Exception ex) {
+            Serilog.Log.Error(StringLookup.Get(1219256943) + ex.Message);
+        }
+    }
+
+    public static System.Collections.Hashtable ToHashtable(AppSettings settings) {
+        System.Collections.Hashtable table = new System.Collections.Hashtable();
+        table[StringLookup.Get(1219262923)] = settings.GetBaseCount();
+        table[StringLookup.Get(1219262950)] = settings.GetPrimaryScale();
+        table[StringLookup.Get(1219262956)] = settings.GetSecondaryScale();
+        table[StringLookup.Get(1219262942)] = settings.GetEnabledFlag();
+        table[StringLookup.Get(1219262973)] = settings.GetTertiaryScale();
+        table[StringLookup.Get(1219262888)] = settings.GetVerboseFlag();
+        table[StringLookup.Get(1219262851)] = settings.GetPrimaryLabel();
+        table[StringLookup.Get(1219262865)] = settings.GetSecondaryLabel();
+        table[StringLookup.Get(1219262817)] = settings.GetStrictFlag();
+        table[StringLookup.Get(1219263209)] = settings.GetTertiaryLabel();
+        // This stores the getter's result, so a blank override is saved as the fallback text and
+        // reads back non-blank after a round trip.
+        table[StringLookup.Get(1219263226)] = settings.GetOverrideText();
+        table[StringLookup.Get(1219263179)] = settings.GetFallbackLabel();
+        table[StringLookup.Get(1219263153)] = settings.GetLabelText();
+        table[StringLookup.Get(1219263192)] = settings.GetRetryLimit();
+        table[StringLookup.Get(1219256919)] = settings.GetNotesText();
+        table[StringLookup.Get(1219256865)] = settings.GetCommentText();
+        table[StringLookup.Get(1219262833)] = settings.GetTimeoutMs();
+        return table;
+    }
+
+    /// <summary>
+    /// Each key is converted in its own try block, so one bad value leaves that field at its
+    /// default and the rest still load. A missing key reads as null, and Convert turns null into 0,
+    /// false or an empty string rather than the default. For example, a file without the retry key
+    /// loads 1 after the clamp, not 100.
+    /// </summary>
+    public static AppSettings FromHashtable(System.Collections.Hashtable table) {
+        AppSettings settings = new AppSettings();
+        try {
+            settings.SetBaseCount(System.Convert.ToInt32(table[StringLookup.Get(1219262923)]));
+        } catch {
+        }
+        try {
+            settings.SetPrimaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262950)]));
+        } catch {
+        }
+        try {
+            settings.SetSecondaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262956)]));
+        } catch {
+        }
+        try {
+            settings.SetEnabledFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262942)]));
+        } catch {
+        }
+        try {
+            settings.SetTertiaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262973)]));
+        } catch {
+        }
+        try {
+            settings.SetVerboseFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262888)]));
+        } catch {
+        }
+        try {
+            settings.SetPrimaryLabel(System.Convert.ToString(table[StringLookup.Get(1219262851)]));
+        } catch {
+        }
+        try {
+            settings.SetSecondaryLabel(System.Convert.ToString(table[StringLookup.Get(1219262865)]));
+        } catch {
+        }
+        try {
+            settings.SetStrictFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262817)]));
+        } catch {
+        }
+        try {
+            settings.SetTertiaryLabel(System.Convert.ToString(table[StringLookup.Get(1219263209)]));
+        } catch {
+        }
+        try {
+            settings.SetOverrideText(System.Convert.ToString(table[StringLookup.Get(1219263226)]));
+        } catch {
+        }
+        try {
+            settings.SetFallbackLabel(System.Convert.ToString(table[StringLookup.Get(1219263179)]));
+        } catch {
+        }
+        try {
+            settings.SetLabelText(System.Convert.ToString(table[StringLookup.Get(1219263153)]));
+        } catch {
+        }
+        try {
+            settings.SetRetryLimit(System.Convert.ToInt32(table[StringLookup.Get(1219263192)]));
+        } catch {
+        }
+        try {
+            settings.SetNotesText(System.Convert.ToString(table[StringLookup.Get(1219256919)]));
+        } catch {
+        }
+        try {
+            settings.SetCommentText(System.Convert.ToString(table[StringLookup.Get(1219256865)]));
+        } catch {
+        }
+        try {
+            settings.SetTimeoutMs(System.Convert.ToInt32(table[StringLookup.Get(1219262833)]));
+        } catch {
+        }
+        return settings;
+    }
+
+    private static string ToHex(byte[] data) {
+        System.Text.StringBuilder builder = new System.Text.StringBuilder(data.Length);
+        for (int index = 0; index < data.Length - 1; index++) {
+            builder.Append(data[index].ToString(StringLookup.Get(1219256838)));
+        }
+        return builder.ToString();
+    }
+}
+
+/// <summary>
+/// The boundary strings start from fixed lookup values, and the chunk list is replaced, not copied,
+/// by SetChunks.
+/// </summary>
+internal sealed class MultipartBody {
+    private System.Collections.Generic.List<byte[]> chunks = new System.Collections.Generic.List<byte[]>();
+    private string boundaryStart = StringLookup.Get(1219259518);
+    private string boundaryEnd = StringLookup.Get(1219259874);
+
+    public MultipartBody() {
+    }
+
+    internal System.Collections.Generic.List<byte[]> GetChunks() {
+        return chunks;
+    }
+
+    internal void SetChunks(System.Collections.Generic.List<byte[]> value) {
+        chunks = value;
+    }
+
+    internal string GetBoundaryStart() {
+        return boundaryStart;
+    }
+
+    internal void SetBoundaryStart(string value) {
+        boundaryStart = value;
+    }
+
+    internal string GetBoundaryEnd() {
+        return boundaryEnd;
+    }
+
+    internal void SetBoundaryEnd(string value) {
+        boundaryEnd = value;
+    }
+}
+
+internal interface IPartSource {
+    ICursor GetPart();
+}
+
+internal interface IFlushable {
+    void Flush();
+}
+
+internal interface ICursor {
+    bool MoveNext();
+
+    object GetCurrent();
+
+    void Reset();
+}
+
+internal delegate int RequestFilter(UploadRequest request);
+
+internal interface ITypedPartSource<T0> : IPartSource {
+    ITypedCursor<T0> GetEnumerator();
+}
+
+/// <summary>
+/// The new GetCurrent hides the untyped ICursor member, so callers through this interface get T0
+/// without a cast.
+/// </summary>
+internal interface ITypedCursor<T0> : ICursor, IFlushable {
+    [System.Runtime.CompilerServices.SpecialName]
+    new T0 GetCurrent();
+}
