@@ -213,7 +213,7 @@ sealed class LabelPrinter
             try
             {
                 var fontsFolder = AppSettings.BackupDirectory;
-                var fontsList = (System.Collections.ArrayList)JsonHelper.Deserialize(config.GetNotesText());
+                var fontsList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetNotesText());
                 foreach (System.Collections.Hashtable fontConfig in fontsList)
                 {
                     string mappingName = PlatformHelper.CleanFileName(fontConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
@@ -236,7 +236,7 @@ sealed class LabelPrinter
             try
             {
                 var imagesFolder = AppSettings.ArchiveDirectory;
-                var imagesList = (System.Collections.ArrayList)JsonHelper.Deserialize(config.GetCommentText());
+                var imagesList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetCommentText());
                 foreach (System.Collections.Hashtable imageConfig in imagesList)
                 {
                     string mappingName = PlatformHelper.CleanFileName(imageConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
@@ -258,7 +258,7 @@ sealed class LabelPrinter
     {
         try
         {
-            var recvData = (System.Collections.Hashtable)JsonHelper.Deserialize(rawData);
+            var recvData = (System.Collections.Hashtable)JsonHelper.Parse(rawData);
 
             // Extract configurations from the JSON payload
             try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260972)])); } catch { }

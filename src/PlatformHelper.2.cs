@@ -84,6 +84,14 @@ sealed partial class PlatformHelper
         return savePathOutput;
     }
 
+    /// <summary>
+    /// Drops the characters that cannot stand in a file name, so the name can't leave its folder.
+    /// </summary>
+    public static string CleanFileName(string fileName)
+    {
+        return string.Concat(fileName.Split(Path.GetInvalidFileNameChars()));
+    }
+
     public static bool LooksLikeDirectory(string path)
     {
         var txt = path;

@@ -24,7 +24,7 @@ using Neodynamic.SDK.ZPLPrinter;
 
     dotnet publish -c Release -r linux-x64 -p:PublishSingleFile=true --self-contained
     sudo systemctl stop zplserver.service
-    sudo cp bin/Release/net9.0/linux-x64/publish/ZPLServer /opt/zpl-server
+    sudo cp bin/Release/net10.0/linux-x64/publish/ZPLServer /opt/zpl-server
     sudo systemctl start zplserver.service
 
     If you ever change the template .service file, you will need to run:

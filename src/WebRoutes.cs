@@ -59,7 +59,7 @@ internal sealed class WebRoutes
                             byte[] sizeBytes;
                             long bytesRead;
                             List<string> templateFilesToUpload = new List<string>();
-                            ArrayList entries = (ArrayList)JsonHelper.hc(templatesJson);
+                            ArrayList entries = (ArrayList)JsonHelper.Parse(templatesJson);
                             foreach (Hashtable entry in entries)
                             {
                                 templateFilesToUpload.Add(entry[StringLookup.gc(1219263255)].ToString());
@@ -105,7 +105,7 @@ internal sealed class WebRoutes
                                         }
                                         // Save file
                                         string savePath = AppSettings.BackupDirectory ?? throw new InvalidOperationException(StringLookup.gc(1219263258));
-                                        string fullPath = Path.Combine(savePath, PlatformHelper.ei(fileName));
+                                        string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                         try
                                         {
                                             File.WriteAllBytes(fullPath, fileChunk.ToArray());
@@ -441,11 +441,11 @@ internal sealed class WebRoutes
     {
         try
         {
-            AssetFile asset = resources.Entries.SingleOrDefault(entry => request.GetEndpoint() == entry.gt());
+            AssetFile asset = resources.Entries.SingleOrDefault(entry => request.GetEndpoint() == entry.GetName());
             if (asset != null)
             {
-                request.AddFormField(StringLookup.gc(1219263043), asset.gv());
-                byte[] content = Convert.FromBase64String(asset.gx());
+                request.AddFormField(StringLookup.gc(1219263043), asset.GetOwner());
+                byte[] content = Convert.FromBase64String(asset.GetScope());
                 request.GetBodyStream().Write(content, 0, content.Length);
             }
             else if (request.GetEndpoint().EndsWith(StringLookup.gc(1219263070)) == true)
@@ -575,7 +575,7 @@ internal sealed class WebRoutes
                     byte[] sizeBytes;
                     long bytesRead;
                     List<String> filesToUpload = new List<String>();
-                    ArrayList entries = (ArrayList)JsonHelper.hc(imagesJson);
+                    ArrayList entries = (ArrayList)JsonHelper.Parse(imagesJson);
                     foreach (Hashtable entry in entries)
                     {
                         filesToUpload.Add(entry[StringLookup.gc(1219263255)].ToString());
@@ -620,7 +620,7 @@ internal sealed class WebRoutes
                                 }
                                 // Save file
                                 string savePath = AppSettings.ArchiveDirectory ?? throw new InvalidOperationException(StringLookup.gc(1219261629));
-                                string fullPath = Path.Combine(savePath, PlatformHelper.ei(fileName));
+                                string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                 try
                                 {
                                     File.WriteAllBytes(fullPath, fileChunk.ToArray());

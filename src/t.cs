@@ -502,7 +502,7 @@ internal sealed class AppSettings {
                 string json = System.IO.File.ReadAllText(path);
                 // The cast assumes the JSON root is an object. Any other root throws and is
                 // handled as a corrupt file.
-                return FromHashtable((System.Collections.Hashtable) JsonHelper.FromJson(json));
+                return FromHashtable((System.Collections.Hashtable) JsonHelper.Parse(json));
             }
         } catch (System.Exception ex) {
             Serilog.Log.Error(StringLookup.Get(1219257075) + ex.Message);
@@ -519,7 +519,7 @@ internal sealed class AppSettings {
             return;
         }
         try {
-            string json = JsonHelper.ToJson(ToHashtable(this));
+            string json = JsonHelper.Serialize(ToHashtable(this));
             System.IO.File.WriteAllText(path, json);
         } catch (System.Exception ex) {
             Serilog.Log.Error(StringLookup.Get(1219256943) + ex.Message);

@@ -1,0 +1,26 @@
+/// <summary>
+/// Stand-in for the program's hidden string table, which is not restored: every code reads as its
+/// own number, so each lookup gives the code as text.
+/// </summary>
+internal static class StringLookup
+{
+    internal static string Get(int code)
+    {
+        return code.ToString();
+    }
+
+    internal static string gc(int code)
+    {
+        return Get(code);
+    }
+
+    internal static string GetMessageBycode(int code)
+    {
+        return Get(code);
+    }
+
+    internal static string GetString(int code)
+    {
+        return Get(code);
+    }
+}

@@ -1,0 +1,65 @@
+using System.Collections;
+using Xunit;
+
+// Under the string stand-in JsonHelper's whitespace and digits are hidden: these texts hold no
+// space and no number outside a string.
+public class JsonHelperTests
+{
+    [Fact]
+    public void ParsesObjectsHoldingArraysStringsAndKeywords()
+    {
+        Hashtable parsed = (Hashtable)JsonHelper.Parse("{\"list\":[\"a\",null,{}],\"name\":\"b\",\"name\":\"last\"}");
+        ArrayList list = (ArrayList)parsed["list"];
+        Assert.Equal("a", list[0]);
+        Assert.Null(list[1]);
+        Assert.Empty((Hashtable)list[2]);
+        Assert.Equal("last", parsed["name"]);
+        Assert.True(JsonHelper.Succeeded());
+    }
+
+    [Fact]
+    public void ParsesStringEscapes()
+    {
+        Assert.Equal("say \"hi\" \\ \u00e9/", JsonHelper.Parse("\"say \\\"hi\\\" \\\\ \\u00e9\\/\\x\""));
+    }
+
+    [Fact]
+    public void UnterminatedStringParsesAsNull()
+    {
+        Assert.Null(JsonHelper.Parse("\"open"));
+        Assert.Null(JsonHelper.Parse("[\"open\\"));
+    }
+
+    [Fact]
+    public void ErrorIndexMarksFailureAndResetsOnSuccess()
+    {
+        Assert.Null(JsonHelper.Parse("]"));
+        Assert.Equal(0, JsonHelper.GetErrorIndex());
+        Assert.False(JsonHelper.Succeeded());
+
+        JsonHelper.Parse("[]");
+        Assert.Equal(-1, JsonHelper.GetErrorIndex());
+    }
+}
+
+public class AppSettingsTests
+{
+    [Fact]
+    public void MissingKeysLoadAsEmptyValuesNotDefaults()
+    {
+        AppSettings settings = AppSettings.FromHashtable(new Hashtable());
+        Assert.Equal(0, settings.GetBaseCount());
+        Assert.Equal(string.Empty, settings.GetPrimaryLabel());
+        Assert.Equal(1, settings.GetRetryLimit());
+    }
+
+    [Fact]
+    public void RetryLimitIsRaisedToOne()
+    {
+        Hashtable table = new Hashtable();
+        table[StringLookup.Get(1219263192)] = -5;
+        Assert.Equal(1, AppSettings.FromHashtable(table).GetRetryLimit());
+        table[StringLookup.Get(1219263192)] = 7;
+        Assert.Equal(7, AppSettings.FromHashtable(table).GetRetryLimit());
+    }
+}
