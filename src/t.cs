@@ -631,7 +631,7 @@ internal sealed class AppSettings {
 
     private static string ToHex(byte[] data) {
         System.Text.StringBuilder builder = new System.Text.StringBuilder(data.Length);
-        for (int index = 0; index < data.Length - 1; index++) {
+        for (int index = 0; index < data.Length; index++) {
             builder.Append(data[index].ToString(StringLookup.Get(1219256838)));
         }
         return builder.ToString();
