@@ -78,9 +78,6 @@ public sealed class Program {
             case "-printername":
                 command = "PRINTERNAME";
                 break;
-            case "-port":
-                command = "PORT";
-                break;
             case "-start":
                 command = "START";
                 break;
@@ -95,7 +92,7 @@ public sealed class Program {
         // Commands that map to a server route are opened through the platform shell instead of
         // being handled here.
         if (command != null) {
-            PlatformHelper.OpenWithShell(string.Concat(baseUrl, command));
+            PlatformHelper.OpenWithShell(string.Concat(baseUrl, "/", command));
             return;
         }
 
