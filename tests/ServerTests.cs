@@ -31,7 +31,7 @@ public class ServerTests
     }
 
     // The request in the program's own words: its method word, "/" and the route, and a version.
-    private static string Send(int port, string route, string query = "", string header = null, byte[] body = null)
+    private static string Send(WebRoutes routes, string route, string query = "", string header = null, byte[] body = null)
     {
         StringBuilder head = new StringBuilder(StringLookup.Get(1219261964) + " /" + route + query + " HTTP/1.1\r\n");
         if (header != null)
@@ -44,12 +44,26 @@ public class ServerTests
         }
         head.Append("\r\n");
         using TcpClient client = new TcpClient();
-        client.Connect(IPAddress.Loopback, port);
+        client.Connect(IPAddress.Loopback, routes.router.GetPort());
         NetworkStream stream = client.GetStream();
         stream.Write(Encoding.ASCII.GetBytes(head.ToString()));
         stream.Write(body ?? Array.Empty<byte>());
         using StreamReader reader = new StreamReader(stream);
         return reader.ReadToEnd();
+    }
+
+    // A server as WorkerService builds it, on a free port, stopped after the test.
+    private static void WithServer(Action<WebRoutes> test)
+    {
+        WebRoutes routes = new WebRoutes(FreePort());
+        try
+        {
+            test(routes);
+        }
+        finally
+        {
+            routes.router.Stop();
+        }
     }
 
     private static void AssertStatus(int status, string response)
@@ -102,102 +116,72 @@ public class ServerTests
             body.Write(content);
         }
         string list = "[" + string.Join(",", names.Select(name => "{\"" + StringLookup.Get(1219263255) + "\":\"" + name + "\"}")) + "]";
-        WebRoutes routes = new WebRoutes(FreePort());
-        try
+        WithServer(routes =>
         {
-            AssertStatus(200, Send(routes.router.GetPort(), StringLookup.Get(route), header: list, body: body.ToArray()));
+            AssertStatus(200, Send(routes, StringLookup.Get(route), header: list, body: body.ToArray()));
             for (int index = 0; index < names.Length; index++)
             {
                 Assert.Equal(contents[index], File.ReadAllBytes(Path.Combine(folder, PlatformHelper.CleanFileName(names[index]))));
             }
 
-            AssertStatus(200, Send(routes.router.GetPort(), StringLookup.Get(route), header: StringLookup.Get(1219262674)));
+            AssertStatus(200, Send(routes, StringLookup.Get(route), header: StringLookup.Get(1219262674)));
             Assert.Empty(Directory.GetFiles(folder));
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+        });
     }
 
     [Fact]
     public void PrinterSettingsNeedScalesAndMoveServerToNewPort()
     {
-        WebRoutes routes = new WebRoutes(FreePort());
         int newPort = FreePort();
-        try
+        WithServer(routes =>
         {
-            AssertStatus(400, Send(routes.router.GetPort(), StringLookup.Get(1219263495), Query((1219262923, newPort.ToString()))));
+            AssertStatus(400, Send(routes, StringLookup.Get(1219263495), Query((1219262923, newPort.ToString()))));
 
             string query = Query((1219262923, newPort.ToString()), (1219262950, "300"), (1219262956, "4"), (1219262973, "6"),
                 (1219262942, "True"), (1219262888, "False"), (1219262851, "Black"), (1219262865, "White"), (1219262817, "True"), (1219262833, "850"));
-            AssertStatus(200, Send(routes.router.GetPort(), StringLookup.Get(1219263495), query));
+            AssertStatus(200, Send(routes, StringLookup.Get(1219263495), query));
             Assert.Equal(newPort, routes.router.GetPort());
             Assert.True(Accepts(newPort));
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+        });
     }
 
     [Fact]
     public void ServerSettingsWriteDataFile()
     {
-        WebRoutes routes = new WebRoutes(FreePort());
-        try
+        WithServer(routes =>
         {
-            AssertStatus(200, Send(routes.router.GetPort(), StringLookup.Get(1219263973), Query((1219263131, "Office Printer"))));
+            AssertStatus(200, Send(routes, StringLookup.Get(1219263973), Query((1219263131, "Office Printer"))));
             Assert.Equal("Office Printer", new AppSettings().ReadSettingsFile());
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+        });
     }
 
     [Fact]
     public void LogViewAnswersWithFileText()
     {
         File.WriteAllText(Path.Combine(AppSettings.CacheDirectory, "view.log"), "logged line");
-        WebRoutes routes = new WebRoutes(FreePort());
-        try
+        WithServer(routes =>
         {
-            string response = Send(routes.router.GetPort(), StringLookup.Get(1219263909), Query((1219263383, "view.log")));
+            string response = Send(routes, StringLookup.Get(1219263909), Query((1219263383, "view.log")));
             AssertStatus(200, response);
             Assert.EndsWith("logged line", response);
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+        });
     }
 
     [Fact]
     public void RenderRefusesTextThatIsNotALabel()
     {
-        WebRoutes routes = new WebRoutes(FreePort());
-        try
+        WithServer(routes =>
         {
-            AssertStatus(400, Send(routes.router.GetPort(), StringLookup.Get(1219263896), body: Encoding.ASCII.GetBytes("plain text")));
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+            AssertStatus(400, Send(routes, StringLookup.Get(1219263896), body: Encoding.ASCII.GetBytes("plain text")));
+        });
     }
 
     [Fact]
     public void UnknownRouteIsNotFound()
     {
-        WebRoutes routes = new WebRoutes(FreePort());
-        try
+        WithServer(routes =>
         {
-            AssertStatus(404, Send(routes.router.GetPort(), "no-such-route"));
-        }
-        finally
-        {
-            routes.router.Stop();
-        }
+            AssertStatus(404, Send(routes, "no-such-route"));
+        });
     }
 }
