@@ -27,12 +27,11 @@ internal sealed class JsonHelper
 
     public static object Parse(string jsonString)
     {
-        // sourceText is stored before the null check. A null input returns null and leaves
-        // errorIndex as the previous call set it.
-        instance.sourceText = jsonString;
-
+        // A null input returns null and leaves errorIndex and sourceText as the previous call set
+        // them.
         if (jsonString != null)
         {
+            instance.sourceText = jsonString;
             //Parse the JSON string
             char[] chars = jsonString.ToCharArray();
             int index = 0;
@@ -208,14 +207,28 @@ internal sealed class JsonHelper
         switch (PeekToken(json, index))
         {
             case TokenCurlyOpen:
-                return ParseObject(json, ref index);
+                System.Collections.Hashtable obj = ParseObject(json, ref index);
+                success = obj != null;
+                return obj;
             case TokenSquaredOpen:
-                return ParseArray(json, ref index);
+                System.Collections.ArrayList list = ParseArray(json, ref index);
+                success = list != null;
+                return list;
             case TokenString:
-                return ParseString(json, ref index);
+                string str = ParseString(json, ref index);
+                success = str != null;
+                return str;
             case TokenNumber:
                 // Every number comes back as a double, integers included.
-                return ParseNumber(json, ref index);
+                try
+                {
+                    return ParseNumber(json, ref index);
+                }
+                catch (System.FormatException)
+                {
+                    success = false;
+                    return null;
+                }
             case TokenTrue:
                 // The keyword is consumed first so that index ends up past it.
                 NextToken(json, ref index);
@@ -290,10 +303,11 @@ internal sealed class JsonHelper
                         break;
                     char[] unicodeString = new char[4];
                     System.Array.Copy(json, index, unicodeString, 0, 4);
-                    // Exactly four hex digits are read, and UInt32.Parse throws FormatException if
-                    // any of them is not hex. One escape yields one char, so a surrogate pair
-                    // needs two consecutive escapes.
-                    uint codePoint = System.UInt32.Parse(new string(unicodeString), System.Globalization.NumberStyles.HexNumber);
+                    // Exactly four hex digits are read, and any that is not hex leaves the string
+                    // incomplete. One escape yields one char, so a surrogate pair needs two
+                    // consecutive escapes.
+                    if (!System.UInt32.TryParse(new string(unicodeString), System.Globalization.NumberStyles.HexNumber, null, out uint codePoint))
+                        break;
                     s.Append((char)codePoint);
 
                     index += 4;
@@ -529,11 +543,11 @@ internal sealed class JsonHelper
         }
         else if (value is System.Collections.Hashtable)
         {
-            SerializeObject((System.Collections.Hashtable)value, builder);
+            return SerializeObject((System.Collections.Hashtable)value, builder);
         }
         else if (value is System.Collections.ArrayList)
         {
-            SerializeArray((System.Collections.ArrayList)value, builder);
+            return SerializeArray((System.Collections.ArrayList)value, builder);
         }
         else if (IsNumber(value))
         {

@@ -487,9 +487,9 @@ internal sealed class AppSettings {
     }
 
     /// <summary>
-    /// A missing file and an unreadable or unparsable file both end in defaults that are saved at
-    /// once, so a corrupt settings file is overwritten with defaults. A parsed file is returned
-    /// without being written back.
+    /// A missing file, an unreadable file and one whose root is not an object end in defaults that
+    /// are saved at once. Text that does not parse gives null, which loads as defaults without a
+    /// save. A parsed file is returned without being written back.
     /// </summary>
     public static AppSettings Load() {
         string path = SettingsFilePath;

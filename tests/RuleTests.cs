@@ -27,7 +27,26 @@ public class JsonHelperTests
     public void UnterminatedStringParsesAsNull()
     {
         Assert.Null(JsonHelper.Parse("\"open"));
+        Assert.False(JsonHelper.Succeeded());
         Assert.Null(JsonHelper.Parse("[\"open\\"));
+        Assert.False(JsonHelper.Succeeded());
+    }
+
+    [Fact]
+    public void FailureInsideArrayOrObjectFailsWholeParse()
+    {
+        Assert.Null(JsonHelper.Parse("[\"a\",{\"b\"}]"));
+        Assert.False(JsonHelper.Succeeded());
+        Assert.Null(JsonHelper.Parse("{\"a\":[\"b\""));
+        Assert.False(JsonHelper.Succeeded());
+    }
+
+    [Fact]
+    public void SerializeGivesNullForNestedValueItCannotWrite()
+    {
+        Hashtable table = new Hashtable();
+        table["list"] = new ArrayList { "a", new object() };
+        Assert.Null(JsonHelper.Serialize(table));
     }
 
     [Fact]
