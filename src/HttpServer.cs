@@ -117,7 +117,7 @@ internal sealed class HttpServer
         {
             Stream stream = client.GetStream();
             int contentLength = 0;
-            Dictionary<string, string> headers = new Dictionary<string, string>();
+            Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             MemoryStream body = null;
             byte[] firstLineBytes = ReadLineBytes(stream);
             string firstLine = Encoding.UTF8.GetString(firstLineBytes);
@@ -147,7 +147,7 @@ internal sealed class HttpServer
                         string name = line.Substring(0, colonIndex);
                         if (colonIndex + 1 < line.Length - 1)
                         {
-                            headers.Add(name, line.Substring(colonIndex + 1));
+                            headers[name] = line.Substring(colonIndex + 1);
                         }
                     }
                 }
@@ -188,7 +188,7 @@ internal sealed class HttpServer
 
                 request.AddFormField(StringLookup.Get(1219262448), StringLookup.Get(1219262412));
                 int status = routes.ContainsKey(path) ? routes[path](request) : 404;
-                WriteText(StringLookup.Get(1219262431) + status + StringLookup.Get(1219262383) + statusTexts[status] + StringLookup.Get(1219262080), stream);
+                WriteText(StringLookup.Get(1219262431) + status + StringLookup.Get(1219262383) + statusTexts.GetValueOrDefault(status) + StringLookup.Get(1219262080), stream);
                 WriteText(StringLookup.Get(1219262391) + Program.ProductName + StringLookup.Get(1219262080), stream);
                 request.AddFormField(StringLookup.Get(1219262439), request.GetBodyStream().Length.ToString());
                 for (int index = 0; index < request.GetFormFields().Count; index++)
@@ -256,6 +256,7 @@ internal sealed class HttpServer
         }
         catch
         {
+            client.Close();
         }
     }
 

@@ -9,11 +9,11 @@ sealed class LabelPrinter
         {
             AppSettings config = AppSettings.Load();
 
+            string zplToProcess = IsZplText(rawData) ? BuildZPLFromJson(rawData, config) : JoinContent(rawData);
+
             using ZPLPrinter zpl = CreateAndConfigureZPLPrinter(config);
 
             ConfigureAssets(zpl, config);
-
-            string zplToProcess = IsZplText(rawData) ? BuildZPLFromJson(rawData, config) : JoinContent(rawData);
 
             if (string.IsNullOrWhiteSpace(zplToProcess))
             {
@@ -48,11 +48,11 @@ sealed class LabelPrinter
         {
             AppSettings config = AppSettings.Load();
 
+            string zplToProcess = BuildZPLFromJson(rawData, config);
+
             using ZPLPrinter zpl = CreateAndConfigureZPLPrinter(config);
 
             ConfigureAssets(zpl, config);
-
-            string zplToProcess = BuildZPLFromJson(rawData, config);
 
             if (string.IsNullOrWhiteSpace(zplToProcess))
             {
@@ -261,22 +261,22 @@ sealed class LabelPrinter
             var recvData = (System.Collections.Hashtable)JsonHelper.Parse(rawData);
 
             // Extract configurations from the JSON payload
-            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260972)])); } catch { }
-            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260978)])); } catch { }
-            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219260939)])); } catch { }
-            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219261413)])); } catch { }
-            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261435)])); } catch { }
-            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261394)])); } catch { }
-            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261359)])); } catch { }
-            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261319)])); } catch { }
+            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260972)] ?? config.GetPrimaryScale())); } catch { }
+            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260978)] ?? config.GetSecondaryScale())); } catch { }
+            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219260939)] ?? config.GetEnabledFlag())); } catch { }
+            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219261413)] ?? config.GetTertiaryScale())); } catch { }
+            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261435)] ?? config.GetVerboseFlag())); } catch { }
+            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261394)] ?? config.GetPrimaryLabel())); } catch { }
+            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261359)] ?? config.GetSecondaryLabel())); } catch { }
+            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261319)] ?? config.GetStrictFlag())); } catch { }
 
-            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261335)])); } catch { }
-            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261336)])); } catch { }
-            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261289)])); } catch { }
-            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261254)])); } catch { }
+            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261335)] ?? config.GetTertiaryLabel())); } catch { }
+            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261336)] ?? config.GetOverrideText())); } catch { }
+            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261289)] ?? config.GetFallbackLabel())); } catch { }
+            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261254)] ?? config.GetLabelText())); } catch { }
 
-            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261270)])); } catch { }
-            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261231)])); } catch { }
+            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261270)] ?? config.GetRetryLimit())); } catch { }
+            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261231)] ?? config.GetTimeoutMs())); } catch { }
 
 
             bool zpl_is_base64 = false;

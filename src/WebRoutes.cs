@@ -125,6 +125,7 @@ internal sealed class WebRoutes
                     }
                     catch
                     {
+                        throw;
                     }
                     settings.Save();
                 }
@@ -238,21 +239,21 @@ internal sealed class WebRoutes
                 .Replace(StringLookup.gc(1219264113), ((int)settings.GetPrimaryScale()).ToString())
                 .Replace(StringLookup.gc(1219264069), settings.GetSecondaryScale().ToString(CultureInfo.CurrentCulture))
                 .Replace(StringLookup.gc(1219264080), settings.GetTertiaryScale().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.gc(1219264044), settings.GetPrimaryLabel())
-                .Replace(StringLookup.gc(1219264056), settings.GetSecondaryLabel())
+                .Replace(StringLookup.gc(1219264044), HttpUtility.HtmlEncode(settings.GetPrimaryLabel()))
+                .Replace(StringLookup.gc(1219264056), HttpUtility.HtmlEncode(settings.GetSecondaryLabel()))
                 .Replace(StringLookup.gc(1219264022), settings.GetStrictFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
                 .Replace(StringLookup.gc(1219264511), settings.GetVerboseFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
                 .Replace(StringLookup.gc(1219264468), settings.GetEnabledFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
                 .Replace(StringLookup.gc(1219264428), encodings.ToString()) // List of available encodings
                 .Replace(StringLookup.gc(1219264390), settings.GetTimeoutMs().ToString())
-                .Replace(StringLookup.gc(1219264402), settings.GetTertiaryLabel())
-                .Replace(StringLookup.gc(1219264357), settings.GetFallbackLabel())
-                .Replace(StringLookup.gc(1219264368), settings.GetOverrideText().Replace(StringLookup.gc(1219264335), StringLookup.gc(1219264343)))
-                .Replace(StringLookup.gc(1219264348), settings.GetLabelText())
+                .Replace(StringLookup.gc(1219264402), HttpUtility.HtmlEncode(settings.GetTertiaryLabel()))
+                .Replace(StringLookup.gc(1219264357), HttpUtility.HtmlEncode(settings.GetFallbackLabel()))
+                .Replace(StringLookup.gc(1219264368), HttpUtility.HtmlEncode(settings.GetOverrideText().Replace(StringLookup.gc(1219264335), StringLookup.gc(1219264343))))
+                .Replace(StringLookup.gc(1219264348), HttpUtility.HtmlEncode(settings.GetLabelText()))
                 .Replace(StringLookup.gc(1219264298), settings.GetRetryLimit().ToString(CultureInfo.CurrentCulture))
                 .Replace(StringLookup.gc(1219264257), settings.GetMachineId())
                 .Replace(StringLookup.gc(1219264286), AppSettings.GetUserName())
-                .Replace(StringLookup.gc(1219262703), settings.ReadSettingsFile())
+                .Replace(StringLookup.gc(1219262703), HttpUtility.HtmlEncode(settings.ReadSettingsFile()))
                 .Replace(StringLookup.gc(1219262714), String.IsNullOrWhiteSpace(settings.GetNotesText()) ? StringLookup.gc(1219262674) : settings.GetNotesText())
                 .Replace(StringLookup.gc(1219262683), String.IsNullOrWhiteSpace(settings.GetCommentText()) ? StringLookup.gc(1219262674) : settings.GetCommentText())
                 .Replace(StringLookup.gc(1219262654), ResourceTable.FirstKey ?? string.Empty)
@@ -357,7 +358,8 @@ internal sealed class WebRoutes
             {
                 try
                 {
-                    router.Start2(settings.GetBaseCount());
+                    if (!router.Start2(settings.GetBaseCount()))
+                        throw new Exception(StringLookup.gc(1219263788));
                     Log.Information(StringLookup.gc(1219262799) + settings.GetBaseCount());
                 }
                 catch (Exception ex)
@@ -640,6 +642,7 @@ internal sealed class WebRoutes
             }
             catch
             {
+                throw;
             }
             settings.Save();
         }

@@ -126,6 +126,8 @@ public class ServerTests
 
             AssertStatus(200, Send(routes, StringLookup.Get(route), header: StringLookup.Get(1219262674)));
             Assert.Empty(Directory.GetFiles(folder));
+
+            AssertStatus(500, Send(routes, StringLookup.Get(route), header: "{}", body: body.ToArray()));
         });
     }
 
@@ -142,6 +144,18 @@ public class ServerTests
             AssertStatus(200, Send(routes, StringLookup.Get(1219263495), query));
             Assert.Equal(newPort, routes.router.GetPort());
             Assert.True(Accepts(newPort));
+
+            TcpListener holder = new TcpListener(IPAddress.Any, FreePort());
+            holder.Start();
+            try
+            {
+                int busyPort = ((IPEndPoint)holder.LocalEndpoint).Port;
+                AssertStatus(500, Send(routes, StringLookup.Get(1219263495), query.Replace(newPort.ToString(), busyPort.ToString())));
+            }
+            finally
+            {
+                holder.Stop();
+            }
         });
     }
 
@@ -174,6 +188,29 @@ public class ServerTests
         {
             AssertStatus(400, Send(routes, StringLookup.Get(1219263896), body: Encoding.ASCII.GetBytes("plain text")));
         });
+    }
+
+    [Fact]
+    public void RequestThatFailsToParseClosesConnection()
+    {
+        WithServer(routes =>
+        {
+            using TcpClient client = new TcpClient();
+            client.Connect(IPAddress.Loopback, routes.router.GetPort());
+            NetworkStream stream = client.GetStream();
+            stream.ReadTimeout = 5000;
+            stream.Write(Encoding.ASCII.GetBytes(StringLookup.Get(1219261964) + " /route HTTP/1.1\r\n" + StringLookup.Get(1219262439) + ": many\r\n\r\n"));
+            Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+        });
+    }
+
+    [Fact]
+    public void RenderKeepsSavedCodePageWhenPayloadOmitsIt()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        Encoding codePage = Encoding.GetEncoding(AppSettings.Load().GetTimeoutMs());
+        MultipartBody label = LabelPrinter.BuildLabel("{\"" + StringLookup.Get(1219261211) + "\":\"^XA^FD\u00e9^XZ\"}");
+        Assert.Equal(codePage.GetBytes("^XA^FD\u00e9^XZ"), label.GetChunks()[0]);
     }
 
     [Fact]
