@@ -13,8 +13,10 @@ sealed partial class PlatformHelper
 
     public static int GetFreeTcpPort()
     {
-        var listener = new UdpClient(0, AddressFamily.InterNetwork);
-        int port = ((System.Net.IPEndPoint)listener.Client.LocalEndPoint).Port;
+        var listener = new TcpListener(IPAddress.Any, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         return port;
     }
 

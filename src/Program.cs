@@ -156,7 +156,7 @@ public sealed class Program {
                     query.Append("&name=").Append(settings.GetVerboseFlag());
                     query.Append("&userName=").Append(Uri.EscapeDataString(settings.GetPrimaryLabel() ?? string.Empty));
                     query.Append("&password=").Append(Uri.EscapeDataString(settings.GetSecondaryLabel() ?? string.Empty));
-                    query.Append("&port=").Append(settings.GetStrictFlag());
+                    query.Append("&").Append(StringLookup.Get(1219262817)).Append("=").Append(settings.GetStrictFlag());
                     query.Append("&key=").Append(settings.GetTimeoutMs());
 
                     // The request carries the new port plus the other saved settings so the
@@ -254,6 +254,7 @@ public sealed class WorkerService: BackgroundService {
             // taken.
             if (settings.GetBaseCount() <= 0) {
                 settings.SetBaseCount(PlatformHelper.GetFreeTcpPort());
+                settings.Save();
             }
 
             _server = new WebRoutes(settings.GetBaseCount());
