@@ -232,10 +232,10 @@ internal sealed class JsonHelper
             case TokenTrue:
                 // The keyword is consumed first so that index ends up past it.
                 NextToken(json, ref index);
-                return System.Boolean.Parse(StringLookup.GetString(1219262351));
+                return System.Boolean.Parse(StringLookup.Get(1219262351));
             case TokenFalse:
                 NextToken(json, ref index);
-                return System.Boolean.Parse(StringLookup.GetString(1219262354));
+                return System.Boolean.Parse(StringLookup.Get(1219262354));
             case TokenNull:
                 NextToken(json, ref index);
                 return null;
@@ -344,7 +344,7 @@ internal sealed class JsonHelper
     protected int FindNumberEnd(char[] json, int index)
     {
         int lastIndex = index;
-        for (; lastIndex < json.Length && StringLookup.GetString(1219262310).IndexOf(json[lastIndex]) != -1; lastIndex++)
+        for (; lastIndex < json.Length && StringLookup.Get(1219262310).IndexOf(json[lastIndex]) != -1; lastIndex++)
         {
         }
         // Returns the last matching position, or index - 1 when the first character does not
@@ -356,7 +356,7 @@ internal sealed class JsonHelper
     {
         while (index < json.Length)
         {
-            string word_break = StringLookup.GetString(1219262320);
+            string word_break = StringLookup.Get(1219262320);
 
             if (word_break.IndexOf(json[index]) == -1)
             {
@@ -492,7 +492,7 @@ internal sealed class JsonHelper
             object value = e.Value;
 
             if (pendingSeparator)
-                builder.Append(StringLookup.GetString(1219262279));
+                builder.Append(StringLookup.Get(1219262279));
 
             SerializeString(key, builder);
             builder.Append(':');
@@ -519,7 +519,7 @@ internal sealed class JsonHelper
             object value = array[i];
 
             if (pendingSeparator)
-                builder.Append(StringLookup.GetString(1219262279));
+                builder.Append(StringLookup.Get(1219262279));
 
             if (!SerializeValue(value, builder))
             {
@@ -557,15 +557,15 @@ internal sealed class JsonHelper
         {
             // Booleans reach this branch because IsNumber fails on their text. Null reaches the
             // last branch because IsNumber catches the exception from calling ToString on it.
-            builder.Append(StringLookup.GetString(1219264488));
+            builder.Append(StringLookup.Get(1219264488));
         }
         else if ((value is System.Boolean) && ((System.Boolean)value) == false)
         {
-            builder.Append(StringLookup.GetString(1219264484));
+            builder.Append(StringLookup.Get(1219264484));
         }
         else if (value == null)
         {
-            builder.Append(StringLookup.GetString(1219262284));
+            builder.Append(StringLookup.Get(1219262284));
         }
         else
             return false;
@@ -582,31 +582,31 @@ internal sealed class JsonHelper
             char c = charArray[i];
             if (c == '"')
             {
-                builder.Append(StringLookup.GetString(1219262291));
+                builder.Append(StringLookup.Get(1219262291));
             }
             else if (c == '\\')
             {
-                builder.Append(StringLookup.GetString(1219264343));
+                builder.Append(StringLookup.Get(1219264343));
             }
             else if (c == 8)
             {
-                builder.Append(StringLookup.GetString(1219262296));
+                builder.Append(StringLookup.Get(1219262296));
             }
             else if (c == 12)
             {
-                builder.Append(StringLookup.GetString(1219262241));
+                builder.Append(StringLookup.Get(1219262241));
             }
             else if (c == '\n')
             {
-                builder.Append(StringLookup.GetString(1219262262));
+                builder.Append(StringLookup.Get(1219262262));
             }
             else if (c == '\r')
             {
-                builder.Append(StringLookup.GetString(1219262271));
+                builder.Append(StringLookup.Get(1219262271));
             }
             else if (c == '\t')
             {
-                builder.Append(StringLookup.GetString(1219262212));
+                builder.Append(StringLookup.Get(1219262212));
             }
             else
             {
@@ -620,7 +620,7 @@ internal sealed class JsonHelper
                     // Characters outside printable ASCII 32 to 126 are written as an escape with
                     // four lowercase hex digits: code 233 gives 00e9. A char never needs more than
                     // four hex digits, so the padding never has to shorten anything.
-                    builder.Append(StringLookup.GetString(1219262221) + System.Convert.ToString(codepoint, 16).PadLeft(4, '0'));
+                    builder.Append(StringLookup.Get(1219262221) + System.Convert.ToString(codepoint, 16).PadLeft(4, '0'));
                 }
             }
         }

@@ -17,17 +17,17 @@ sealed class LabelPrinter
 
             if (string.IsNullOrWhiteSpace(zplToProcess))
             {
-                Serilog.Log.Warning(StringLookup.GetMessageBycode(1219260539));
+                Serilog.Log.Warning(StringLookup.Get(1219260539));
                 return;
             }
             MultipartBody result = ProcessCommands(zpl, zplToProcess, config);
             if (result == null || result.GetChunks().Count == 0)
             {
-                WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260475));
+                WriteDebugAndContinue(rawData, StringLookup.Get(1219260475));
                 return;
             }
 
-            if (config.GetTertiaryLabel() == StringLookup.GetMessageBycode(1219260911))
+            if (config.GetTertiaryLabel() == StringLookup.Get(1219260911))
             {
                 ExecutePostNotification(result, config, rawData);
             }
@@ -38,7 +38,7 @@ sealed class LabelPrinter
         }
         catch (Exception ex)
         {
-            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260913) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            Serilog.Log.Error(StringLookup.Get(1219260913) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
         }
     }
 
@@ -56,14 +56,14 @@ sealed class LabelPrinter
 
             if (string.IsNullOrWhiteSpace(zplToProcess))
             {
-                Serilog.Log.Warning(StringLookup.GetMessageBycode(1219260875));
+                Serilog.Log.Warning(StringLookup.Get(1219260875));
                 return null;
             }
             return ProcessCommands(zpl, zplToProcess, config);
         }
         catch (Exception ex)
         {
-            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260801) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            Serilog.Log.Error(StringLookup.Get(1219260801) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
             return null;
         }
     }
@@ -94,7 +94,7 @@ sealed class LabelPrinter
         }
         catch (Exception ex)
         {
-            Serilog.Log.Error(StringLookup.GetMessageBycode(1219260773) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            Serilog.Log.Error(StringLookup.Get(1219260773) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
             return null;
         }
     }
@@ -102,9 +102,9 @@ sealed class LabelPrinter
     private static void ExecutePostNotification(MultipartBody result, AppSettings config, string rawData)
     {
         string postURL = config.GetLabelText()?.Trim();
-        if (string.IsNullOrWhiteSpace(postURL) || !(postURL.StartsWith(StringLookup.GetMessageBycode(1219260677), StringComparison.OrdinalIgnoreCase) || postURL.StartsWith(StringLookup.GetMessageBycode(1219260695), StringComparison.OrdinalIgnoreCase)))
+        if (string.IsNullOrWhiteSpace(postURL) || !(postURL.StartsWith(StringLookup.Get(1219260677), StringComparison.OrdinalIgnoreCase) || postURL.StartsWith(StringLookup.Get(1219260695), StringComparison.OrdinalIgnoreCase)))
         {
-            Serilog.Log.Error(StringLookup.GetMessageBycode(1219261158) + postURL + StringLookup.GetMessageBycode(1219261136));
+            Serilog.Log.Error(StringLookup.Get(1219261158) + postURL + StringLookup.Get(1219261136));
             return;
         }
         _ = Task.Run(async () =>
@@ -119,24 +119,24 @@ sealed class LabelPrinter
 
                     var fileContent = new ByteArrayContent(result.GetChunks()[i]);
                     fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(result.GetBoundaryStart());
-                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219262226), i.ToString());
-                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219260654), result.GetChunks().Count.ToString());
-                    fileContent.Headers.Add(StringLookup.GetMessageBycode(1219260666), result.GetBoundaryEnd().ToUpper());
+                    fileContent.Headers.Add(StringLookup.Get(1219262226), i.ToString());
+                    fileContent.Headers.Add(StringLookup.Get(1219260654), result.GetChunks().Count.ToString());
+                    fileContent.Headers.Add(StringLookup.Get(1219260666), result.GetBoundaryEnd().ToUpper());
 
                     var response = await httpClient.PostAsync(postURL, fileContent);
                     if (response.IsSuccessStatusCode)
                     {
-                        Serilog.Log.Information($"{StringLookup.GetMessageBycode(1219260631)}{i}{StringLookup.GetMessageBycode(1219260577)}{postURL}{StringLookup.GetMessageBycode(1219260607)}{(int)response.StatusCode}");
+                        Serilog.Log.Information($"{StringLookup.Get(1219260631)}{i}{StringLookup.Get(1219260577)}{postURL}{StringLookup.Get(1219260607)}{(int)response.StatusCode}");
                     }
                     else
                     {
-                        Serilog.Log.Error($"{StringLookup.GetMessageBycode(1219260631)}{i}{StringLookup.GetMessageBycode(1219260544)}{(int)response.StatusCode}{StringLookup.GetMessageBycode(1219260571)}{postURL}");
+                        Serilog.Log.Error($"{StringLookup.Get(1219260631)}{i}{StringLookup.Get(1219260544)}{(int)response.StatusCode}{StringLookup.Get(1219260571)}{postURL}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260524) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+                WriteDebugAndContinue(rawData, StringLookup.Get(1219260524) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
             }
         });
     }
@@ -146,7 +146,7 @@ sealed class LabelPrinter
         try
         {
             string saveFilePath = PlatformHelper.ResolvePath(config.GetOverrideText());
-            if (saveFilePath.StartsWith(StringLookup.GetMessageBycode(1219260787)))
+            if (saveFilePath.StartsWith(StringLookup.Get(1219260787)))
             {
                 throw new Exception(saveFilePath);
             }
@@ -160,14 +160,14 @@ sealed class LabelPrinter
             int digits = total.ToString().Length;
             for (int i = 0; i < total; i++)
             {
-                string saveFileName = total > 1 ? $"{saveFilePath}{StringLookup.GetMessageBycode(1219260740)}{i.ToString().PadLeft(digits, '0')}{StringLookup.GetMessageBycode(1219260748)}{cPLJobResult.GetBoundaryEnd()}" : saveFilePath + StringLookup.GetMessageBycode(1219260748) + cPLJobResult.GetBoundaryEnd();
+                string saveFileName = total > 1 ? $"{saveFilePath}{StringLookup.Get(1219260740)}{i.ToString().PadLeft(digits, '0')}{StringLookup.Get(1219260748)}{cPLJobResult.GetBoundaryEnd()}" : saveFilePath + StringLookup.Get(1219260748) + cPLJobResult.GetBoundaryEnd();
                 File.WriteAllBytes(saveFileName, cPLJobResult.GetChunks()[i]);
-                Serilog.Log.Information(StringLookup.GetMessageBycode(1219260756) + saveFileName);
+                Serilog.Log.Information(StringLookup.Get(1219260756) + saveFileName);
             }
         }
         catch (Exception ex)
         {
-            WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219260714) + ex.Message + StringLookup.GetMessageBycode(1219262165) + ex.StackTrace);
+            WriteDebugAndContinue(rawData, StringLookup.Get(1219260714) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
         }
     }
 
@@ -179,17 +179,17 @@ sealed class LabelPrinter
         if (!string.IsNullOrWhiteSpace(portName))
         {
             int i;
-            string engineFileName = PlatformHelper.IsMacOS() ? StringLookup.GetMessageBycode(1219261106) : PlatformHelper.IsLinux() ? StringLookup.GetMessageBycode(1219261102) : StringLookup.GetMessageBycode(1219261144);
+            string engineFileName = PlatformHelper.IsMacOS() ? StringLookup.Get(1219261106) : PlatformHelper.IsLinux() ? StringLookup.Get(1219261102) : StringLookup.Get(1219261144);
 
             i = portName.IndexOf('-');
             if (i > 0)
             {
-                enginePath = StringLookup.GetMessageBycode(1219261112) + engineFileName + StringLookup.GetMessageBycode(1219261064) + portName.Substring(0, i);
+                enginePath = StringLookup.Get(1219261112) + engineFileName + StringLookup.Get(1219261064) + portName.Substring(0, i);
                 portName = portName.Substring(i + 1);
             }
             else
             {
-                enginePath = StringLookup.GetMessageBycode(1219261112) + engineFileName + StringLookup.GetMessageBycode(1219261072) + config.GetMachineId();
+                enginePath = StringLookup.Get(1219261112) + engineFileName + StringLookup.Get(1219261072) + config.GetMachineId();
             }
         }
 
@@ -216,17 +216,17 @@ sealed class LabelPrinter
                 var fontsList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetNotesText());
                 foreach (System.Collections.Hashtable fontConfig in fontsList)
                 {
-                    string mappingName = PlatformHelper.CleanFileName(fontConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
+                    string mappingName = PlatformHelper.CleanFileName(fontConfig[StringLookup.Get(1219263255)].ToString());
                     string path = Path.Combine(fontsFolder, mappingName);
                     if (File.Exists(path))
                     {
-                        zpl.AddFont(fontConfig[StringLookup.GetMessageBycode(1219263255)].ToString(), path);
+                        zpl.AddFont(fontConfig[StringLookup.Get(1219263255)].ToString(), path);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Serilog.Log.Error(StringLookup.GetMessageBycode(1219261025) + ex.Message);
+                Serilog.Log.Error(StringLookup.Get(1219261025) + ex.Message);
             }
         }
 
@@ -239,17 +239,17 @@ sealed class LabelPrinter
                 var imagesList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetCommentText());
                 foreach (System.Collections.Hashtable imageConfig in imagesList)
                 {
-                    string mappingName = PlatformHelper.CleanFileName(imageConfig[StringLookup.GetMessageBycode(1219263255)].ToString());
+                    string mappingName = PlatformHelper.CleanFileName(imageConfig[StringLookup.Get(1219263255)].ToString());
                     string path = Path.Combine(imagesFolder, mappingName);
                     if (File.Exists(path))
                     {
-                        zpl.AddGraphic(imageConfig[StringLookup.GetMessageBycode(1219263255)].ToString(), path);
+                        zpl.AddGraphic(imageConfig[StringLookup.Get(1219263255)].ToString(), path);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Serilog.Log.Error(StringLookup.GetMessageBycode(1219260993) + ex.Message);
+                Serilog.Log.Error(StringLookup.Get(1219260993) + ex.Message);
             }
         }
     }
@@ -261,28 +261,28 @@ sealed class LabelPrinter
             var recvData = (System.Collections.Hashtable)JsonHelper.Parse(rawData);
 
             // Extract configurations from the JSON payload
-            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260972)] ?? config.GetPrimaryScale())); } catch { }
-            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219260978)] ?? config.GetSecondaryScale())); } catch { }
-            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219260939)] ?? config.GetEnabledFlag())); } catch { }
-            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.GetMessageBycode(1219261413)] ?? config.GetTertiaryScale())); } catch { }
-            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261435)] ?? config.GetVerboseFlag())); } catch { }
-            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261394)] ?? config.GetPrimaryLabel())); } catch { }
-            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261359)] ?? config.GetSecondaryLabel())); } catch { }
-            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261319)] ?? config.GetStrictFlag())); } catch { }
+            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219260972)] ?? config.GetPrimaryScale())); } catch { }
+            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219260978)] ?? config.GetSecondaryScale())); } catch { }
+            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219260939)] ?? config.GetEnabledFlag())); } catch { }
+            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219261413)] ?? config.GetTertiaryScale())); } catch { }
+            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219261435)] ?? config.GetVerboseFlag())); } catch { }
+            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261394)] ?? config.GetPrimaryLabel())); } catch { }
+            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261359)] ?? config.GetSecondaryLabel())); } catch { }
+            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219261319)] ?? config.GetStrictFlag())); } catch { }
 
-            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261335)] ?? config.GetTertiaryLabel())); } catch { }
-            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261336)] ?? config.GetOverrideText())); } catch { }
-            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261289)] ?? config.GetFallbackLabel())); } catch { }
-            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.GetMessageBycode(1219261254)] ?? config.GetLabelText())); } catch { }
+            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261335)] ?? config.GetTertiaryLabel())); } catch { }
+            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.Get(1219261336)] ?? config.GetOverrideText())); } catch { }
+            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.Get(1219261289)] ?? config.GetFallbackLabel())); } catch { }
+            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.Get(1219261254)] ?? config.GetLabelText())); } catch { }
 
-            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261270)] ?? config.GetRetryLimit())); } catch { }
-            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.GetMessageBycode(1219261231)] ?? config.GetTimeoutMs())); } catch { }
+            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.Get(1219261270)] ?? config.GetRetryLimit())); } catch { }
+            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.Get(1219261231)] ?? config.GetTimeoutMs())); } catch { }
 
 
             bool zpl_is_base64 = false;
-            try { zpl_is_base64 = Convert.ToBoolean(recvData[StringLookup.GetMessageBycode(1219261189)]); } catch { }
+            try { zpl_is_base64 = Convert.ToBoolean(recvData[StringLookup.Get(1219261189)]); } catch { }
 
-            string zpl_data = recvData[StringLookup.GetMessageBycode(1219261211)]?.ToString() ?? string.Empty;
+            string zpl_data = recvData[StringLookup.Get(1219261211)]?.ToString() ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(zpl_data))
             {
                 // Decode from base64 if required, then sanitize the ZPL text
@@ -293,7 +293,7 @@ sealed class LabelPrinter
         }
         catch (Exception ex)
         {
-            WriteDebugAndContinue(rawData, StringLookup.GetMessageBycode(1219259625) + ex.Message);
+            WriteDebugAndContinue(rawData, StringLookup.Get(1219259625) + ex.Message);
             return string.Empty;
         }
 
@@ -316,22 +316,22 @@ sealed class LabelPrinter
     {
         switch (outputFormat)
         {
-            case RenderOutputFormat.PNG: return (StringLookup.GetMessageBycode(1219259585), StringLookup.GetMessageBycode(1219259601));
-            case RenderOutputFormat.JPG: return (StringLookup.GetMessageBycode(1219259559), StringLookup.GetMessageBycode(1219259572));
-            case RenderOutputFormat.PDF: return (StringLookup.GetMessageBycode(1219259578), StringLookup.GetMessageBycode(1219259540));
-            case RenderOutputFormat.GRF: return (StringLookup.GetMessageBycode(1219259546), StringLookup.GetMessageBycode(1219259496));
-            case RenderOutputFormat.PCX: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259473));
-            case RenderOutputFormat.EPL: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259431));
-            case RenderOutputFormat.FP: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259437));
-            case RenderOutputFormat.NV: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259442));
-            case RenderOutputFormat.BMP: return (StringLookup.GetMessageBycode(1219259451), StringLookup.GetMessageBycode(1219259420));
-            default: return (StringLookup.GetMessageBycode(1219259518), StringLookup.GetMessageBycode(1219259874));
+            case RenderOutputFormat.PNG: return (StringLookup.Get(1219259585), StringLookup.Get(1219259601));
+            case RenderOutputFormat.JPG: return (StringLookup.Get(1219259559), StringLookup.Get(1219259572));
+            case RenderOutputFormat.PDF: return (StringLookup.Get(1219259578), StringLookup.Get(1219259540));
+            case RenderOutputFormat.GRF: return (StringLookup.Get(1219259546), StringLookup.Get(1219259496));
+            case RenderOutputFormat.PCX: return (StringLookup.Get(1219259518), StringLookup.Get(1219259473));
+            case RenderOutputFormat.EPL: return (StringLookup.Get(1219259518), StringLookup.Get(1219259431));
+            case RenderOutputFormat.FP: return (StringLookup.Get(1219259518), StringLookup.Get(1219259437));
+            case RenderOutputFormat.NV: return (StringLookup.Get(1219259518), StringLookup.Get(1219259442));
+            case RenderOutputFormat.BMP: return (StringLookup.Get(1219259451), StringLookup.Get(1219259420));
+            default: return (StringLookup.Get(1219259518), StringLookup.Get(1219259874));
         }
     }
 
     internal static string JoinContent(string sanitizeText)
     {
-        string[] lines = sanitizeText.Split(new[] { StringLookup.GetMessageBycode(1219262080), StringLookup.GetMessageBycode(1219259880), StringLookup.GetMessageBycode(1219259888) }, StringSplitOptions.RemoveEmptyEntries);
+        string[] lines = sanitizeText.Split(new[] { StringLookup.Get(1219262080), StringLookup.Get(1219259880), StringLookup.Get(1219259888) }, StringSplitOptions.RemoveEmptyEntries);
         var sb = new StringBuilder();
         foreach (string line in lines)
         {
@@ -343,7 +343,7 @@ sealed class LabelPrinter
     internal static bool IsZplText(string rawText)
     {
         string txt = rawText?.Trim() ?? string.Empty;
-        return txt.StartsWith(StringLookup.GetMessageBycode(1219259896)) && txt.EndsWith(StringLookup.GetMessageBycode(1219259840));
+        return txt.StartsWith(StringLookup.Get(1219259896)) && txt.EndsWith(StringLookup.Get(1219259840));
     }
 
     private static void WriteDebugAndContinue(string rawData, string reason)
@@ -351,11 +351,11 @@ sealed class LabelPrinter
         try
         {
             string logFolder = Path.GetTempPath();
-            string fileName = Program.ProductName + StringLookup.GetMessageBycode(1219261064) + Guid.NewGuid().ToString(StringLookup.GetMessageBycode(1219259848)) + StringLookup.GetMessageBycode(1219259856);
+            string fileName = Program.ProductName + StringLookup.Get(1219261064) + Guid.NewGuid().ToString(StringLookup.Get(1219259848)) + StringLookup.Get(1219259856);
             string fileFullPath = Path.Combine(logFolder, fileName);
 
             File.WriteAllText(fileFullPath, rawData);
-            Serilog.Log.Error(reason + StringLookup.GetMessageBycode(1219259815) + fileFullPath);
+            Serilog.Log.Error(reason + StringLookup.Get(1219259815) + fileFullPath);
         }
         catch
         {

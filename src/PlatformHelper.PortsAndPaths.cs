@@ -50,13 +50,13 @@ sealed partial class PlatformHelper
             now,
             now.Year,
             now.Month,
-            now.Day.ToString(StringLookup.GetMessageBycode(1219319618)),
-            now.Hour.ToString(StringLookup.GetMessageBycode(1219319627)),
+            now.Day.ToString(StringLookup.Get(1219319618)),
+            now.Hour.ToString(StringLookup.Get(1219319627)),
             now.Minute,
             now.Second,
             now.Ticks.ToString(),
             new Random().Next(1000, 10000),
-            Guid.NewGuid().ToString(StringLookup.GetMessageBycode(1219259848)).Substring(0, 8),
+            Guid.NewGuid().ToString(StringLookup.Get(1219259848)).Substring(0, 8),
             Environment.UserName,
             Environment.MachineName
         );
@@ -66,21 +66,21 @@ sealed partial class PlatformHelper
         
         try
         {
-            string sanitizedPath = savePath.Replace(StringLookup.GetMessageBycode(1219264335), StringLookup.GetMessageBycode(1219264343));
+            string sanitizedPath = savePath.Replace(StringLookup.Get(1219264335), StringLookup.Get(1219264343));
             savePath3 = SmartFormat.Smart.Format(sanitizedPath, ctxValues);
 
-            savePath3 = savePath3.Replace(StringLookup.GetMessageBycode(1219264343), StringLookup.GetMessageBycode(1219264335));
+            savePath3 = savePath3.Replace(StringLookup.Get(1219264343), StringLookup.Get(1219264335));
 
 
             savePath3 = savePath3.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
 
-            if (!Path.IsPathRooted(savePath3)) throw new Exception(StringLookup.GetMessageBycode(1219319632));
+            if (!Path.IsPathRooted(savePath3)) throw new Exception(StringLookup.Get(1219319632));
 
             savePathOutput = Path.GetFullPath(savePath3);
         }
         catch (Exception ex)
         {
-            savePathOutput = StringLookup.GetMessageBycode(1219319571) + ex.Message;
+            savePathOutput = StringLookup.Get(1219319571) + ex.Message;
         }
 
         return savePathOutput;

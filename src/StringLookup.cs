@@ -8,19 +8,4 @@ internal static class StringLookup
     {
         return code.ToString();
     }
-
-    internal static string gc(int code)
-    {
-        return Get(code);
-    }
-
-    internal static string GetMessageBycode(int code)
-    {
-        return Get(code);
-    }
-
-    internal static string GetString(int code)
-    {
-        return Get(code);
-    }
 }

@@ -19,30 +19,30 @@ internal sealed class WebRoutes
         try
         {
             #region Assign URL handlers
-            router.AddRoute(StringLookup.gc(1219263520), new RequestFilter(HandleInfoPage));
-            router.AddRoute(StringLookup.gc(1219263540), new RequestFilter(HandleInfoPage));
-            router.AddRoute(StringLookup.gc(1219263495), new RequestFilter(HandlePrinterSettings));
-            router.AddRoute(StringLookup.gc(1219263509), new RequestFilter(HandleHostSettings));
-            router.AddRoute(StringLookup.gc(1219263973), new RequestFilter(HandleServerSettings));
-            router.AddRoute(StringLookup.gc(1219263986), new RequestFilter(HandleResource));
-            router.AddRoute(StringLookup.gc(1219263936), new RequestFilter(HandleResource));
-            router.AddRoute(StringLookup.gc(1219263966), new RequestFilter(HandleSettingsView));
-            router.AddRoute(StringLookup.gc(1219263909), new RequestFilter(HandleEdit));
-            router.AddRoute(StringLookup.gc(1219263924), new RequestFilter(HandleAbout));
-            router.AddRoute(StringLookup.gc(1219263931), new RequestFilter((UploadRequest request) =>
+            router.AddRoute(StringLookup.Get(1219263520), new RequestFilter(HandleInfoPage));
+            router.AddRoute(StringLookup.Get(1219263540), new RequestFilter(HandleInfoPage));
+            router.AddRoute(StringLookup.Get(1219263495), new RequestFilter(HandlePrinterSettings));
+            router.AddRoute(StringLookup.Get(1219263509), new RequestFilter(HandleHostSettings));
+            router.AddRoute(StringLookup.Get(1219263973), new RequestFilter(HandleServerSettings));
+            router.AddRoute(StringLookup.Get(1219263986), new RequestFilter(HandleResource));
+            router.AddRoute(StringLookup.Get(1219263936), new RequestFilter(HandleResource));
+            router.AddRoute(StringLookup.Get(1219263966), new RequestFilter(HandleSettingsView));
+            router.AddRoute(StringLookup.Get(1219263909), new RequestFilter(HandleEdit));
+            router.AddRoute(StringLookup.Get(1219263924), new RequestFilter(HandleAbout));
+            router.AddRoute(StringLookup.Get(1219263931), new RequestFilter((UploadRequest request) =>
             {
                 try
                 {
-                    if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.gc(1219263288)]))
+                    if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.Get(1219263288)]))
                         return 400;
                     AppSettings settings = AppSettings.Load();
                     try
                     {
                         settings.GetNotesText();
-                        string templatesJson = request.GetFormFields()[StringLookup.gc(1219263288)];
-                        if (templatesJson.Trim() == StringLookup.gc(1219262674))
+                        string templatesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
+                        if (templatesJson.Trim() == StringLookup.Get(1219262674))
                         {
-                            settings.SetNotesText(StringLookup.gc(1219262674)); //Save the templates list
+                            settings.SetNotesText(StringLookup.Get(1219262674)); //Save the templates list
                             if (Directory.Exists(AppSettings.BackupDirectory))
                             { //Remove old templates
                                 string[] oldFiles = Directory.GetFiles(AppSettings.BackupDirectory);
@@ -62,7 +62,7 @@ internal sealed class WebRoutes
                             ArrayList entries = (ArrayList)JsonHelper.Parse(templatesJson);
                             foreach (Hashtable entry in entries)
                             {
-                                templateFilesToUpload.Add(entry[StringLookup.gc(1219263255)].ToString());
+                                templateFilesToUpload.Add(entry[StringLookup.Get(1219263255)].ToString());
                             }
                             if (templateFilesToUpload.Count > 0)
                             {
@@ -104,7 +104,7 @@ internal sealed class WebRoutes
                                             bytesRead += read;
                                         }
                                         // Save file
-                                        string savePath = AppSettings.BackupDirectory ?? throw new InvalidOperationException(StringLookup.gc(1219263258));
+                                        string savePath = AppSettings.BackupDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263258));
                                         string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                         try
                                         {
@@ -112,7 +112,7 @@ internal sealed class WebRoutes
                                         }
                                         catch (Exception ex)
                                         {
-                                            throw new Exception(StringLookup.gc(1219261638) + fullPath, ex);
+                                            throw new Exception(StringLookup.Get(1219261638) + fullPath, ex);
                                         }
                                     }
                                     #endregion
@@ -131,51 +131,51 @@ internal sealed class WebRoutes
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(StringLookup.gc(1219261600) + ex.Message);
+                    Log.Error(StringLookup.Get(1219261600) + ex.Message);
                     return 500;
                 }
                 return 200;
             }
             ));
-            router.AddRoute(StringLookup.gc(1219263882), new RequestFilter(HandleImages));
-            router.AddRoute(StringLookup.gc(1219263896), new RequestFilter((UploadRequest request) =>
+            router.AddRoute(StringLookup.Get(1219263882), new RequestFilter(HandleImages));
+            router.AddRoute(StringLookup.Get(1219263896), new RequestFilter((UploadRequest request) =>
             {
                 try
                 {
                     if (request.GetAttachmentStream() == null || request.GetAttachmentStream().Length == 0)
                     {
-                        request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219261477));
-                        request.WriteText(StringLookup.gc(1219261500));
+                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.WriteText(StringLookup.Get(1219261500));
                         return 400;
                     }
                     request.GetAttachmentStream().Position = 0;
                     string labelCode = Encoding.UTF8.GetString(request.GetAttachmentStream().ToArray());
                     if (!LabelPrinter.IsZplText(labelCode))
                     {
-                        request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219261477));
-                        request.WriteText(StringLookup.gc(1219261944));
+                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.WriteText(StringLookup.Get(1219261944));
                         return 400;
                     }
                     MultipartBody label = LabelPrinter.BuildLabel(labelCode);
                     if (label == null || label.GetChunks() == null || label.GetChunks().Count == 0)
                     {
-                        request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219261477));
-                        request.WriteText(StringLookup.gc(1219261866));
+                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.WriteText(StringLookup.Get(1219261866));
                         return 500;
                     }
                     if (label.GetChunks().Count == 1)
                     {
-                        request.AddFormField(StringLookup.gc(1219263043), label.GetBoundaryStart());
-                        request.AddFormField(StringLookup.gc(1219261767), StringLookup.gc(1219261789) + label.GetBoundaryEnd() + StringLookup.gc(1219264218));
+                        request.AddFormField(StringLookup.Get(1219263043), label.GetBoundaryStart());
+                        request.AddFormField(StringLookup.Get(1219261767), StringLookup.Get(1219261789) + label.GetBoundaryEnd() + StringLookup.Get(1219264218));
                         request.GetBodyStream().Write(label.GetChunks()[0], 0, label.GetChunks()[0].Length);
                     }
                     else
                     {
-                        StringBuilder response = new StringBuilder(StringLookup.gc(1219261756));
+                        StringBuilder response = new StringBuilder(StringLookup.Get(1219261756));
                         response.Append(label.GetBoundaryEnd().ToUpper());
-                        response.Append(StringLookup.gc(1219261706));
+                        response.Append(StringLookup.Get(1219261706));
                         response.Append(label.GetChunks().Count);
-                        response.Append(StringLookup.gc(1219261723));
+                        response.Append(StringLookup.Get(1219261723));
                         for (int index = 0; index < label.GetChunks().Count; index++)
                         {
                             if (index > 0)
@@ -184,17 +184,17 @@ internal sealed class WebRoutes
                             response.Append(Convert.ToBase64String(label.GetChunks()[index]));
                             response.Append('"');
                         }
-                        response.Append(StringLookup.gc(1219262185));
-                        request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219261477));
+                        response.Append(StringLookup.Get(1219262185));
+                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(response.ToString());
                     }
                     return 200;
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(StringLookup.gc(1219262206) + ex.Message + StringLookup.gc(1219262165) + ex.StackTrace);
-                    request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219261477));
-                    request.WriteText(StringLookup.gc(1219262171));
+                    Log.Error(StringLookup.Get(1219262206) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
+                    request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                    request.WriteText(StringLookup.Get(1219262171));
                     return 500;
                 }
             }
@@ -202,12 +202,12 @@ internal sealed class WebRoutes
             #endregion
             if (router.Start2(port))
             {
-                Log.Information(StringLookup.gc(1219263767) + router.GetPort().ToString());
+                Log.Information(StringLookup.Get(1219263767) + router.GetPort().ToString());
             }
             else
             {
-                Log.Error(StringLookup.gc(1219263853));
-                throw new Exception(StringLookup.gc(1219263788));
+                Log.Error(StringLookup.Get(1219263853));
+                throw new Exception(StringLookup.Get(1219263788));
             }
         }
         catch (Exception ex)
@@ -222,43 +222,43 @@ internal sealed class WebRoutes
     {
         try
         {
-            StringBuilder encodings = new StringBuilder(StringLookup.gc(1219264233));
+            StringBuilder encodings = new StringBuilder(StringLookup.Get(1219264233));
             encodings.AppendLine();
             foreach (var item in Encoding.GetEncodings().OrderBy(c => c.DisplayName))
             {
-                encodings.Append(StringLookup.gc(1219264249));
-                encodings.Append($"{StringLookup.gc(1219264203)}{item.CodePage}{StringLookup.gc(1219264218)}");
-                encodings.Append($"{StringLookup.gc(1219264162)}{item.DisplayName}{StringLookup.gc(1219264170)}");
+                encodings.Append(StringLookup.Get(1219264249));
+                encodings.Append($"{StringLookup.Get(1219264203)}{item.CodePage}{StringLookup.Get(1219264218)}");
+                encodings.Append($"{StringLookup.Get(1219264162)}{item.DisplayName}{StringLookup.Get(1219264170)}");
             }
-            encodings.AppendLine(StringLookup.gc(1219264186));
+            encodings.AppendLine(StringLookup.Get(1219264186));
             AppSettings settings = AppSettings.Load();
             string html = ResourceTable.SecondKey // HTML template
-                .Replace(StringLookup.gc(1219264139), Program.ProductName)
-                .Replace(StringLookup.gc(1219264156), Program.ProductVersion) // Version number as string
-                .Replace(StringLookup.gc(1219264108), settings.GetBaseCount().ToString()) // Printer port
-                .Replace(StringLookup.gc(1219264113), ((int)settings.GetPrimaryScale()).ToString())
-                .Replace(StringLookup.gc(1219264069), settings.GetSecondaryScale().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.gc(1219264080), settings.GetTertiaryScale().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.gc(1219264044), HttpUtility.HtmlEncode(settings.GetPrimaryLabel()))
-                .Replace(StringLookup.gc(1219264056), HttpUtility.HtmlEncode(settings.GetSecondaryLabel()))
-                .Replace(StringLookup.gc(1219264022), settings.GetStrictFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
-                .Replace(StringLookup.gc(1219264511), settings.GetVerboseFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
-                .Replace(StringLookup.gc(1219264468), settings.GetEnabledFlag() ? StringLookup.gc(1219264488) : StringLookup.gc(1219264484))
-                .Replace(StringLookup.gc(1219264428), encodings.ToString()) // List of available encodings
-                .Replace(StringLookup.gc(1219264390), settings.GetTimeoutMs().ToString())
-                .Replace(StringLookup.gc(1219264402), HttpUtility.HtmlEncode(settings.GetTertiaryLabel()))
-                .Replace(StringLookup.gc(1219264357), HttpUtility.HtmlEncode(settings.GetFallbackLabel()))
-                .Replace(StringLookup.gc(1219264368), HttpUtility.HtmlEncode(settings.GetOverrideText().Replace(StringLookup.gc(1219264335), StringLookup.gc(1219264343))))
-                .Replace(StringLookup.gc(1219264348), HttpUtility.HtmlEncode(settings.GetLabelText()))
-                .Replace(StringLookup.gc(1219264298), settings.GetRetryLimit().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.gc(1219264257), settings.GetMachineId())
-                .Replace(StringLookup.gc(1219264286), AppSettings.GetUserName())
-                .Replace(StringLookup.gc(1219262703), HttpUtility.HtmlEncode(settings.ReadSettingsFile()))
-                .Replace(StringLookup.gc(1219262714), String.IsNullOrWhiteSpace(settings.GetNotesText()) ? StringLookup.gc(1219262674) : settings.GetNotesText())
-                .Replace(StringLookup.gc(1219262683), String.IsNullOrWhiteSpace(settings.GetCommentText()) ? StringLookup.gc(1219262674) : settings.GetCommentText())
-                .Replace(StringLookup.gc(1219262654), ResourceTable.FirstKey ?? string.Empty)
-                .Replace(StringLookup.gc(1219262602), ResourceTable.FirstKey + StringLookup.gc(1219262562) + settings.GetMachineId())
-                .Replace(StringLookup.gc(1219262591), String.IsNullOrWhiteSpace(settings.ReadSettingsFile()) ? StringLookup.gc(1219262552) : StringLookup.gc(1219262551));
+                .Replace(StringLookup.Get(1219264139), Program.ProductName)
+                .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
+                .Replace(StringLookup.Get(1219264108), settings.GetBaseCount().ToString()) // Printer port
+                .Replace(StringLookup.Get(1219264113), ((int)settings.GetPrimaryScale()).ToString())
+                .Replace(StringLookup.Get(1219264069), settings.GetSecondaryScale().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264080), settings.GetTertiaryScale().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264044), HttpUtility.HtmlEncode(settings.GetPrimaryLabel()))
+                .Replace(StringLookup.Get(1219264056), HttpUtility.HtmlEncode(settings.GetSecondaryLabel()))
+                .Replace(StringLookup.Get(1219264022), settings.GetStrictFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264511), settings.GetVerboseFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264468), settings.GetEnabledFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264428), encodings.ToString()) // List of available encodings
+                .Replace(StringLookup.Get(1219264390), settings.GetTimeoutMs().ToString())
+                .Replace(StringLookup.Get(1219264402), HttpUtility.HtmlEncode(settings.GetTertiaryLabel()))
+                .Replace(StringLookup.Get(1219264357), HttpUtility.HtmlEncode(settings.GetFallbackLabel()))
+                .Replace(StringLookup.Get(1219264368), HttpUtility.HtmlEncode(settings.GetOverrideText().Replace(StringLookup.Get(1219264335), StringLookup.Get(1219264343))))
+                .Replace(StringLookup.Get(1219264348), HttpUtility.HtmlEncode(settings.GetLabelText()))
+                .Replace(StringLookup.Get(1219264298), settings.GetRetryLimit().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264257), settings.GetMachineId())
+                .Replace(StringLookup.Get(1219264286), AppSettings.GetUserName())
+                .Replace(StringLookup.Get(1219262703), HttpUtility.HtmlEncode(settings.ReadSettingsFile()))
+                .Replace(StringLookup.Get(1219262714), String.IsNullOrWhiteSpace(settings.GetNotesText()) ? StringLookup.Get(1219262674) : settings.GetNotesText())
+                .Replace(StringLookup.Get(1219262683), String.IsNullOrWhiteSpace(settings.GetCommentText()) ? StringLookup.Get(1219262674) : settings.GetCommentText())
+                .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty)
+                .Replace(StringLookup.Get(1219262602), ResourceTable.FirstKey + StringLookup.Get(1219262562) + settings.GetMachineId())
+                .Replace(StringLookup.Get(1219262591), String.IsNullOrWhiteSpace(settings.ReadSettingsFile()) ? StringLookup.Get(1219262552) : StringLookup.Get(1219262551));
             try
             {
                 List<string> commands = new List<string>();
@@ -269,21 +269,21 @@ internal sealed class WebRoutes
                 {
                     if (!command.StartsWith(Program.ProductName))
                     {
-                        commandLines.AppendLine($"{StringLookup.gc(1219262506)}{command}{StringLookup.gc(1219264186)}");
+                        commandLines.AppendLine($"{StringLookup.Get(1219262506)}{command}{StringLookup.Get(1219264186)}");
                     }
                 }
 
-                html = html.Replace(StringLookup.gc(1219262525), commandLines.ToString()); // Devices commands
+                html = html.Replace(StringLookup.Get(1219262525), commandLines.ToString()); // Devices commands
             }
             catch
             {
-                html = html.Replace(StringLookup.gc(1219262525), String.Empty);
+                html = html.Replace(StringLookup.Get(1219262525), String.Empty);
             }
             request.WriteText(html);
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219262474) + ex.Message);
+            Log.Error(StringLookup.Get(1219262474) + ex.Message);
         }
         return (200);
     }
@@ -291,13 +291,13 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (request[StringLookup.gc(1219262950)] == null || request[StringLookup.gc(1219262956)] == null || request[StringLookup.gc(1219262973)] == null)
+            if (request[StringLookup.Get(1219262950)] == null || request[StringLookup.Get(1219262956)] == null || request[StringLookup.Get(1219262973)] == null)
                 return 400;
             AppSettings settings = AppSettings.Load();
             bool portChanged = false;
             try
             { // Printer port
-                int port = int.Parse(request[StringLookup.gc(1219262923)]);
+                int port = int.Parse(request[StringLookup.Get(1219262923)]);
                 if (port != settings.GetBaseCount())
                 {
                     settings.SetBaseCount(port);
@@ -309,46 +309,46 @@ internal sealed class WebRoutes
             }
             try
             {
-                settings.SetPrimaryScale(float.Parse(request[StringLookup.gc(1219262950)]));
+                settings.SetPrimaryScale(float.Parse(request[StringLookup.Get(1219262950)]));
             }
             catch
             {
             }
             try
             {
-                settings.SetSecondaryScale(float.Parse(request[StringLookup.gc(1219262956)], CultureInfo.CurrentCulture));
+                settings.SetSecondaryScale(float.Parse(request[StringLookup.Get(1219262956)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
-            settings.SetEnabledFlag(bool.Parse(request[StringLookup.gc(1219262942)]));
+            settings.SetEnabledFlag(bool.Parse(request[StringLookup.Get(1219262942)]));
             try
             {
-                settings.SetTertiaryScale(float.Parse(request[StringLookup.gc(1219262973)], CultureInfo.CurrentCulture));
+                settings.SetTertiaryScale(float.Parse(request[StringLookup.Get(1219262973)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
-            settings.SetVerboseFlag(bool.Parse(request[StringLookup.gc(1219262888)]));
-            Uri.UnescapeDataString(request[StringLookup.gc(1219262851)]);
+            settings.SetVerboseFlag(bool.Parse(request[StringLookup.Get(1219262888)]));
+            Uri.UnescapeDataString(request[StringLookup.Get(1219262851)]);
             try
             {
-                settings.SetPrimaryLabel(HttpUtility.UrlDecode(request[StringLookup.gc(1219262851)]));
+                settings.SetPrimaryLabel(HttpUtility.UrlDecode(request[StringLookup.Get(1219262851)]));
             }
             catch
             {
             }
             try
             {
-                settings.SetSecondaryLabel(HttpUtility.UrlDecode(request[StringLookup.gc(1219262865)]));
+                settings.SetSecondaryLabel(HttpUtility.UrlDecode(request[StringLookup.Get(1219262865)]));
             }
             catch
             {
             }
-            settings.SetStrictFlag(bool.Parse(request[StringLookup.gc(1219262817)]));
+            settings.SetStrictFlag(bool.Parse(request[StringLookup.Get(1219262817)]));
             try
             {
-                settings.SetTimeoutMs(int.Parse(request[StringLookup.gc(1219262833)]));
+                settings.SetTimeoutMs(int.Parse(request[StringLookup.Get(1219262833)]));
             }
             catch
             {
@@ -359,19 +359,19 @@ internal sealed class WebRoutes
                 try
                 {
                     if (!router.Start2(settings.GetBaseCount()))
-                        throw new Exception(StringLookup.gc(1219263788));
-                    Log.Information(StringLookup.gc(1219262799) + settings.GetBaseCount());
+                        throw new Exception(StringLookup.Get(1219263788));
+                    Log.Information(StringLookup.Get(1219262799) + settings.GetBaseCount());
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(StringLookup.gc(1219262753) + ex.Message);
+                    Log.Error(StringLookup.Get(1219262753) + ex.Message);
                     return 500;
                 }
             }
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219262737) + ex.Message);
+            Log.Error(StringLookup.Get(1219262737) + ex.Message);
             return 500;
         }
         return (200);
@@ -380,28 +380,28 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (request[StringLookup.gc(1219263209)] == null)
+            if (request[StringLookup.Get(1219263209)] == null)
                 return 400;
             AppSettings settings = AppSettings.Load();
-            settings.SetTertiaryLabel(request[StringLookup.gc(1219263209)] ?? string.Empty);
+            settings.SetTertiaryLabel(request[StringLookup.Get(1219263209)] ?? string.Empty);
             try
             {
-                settings.SetOverrideText(HttpUtility.UrlDecode(request[StringLookup.gc(1219263226)]) ?? string.Empty);
+                settings.SetOverrideText(HttpUtility.UrlDecode(request[StringLookup.Get(1219263226)]) ?? string.Empty);
             }
             catch
             {
             }
-            settings.SetFallbackLabel(request[StringLookup.gc(1219263179)] ?? string.Empty);
+            settings.SetFallbackLabel(request[StringLookup.Get(1219263179)] ?? string.Empty);
             try
             {
-                settings.SetRetryLimit(int.Parse(request[StringLookup.gc(1219263192)], CultureInfo.CurrentCulture));
+                settings.SetRetryLimit(int.Parse(request[StringLookup.Get(1219263192)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
             try
             {
-                settings.SetLabelText(HttpUtility.UrlDecode(request[StringLookup.gc(1219263153)]) ?? string.Empty);
+                settings.SetLabelText(HttpUtility.UrlDecode(request[StringLookup.Get(1219263153)]) ?? string.Empty);
             }
             catch
             {
@@ -410,7 +410,7 @@ internal sealed class WebRoutes
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263105) + ex.Message);
+            Log.Error(StringLookup.Get(1219263105) + ex.Message);
             return 500;
         }
         return (200);
@@ -419,12 +419,12 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (request[StringLookup.gc(1219263131)] == null)
+            if (request[StringLookup.Get(1219263131)] == null)
                 return 400;
             AppSettings settings = AppSettings.Load();
             try
             {
-                settings.WriteSettingsFile(HttpUtility.UrlDecode(request[StringLookup.gc(1219263131)]));
+                settings.WriteSettingsFile(HttpUtility.UrlDecode(request[StringLookup.Get(1219263131)]));
             }
             catch
             {
@@ -434,7 +434,7 @@ internal sealed class WebRoutes
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263080) + ex.Message);
+            Log.Error(StringLookup.Get(1219263080) + ex.Message);
             return 500;
         }
         return (200);
@@ -446,16 +446,16 @@ internal sealed class WebRoutes
             AssetFile asset = resources.Entries.SingleOrDefault(entry => request.GetEndpoint() == entry.GetName());
             if (asset != null)
             {
-                request.AddFormField(StringLookup.gc(1219263043), asset.GetOwner());
+                request.AddFormField(StringLookup.Get(1219263043), asset.GetOwner());
                 byte[] content = Convert.FromBase64String(asset.GetScope());
                 request.GetBodyStream().Write(content, 0, content.Length);
             }
-            else if (request.GetEndpoint().EndsWith(StringLookup.gc(1219263070)) == true)
-                request.AddFormField(StringLookup.gc(1219263043), StringLookup.gc(1219263012));
+            else if (request.GetEndpoint().EndsWith(StringLookup.Get(1219263070)) == true)
+                request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219263012));
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263038) + ex.Message);
+            Log.Error(StringLookup.Get(1219263038) + ex.Message);
         }
         return (200);
     }
@@ -463,36 +463,36 @@ internal sealed class WebRoutes
     {
         try
         {
-            string selected = request[StringLookup.gc(1219262986)];
+            string selected = request[StringLookup.Get(1219262986)];
             if (selected == null)
                 selected = string.Empty;
             string html = ResourceTable.ThirdKey // HTML template
-                .Replace(StringLookup.gc(1219264139), Program.ProductName + StringLookup.gc(1219262992))
-                .Replace(StringLookup.gc(1219264156), Program.ProductVersion) // Version number as string
-                .Replace(StringLookup.gc(1219262654), ResourceTable.FirstKey ?? string.Empty);
+                .Replace(StringLookup.Get(1219264139), Program.ProductName + StringLookup.Get(1219262992))
+                .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
+                .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty);
             try
             {
-                StringBuilder options = new StringBuilder(StringLookup.gc(1219263460));
+                StringBuilder options = new StringBuilder(StringLookup.Get(1219263460));
                 options.AppendLine();
-                string folder = AppSettings.CacheDirectory ?? throw new InvalidOperationException(StringLookup.gc(1219263485));
+                string folder = AppSettings.CacheDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263485));
                 DirectoryInfo directory = new DirectoryInfo(folder);
                 foreach (FileInfo file in directory.GetFiles().OrderByDescending(f => f.Name))
                 {
-                    options.Append(StringLookup.gc(1219264249));
-                    options.Append(selected == file.Name ? StringLookup.gc(1219263448) : string.Empty);
-                    options.Append($"{StringLookup.gc(1219264162)}{file.Name}{StringLookup.gc(1219264186)}"); // File name
+                    options.Append(StringLookup.Get(1219264249));
+                    options.Append(selected == file.Name ? StringLookup.Get(1219263448) : string.Empty);
+                    options.Append($"{StringLookup.Get(1219264162)}{file.Name}{StringLookup.Get(1219264186)}"); // File name
                 }
-                html = html.Replace(StringLookup.gc(1219263400), options.ToString());
+                html = html.Replace(StringLookup.Get(1219263400), options.ToString());
             }
             catch
             {
-                html = html.Replace(StringLookup.gc(1219263400), string.Empty);
+                html = html.Replace(StringLookup.Get(1219263400), string.Empty);
             }
             request.WriteText(html);
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263367) + ex.Message);
+            Log.Error(StringLookup.Get(1219263367) + ex.Message);
         }
         return (200);
     }
@@ -500,15 +500,15 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (request[StringLookup.gc(1219263383)] == null)
+            if (request[StringLookup.Get(1219263383)] == null)
                 return 400;
-            string templateName = request[StringLookup.gc(1219263383)];
+            string templateName = request[StringLookup.Get(1219263383)];
             if (string.IsNullOrWhiteSpace(templateName))
                 return 200;
             string folder = AppSettings.CacheDirectory;
             if (folder == null)
             {
-                Log.Error(StringLookup.gc(1219263384));
+                Log.Error(StringLookup.Get(1219263384));
                 return 500;
             }
             string path = Path.Combine(folder, Path.GetFileName(templateName)); // Safe path by constraining the template name to the templates folder
@@ -524,7 +524,7 @@ internal sealed class WebRoutes
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263307) + ex.Message);
+            Log.Error(StringLookup.Get(1219263307) + ex.Message);
             return 500;
         }
         return 200;
@@ -534,15 +534,15 @@ internal sealed class WebRoutes
         try
         {
             string html = ResourceTable.FourthKey // HTML template
-                .Replace(StringLookup.gc(1219264139), Program.ProductName + StringLookup.gc(1219263268))
-                .Replace(StringLookup.gc(1219264156), Program.ProductVersion) // Version number as string
-                .Replace(StringLookup.gc(1219262654), ResourceTable.FirstKey ?? string.Empty)
-                .Replace(StringLookup.gc(1219264108), $"{router.GetPort()}");
+                .Replace(StringLookup.Get(1219264139), Program.ProductName + StringLookup.Get(1219263268))
+                .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
+                .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty)
+                .Replace(StringLookup.Get(1219264108), $"{router.GetPort()}");
             request.WriteText(html);
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219263272) + ex.Message);
+            Log.Error(StringLookup.Get(1219263272) + ex.Message);
         }
         return (200);
     }
@@ -550,16 +550,16 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.gc(1219263288)]))
+            if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.Get(1219263288)]))
                 return 400;
             AppSettings settings = AppSettings.Load();
             try
             {
                 settings.GetCommentText();
-                string imagesJson = request.GetFormFields()[StringLookup.gc(1219263288)];
-                if (imagesJson.Trim() == StringLookup.gc(1219262674))
+                string imagesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
+                if (imagesJson.Trim() == StringLookup.Get(1219262674))
                 {
-                    settings.SetCommentText(StringLookup.gc(1219262674)); //Save the images list
+                    settings.SetCommentText(StringLookup.Get(1219262674)); //Save the images list
                     if (Directory.Exists(AppSettings.ArchiveDirectory))
                     { //Remove old images
                         string[] oldFiles = Directory.GetFiles(AppSettings.ArchiveDirectory);
@@ -580,7 +580,7 @@ internal sealed class WebRoutes
                     ArrayList entries = (ArrayList)JsonHelper.Parse(imagesJson);
                     foreach (Hashtable entry in entries)
                     {
-                        filesToUpload.Add(entry[StringLookup.gc(1219263255)].ToString());
+                        filesToUpload.Add(entry[StringLookup.Get(1219263255)].ToString());
                     }
                     if (filesToUpload.Count > 0)
                     {
@@ -621,7 +621,7 @@ internal sealed class WebRoutes
                                     bytesRead += read;
                                 }
                                 // Save file
-                                string savePath = AppSettings.ArchiveDirectory ?? throw new InvalidOperationException(StringLookup.gc(1219261629));
+                                string savePath = AppSettings.ArchiveDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219261629));
                                 string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                 try
                                 {
@@ -629,7 +629,7 @@ internal sealed class WebRoutes
                                 }
                                 catch (Exception ex)
                                 {
-                                    throw new Exception(StringLookup.gc(1219261540) + fullPath, ex);
+                                    throw new Exception(StringLookup.Get(1219261540) + fullPath, ex);
                                 }
                             }
                             #endregion
@@ -648,7 +648,7 @@ internal sealed class WebRoutes
         }
         catch (Exception ex)
         {
-            Log.Error(StringLookup.gc(1219261517) + ex.Message);
+            Log.Error(StringLookup.Get(1219261517) + ex.Message);
             return 500;
         }
         return (200);
