@@ -90,23 +90,23 @@ internal sealed class UploadRequest {
 }
 
 internal sealed class AppSettings {
-    private bool enabledFlag;
-    private int baseCount = 47321;
-    private float primaryScale = 203f;
-    private float secondaryScale = 4f;
-    private float tertiaryScale = 6f;
-    private bool verboseFlag;
-    private string primaryLabel = StringLookup.Get(1219257798);
-    private string secondaryLabel = StringLookup.Get(1219257800);
-    private bool strictFlag;
-    private string tertiaryLabel = StringLookup.Get(1219257818);
-    private string fallbackLabel = StringLookup.Get(1219257768);
-    private int retryLimit = 100;
-    private int timeoutMs = 850;
-    private string overrideText = string.Empty;
-    private string notesText = string.Empty;
-    private string commentText = string.Empty;
-    private string labelText = string.Empty;
+    private bool forceLabelWidth;
+    private int port = 47321;
+    private float dpi = 203f;
+    private float labelWidth = 4f;
+    private float labelHeight = 6f;
+    private bool forceLabelHeight;
+    private string ribbonColor = StringLookup.Get(1219257798);
+    private string labelBackColor = StringLookup.Get(1219257800);
+    private bool antiAlias;
+    private string outputTarget = StringLookup.Get(1219257818);
+    private string outputFormat = StringLookup.Get(1219257768);
+    private int compressionQuality = 100;
+    private int codePage = 850;
+    private string savePath = string.Empty;
+    private string fontsJson = string.Empty;
+    private string imagesJson = string.Empty;
+    private string postUrl = string.Empty;
 
     public AppSettings() {
     }
@@ -114,150 +114,150 @@ internal sealed class AppSettings {
     private static string machineId = null;
     private static readonly object machineIdLock = new object();
 
-    public int GetBaseCount() {
-        return baseCount;
+    public int GetPort() {
+        return port;
     }
 
-    public void SetBaseCount(int value) {
-        baseCount = value;
+    public void SetPort(int value) {
+        port = value;
     }
 
-    public float GetPrimaryScale() {
-        return primaryScale;
+    public float GetDpi() {
+        return dpi;
     }
 
-    public void SetPrimaryScale(float value) {
-        primaryScale = value;
+    public void SetDpi(float value) {
+        dpi = value;
     }
 
-    public float GetSecondaryScale() {
-        return secondaryScale;
+    public float GetLabelWidth() {
+        return labelWidth;
     }
 
-    public void SetSecondaryScale(float value) {
-        secondaryScale = value;
+    public void SetLabelWidth(float value) {
+        labelWidth = value;
     }
 
-    public bool GetEnabledFlag() {
-        return enabledFlag;
+    public bool GetForceLabelWidth() {
+        return forceLabelWidth;
     }
 
-    public void SetEnabledFlag(bool value) {
-        enabledFlag = value;
+    public void SetForceLabelWidth(bool value) {
+        forceLabelWidth = value;
     }
 
-    public float GetTertiaryScale() {
-        return tertiaryScale;
+    public float GetLabelHeight() {
+        return labelHeight;
     }
 
-    public void SetTertiaryScale(float value) {
-        tertiaryScale = value;
+    public void SetLabelHeight(float value) {
+        labelHeight = value;
     }
 
-    public bool GetVerboseFlag() {
-        return verboseFlag;
+    public bool GetForceLabelHeight() {
+        return forceLabelHeight;
     }
 
-    public void SetVerboseFlag(bool value) {
-        verboseFlag = value;
+    public void SetForceLabelHeight(bool value) {
+        forceLabelHeight = value;
     }
 
-    public string GetPrimaryLabel() {
-        return primaryLabel;
+    public string GetRibbonColor() {
+        return ribbonColor;
     }
 
-    public void SetPrimaryLabel(string value) {
-        primaryLabel = value;
+    public void SetRibbonColor(string value) {
+        ribbonColor = value;
     }
 
-    public string GetSecondaryLabel() {
-        return secondaryLabel;
+    public string GetLabelBackColor() {
+        return labelBackColor;
     }
 
-    public void SetSecondaryLabel(string value) {
-        secondaryLabel = value;
+    public void SetLabelBackColor(string value) {
+        labelBackColor = value;
     }
 
-    public bool GetStrictFlag() {
-        return strictFlag;
+    public bool GetAntiAlias() {
+        return antiAlias;
     }
 
-    public void SetStrictFlag(bool value) {
-        strictFlag = value;
+    public void SetAntiAlias(bool value) {
+        antiAlias = value;
     }
 
-    public string GetTertiaryLabel() {
-        return tertiaryLabel;
+    public string GetOutputTarget() {
+        return outputTarget;
     }
 
-    public void SetTertiaryLabel(string value) {
-        tertiaryLabel = value;
+    public void SetOutputTarget(string value) {
+        outputTarget = value;
     }
 
-    public string GetFallbackLabel() {
-        return fallbackLabel;
+    public string GetOutputFormat() {
+        return outputFormat;
     }
 
-    public void SetFallbackLabel(string value) {
-        fallbackLabel = value;
+    public void SetOutputFormat(string value) {
+        outputFormat = value;
     }
 
-    public int GetRetryLimit() {
-        return retryLimit;
+    public int GetCompressionQuality() {
+        return compressionQuality;
     }
 
     /// <summary>
     /// Values below 1 are raised to 1, so 0 or -5 is stored as 1. No upper bound is applied.
     /// </summary>
-    public void SetRetryLimit(int value) {
-        retryLimit = value < 1 ? 1 : value;
+    public void SetCompressionQuality(int value) {
+        compressionQuality = value < 1 ? 1 : value;
     }
 
-    public int GetTimeoutMs() {
-        return timeoutMs;
+    public int GetCodePage() {
+        return codePage;
     }
 
-    public void SetTimeoutMs(int value) {
-        timeoutMs = value;
+    public void SetCodePage(int value) {
+        codePage = value;
     }
 
     /// <summary>
-    /// Blank or whitespace-only text, including null, is reported as the fallback text. The stored
+    /// A blank or whitespace-only path, including null, is reported as the default path. The stored
     /// field keeps what was set.
     /// </summary>
-    public string GetOverrideText() {
-        if (string.IsNullOrWhiteSpace(overrideText)) {
+    public string GetSavePath() {
+        if (string.IsNullOrWhiteSpace(savePath)) {
             return StringLookup.Get(1219257790);
         }
-        return overrideText;
+        return savePath;
     }
 
-    public void SetOverrideText(string value) {
-        overrideText = value;
+    public void SetSavePath(string value) {
+        savePath = value;
     }
 
-    public string GetNotesText() {
-        return notesText;
+    public string GetFontsJson() {
+        return fontsJson;
     }
 
-    public void SetNotesText(string value) {
-        notesText = value;
+    public void SetFontsJson(string value) {
+        fontsJson = value;
     }
 
-    public string GetCommentText() {
-        return commentText;
+    public string GetImagesJson() {
+        return imagesJson;
     }
 
-    public void SetCommentText(string value) {
-        commentText = value;
+    public void SetImagesJson(string value) {
+        imagesJson = value;
     }
 
-    public string GetLabelText() {
-        return labelText;
+    public string GetPostUrl() {
+        return postUrl;
     }
 
-    public void SetLabelText(string value) {
-        labelText = value;
+    public void SetPostUrl(string value) {
+        postUrl = value;
     }
 
     /// <summary>
@@ -446,15 +446,15 @@ internal sealed class AppSettings {
         }
     }
 
-    internal static string CacheDirectory {
+    internal static string LogDirectory {
         get {
             return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219263966)));
         }
     }
 
-    internal static string CachePath {
+    internal static string LogFilePath {
         get {
-            string directory = CacheDirectory;
+            string directory = LogDirectory;
             if (directory != null) {
                 return System.IO.Path.Combine(directory, StringLookup.Get(1219256690));
             }
@@ -466,21 +466,21 @@ internal sealed class AppSettings {
     /// When the cache directory is unusable, this falls back to a file in the system temp folder,
     /// so the result is never null.
     /// </summary>
-    internal static string ResolveCachePath() {
-        string path = CachePath;
+    internal static string ResolveLogFilePath() {
+        string path = LogFilePath;
         if (path == null) {
             path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Program.ProductName.ToLower() + StringLookup.Get(1219256645));
         }
         return path;
     }
 
-    internal static string BackupDirectory {
+    internal static string FontsDirectory {
         get {
             return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219256661)));
         }
     }
 
-    internal static string ArchiveDirectory {
+    internal static string ImagesDirectory {
         get {
             return EnsureDirectory(System.IO.Path.Combine(GetBaseDirectory(), StringLookup.Get(1219256665)));
         }
@@ -528,102 +528,102 @@ internal sealed class AppSettings {
 
     public static System.Collections.Hashtable ToHashtable(AppSettings settings) {
         System.Collections.Hashtable table = new System.Collections.Hashtable();
-        table[StringLookup.Get(1219262923)] = settings.GetBaseCount();
-        table[StringLookup.Get(1219262950)] = settings.GetPrimaryScale();
-        table[StringLookup.Get(1219262956)] = settings.GetSecondaryScale();
-        table[StringLookup.Get(1219262942)] = settings.GetEnabledFlag();
-        table[StringLookup.Get(1219262973)] = settings.GetTertiaryScale();
-        table[StringLookup.Get(1219262888)] = settings.GetVerboseFlag();
-        table[StringLookup.Get(1219262851)] = settings.GetPrimaryLabel();
-        table[StringLookup.Get(1219262865)] = settings.GetSecondaryLabel();
-        table[StringLookup.Get(1219262817)] = settings.GetStrictFlag();
-        table[StringLookup.Get(1219263209)] = settings.GetTertiaryLabel();
-        // This stores the getter's result, so a blank override is saved as the fallback text and
+        table[StringLookup.Get(1219262923)] = settings.GetPort();
+        table[StringLookup.Get(1219262950)] = settings.GetDpi();
+        table[StringLookup.Get(1219262956)] = settings.GetLabelWidth();
+        table[StringLookup.Get(1219262942)] = settings.GetForceLabelWidth();
+        table[StringLookup.Get(1219262973)] = settings.GetLabelHeight();
+        table[StringLookup.Get(1219262888)] = settings.GetForceLabelHeight();
+        table[StringLookup.Get(1219262851)] = settings.GetRibbonColor();
+        table[StringLookup.Get(1219262865)] = settings.GetLabelBackColor();
+        table[StringLookup.Get(1219262817)] = settings.GetAntiAlias();
+        table[StringLookup.Get(1219263209)] = settings.GetOutputTarget();
+        // This stores the getter's result, so a blank save path is saved as the default path and
         // reads back non-blank after a round trip.
-        table[StringLookup.Get(1219263226)] = settings.GetOverrideText();
-        table[StringLookup.Get(1219263179)] = settings.GetFallbackLabel();
-        table[StringLookup.Get(1219263153)] = settings.GetLabelText();
-        table[StringLookup.Get(1219263192)] = settings.GetRetryLimit();
-        table[StringLookup.Get(1219256919)] = settings.GetNotesText();
-        table[StringLookup.Get(1219256865)] = settings.GetCommentText();
-        table[StringLookup.Get(1219262833)] = settings.GetTimeoutMs();
+        table[StringLookup.Get(1219263226)] = settings.GetSavePath();
+        table[StringLookup.Get(1219263179)] = settings.GetOutputFormat();
+        table[StringLookup.Get(1219263153)] = settings.GetPostUrl();
+        table[StringLookup.Get(1219263192)] = settings.GetCompressionQuality();
+        table[StringLookup.Get(1219256919)] = settings.GetFontsJson();
+        table[StringLookup.Get(1219256865)] = settings.GetImagesJson();
+        table[StringLookup.Get(1219262833)] = settings.GetCodePage();
         return table;
     }
 
     /// <summary>
     /// Each key is converted in its own try block, so one bad value leaves that field at its
     /// default and the rest still load. A missing key reads as null, and Convert turns null into 0,
-    /// false or an empty string rather than the default. For example, a file without the retry key
-    /// loads 1 after the clamp, not 100.
+    /// false or an empty string rather than the default. For example, a file without the compression
+    /// quality key loads 1 after the clamp, not 100.
     /// </summary>
     public static AppSettings FromHashtable(System.Collections.Hashtable table) {
         AppSettings settings = new AppSettings();
         try {
-            settings.SetBaseCount(System.Convert.ToInt32(table[StringLookup.Get(1219262923)]));
+            settings.SetPort(System.Convert.ToInt32(table[StringLookup.Get(1219262923)]));
         } catch {
         }
         try {
-            settings.SetPrimaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262950)]));
+            settings.SetDpi(System.Convert.ToSingle(table[StringLookup.Get(1219262950)]));
         } catch {
         }
         try {
-            settings.SetSecondaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262956)]));
+            settings.SetLabelWidth(System.Convert.ToSingle(table[StringLookup.Get(1219262956)]));
         } catch {
         }
         try {
-            settings.SetEnabledFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262942)]));
+            settings.SetForceLabelWidth(System.Convert.ToBoolean(table[StringLookup.Get(1219262942)]));
         } catch {
         }
         try {
-            settings.SetTertiaryScale(System.Convert.ToSingle(table[StringLookup.Get(1219262973)]));
+            settings.SetLabelHeight(System.Convert.ToSingle(table[StringLookup.Get(1219262973)]));
         } catch {
         }
         try {
-            settings.SetVerboseFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262888)]));
+            settings.SetForceLabelHeight(System.Convert.ToBoolean(table[StringLookup.Get(1219262888)]));
         } catch {
         }
         try {
-            settings.SetPrimaryLabel(System.Convert.ToString(table[StringLookup.Get(1219262851)]));
+            settings.SetRibbonColor(System.Convert.ToString(table[StringLookup.Get(1219262851)]));
         } catch {
         }
         try {
-            settings.SetSecondaryLabel(System.Convert.ToString(table[StringLookup.Get(1219262865)]));
+            settings.SetLabelBackColor(System.Convert.ToString(table[StringLookup.Get(1219262865)]));
         } catch {
         }
         try {
-            settings.SetStrictFlag(System.Convert.ToBoolean(table[StringLookup.Get(1219262817)]));
+            settings.SetAntiAlias(System.Convert.ToBoolean(table[StringLookup.Get(1219262817)]));
         } catch {
         }
         try {
-            settings.SetTertiaryLabel(System.Convert.ToString(table[StringLookup.Get(1219263209)]));
+            settings.SetOutputTarget(System.Convert.ToString(table[StringLookup.Get(1219263209)]));
         } catch {
         }
         try {
-            settings.SetOverrideText(System.Convert.ToString(table[StringLookup.Get(1219263226)]));
+            settings.SetSavePath(System.Convert.ToString(table[StringLookup.Get(1219263226)]));
         } catch {
         }
         try {
-            settings.SetFallbackLabel(System.Convert.ToString(table[StringLookup.Get(1219263179)]));
+            settings.SetOutputFormat(System.Convert.ToString(table[StringLookup.Get(1219263179)]));
         } catch {
         }
         try {
-            settings.SetLabelText(System.Convert.ToString(table[StringLookup.Get(1219263153)]));
+            settings.SetPostUrl(System.Convert.ToString(table[StringLookup.Get(1219263153)]));
         } catch {
         }
         try {
-            settings.SetRetryLimit(System.Convert.ToInt32(table[StringLookup.Get(1219263192)]));
+            settings.SetCompressionQuality(System.Convert.ToInt32(table[StringLookup.Get(1219263192)]));
         } catch {
         }
         try {
-            settings.SetNotesText(System.Convert.ToString(table[StringLookup.Get(1219256919)]));
+            settings.SetFontsJson(System.Convert.ToString(table[StringLookup.Get(1219256919)]));
         } catch {
         }
         try {
-            settings.SetCommentText(System.Convert.ToString(table[StringLookup.Get(1219256865)]));
+            settings.SetImagesJson(System.Convert.ToString(table[StringLookup.Get(1219256865)]));
         } catch {
         }
         try {
-            settings.SetTimeoutMs(System.Convert.ToInt32(table[StringLookup.Get(1219262833)]));
+            settings.SetCodePage(System.Convert.ToInt32(table[StringLookup.Get(1219262833)]));
         } catch {
         }
         return settings;

@@ -234,7 +234,7 @@ internal sealed class HttpServer
                 {
                     try
                     {
-                        encoding = Encoding.GetEncoding(AppSettings.Load().GetTimeoutMs());
+                        encoding = Encoding.GetEncoding(AppSettings.Load().GetCodePage());
                     }
                     catch
                     {

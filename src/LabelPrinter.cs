@@ -27,7 +27,7 @@ sealed class LabelPrinter
                 return;
             }
 
-            if (config.GetTertiaryLabel() == StringLookup.Get(1219260911))
+            if (config.GetOutputTarget() == StringLookup.Get(1219260911))
             {
                 ExecutePostNotification(result, config, rawData);
             }
@@ -72,11 +72,11 @@ sealed class LabelPrinter
     {
         try
         {
-            RenderOutputFormat outputFormat = GetRenderOutputFormatBy(config.GetFallbackLabel());
+            RenderOutputFormat outputFormat = GetRenderOutputFormatBy(config.GetOutputFormat());
             zpl.RenderOutputFormat = outputFormat;
-            zpl.CompressionQuality = config.GetRetryLimit();
+            zpl.CompressionQuality = config.GetCompressionQuality();
 
-            var printerOutputs = zpl.ProcessCommands(zpl_data, System.Text.Encoding.GetEncoding(config.GetTimeoutMs()), false);
+            var printerOutputs = zpl.ProcessCommands(zpl_data, System.Text.Encoding.GetEncoding(config.GetCodePage()), false);
             if (printerOutputs == null || printerOutputs.Count == 0)
             {
                 return null;
@@ -101,7 +101,7 @@ sealed class LabelPrinter
 
     private static void ExecutePostNotification(MultipartBody result, AppSettings config, string rawData)
     {
-        string postURL = config.GetLabelText()?.Trim();
+        string postURL = config.GetPostUrl()?.Trim();
         if (string.IsNullOrWhiteSpace(postURL) || !(postURL.StartsWith(StringLookup.Get(1219260677), StringComparison.OrdinalIgnoreCase) || postURL.StartsWith(StringLookup.Get(1219260695), StringComparison.OrdinalIgnoreCase)))
         {
             Serilog.Log.Error(StringLookup.Get(1219261158) + postURL + StringLookup.Get(1219261136));
@@ -145,7 +145,7 @@ sealed class LabelPrinter
     {
         try
         {
-            string saveFilePath = PlatformHelper.ResolvePath(config.GetOverrideText());
+            string saveFilePath = PlatformHelper.ResolvePath(config.GetSavePath());
             if (saveFilePath.StartsWith(StringLookup.Get(1219260787)))
             {
                 throw new Exception(saveFilePath);
@@ -194,26 +194,26 @@ sealed class LabelPrinter
         }
 
         var zpl = new ZPLPrinter(enginePath, portName);
-        zpl.AntiAlias = config.GetStrictFlag();
-        zpl.Dpi = config.GetPrimaryScale();
-        zpl.ForceLabelHeight = config.GetVerboseFlag();
-        zpl.ForceLabelWidth = config.GetEnabledFlag();
-        zpl.LabelBackColor = config.GetSecondaryLabel();
-        zpl.LabelHeight = config.GetTertiaryScale() * config.GetPrimaryScale();
-        zpl.LabelWidth = config.GetSecondaryScale() * config.GetPrimaryScale();
-        zpl.RibbonColor = config.GetPrimaryLabel();
+        zpl.AntiAlias = config.GetAntiAlias();
+        zpl.Dpi = config.GetDpi();
+        zpl.ForceLabelHeight = config.GetForceLabelHeight();
+        zpl.ForceLabelWidth = config.GetForceLabelWidth();
+        zpl.LabelBackColor = config.GetLabelBackColor();
+        zpl.LabelHeight = config.GetLabelHeight() * config.GetDpi();
+        zpl.LabelWidth = config.GetLabelWidth() * config.GetDpi();
+        zpl.RibbonColor = config.GetRibbonColor();
         return zpl;
     }
 
     private static void ConfigureAssets(ZPLPrinter zpl, AppSettings config)
     {
         // Configure fonts
-        if (!string.IsNullOrWhiteSpace(config.GetNotesText()))
+        if (!string.IsNullOrWhiteSpace(config.GetFontsJson()))
         {
             try
             {
-                var fontsFolder = AppSettings.BackupDirectory;
-                var fontsList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetNotesText());
+                var fontsFolder = AppSettings.FontsDirectory;
+                var fontsList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetFontsJson());
                 foreach (System.Collections.Hashtable fontConfig in fontsList)
                 {
                     string mappingName = PlatformHelper.CleanFileName(fontConfig[StringLookup.Get(1219263255)].ToString());
@@ -231,12 +231,12 @@ sealed class LabelPrinter
         }
 
         // Configure images
-        if (!string.IsNullOrWhiteSpace(config.GetCommentText()))
+        if (!string.IsNullOrWhiteSpace(config.GetImagesJson()))
         {
             try
             {
-                var imagesFolder = AppSettings.ArchiveDirectory;
-                var imagesList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetCommentText());
+                var imagesFolder = AppSettings.ImagesDirectory;
+                var imagesList = (System.Collections.ArrayList)JsonHelper.Parse(config.GetImagesJson());
                 foreach (System.Collections.Hashtable imageConfig in imagesList)
                 {
                     string mappingName = PlatformHelper.CleanFileName(imageConfig[StringLookup.Get(1219263255)].ToString());
@@ -261,22 +261,22 @@ sealed class LabelPrinter
             var recvData = (System.Collections.Hashtable)JsonHelper.Parse(rawData);
 
             // Extract configurations from the JSON payload
-            try { config.SetPrimaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219260972)] ?? config.GetPrimaryScale())); } catch { }
-            try { config.SetSecondaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219260978)] ?? config.GetSecondaryScale())); } catch { }
-            try { config.SetEnabledFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219260939)] ?? config.GetEnabledFlag())); } catch { }
-            try { config.SetTertiaryScale(Convert.ToSingle(recvData[StringLookup.Get(1219261413)] ?? config.GetTertiaryScale())); } catch { }
-            try { config.SetVerboseFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219261435)] ?? config.GetVerboseFlag())); } catch { }
-            try { config.SetPrimaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261394)] ?? config.GetPrimaryLabel())); } catch { }
-            try { config.SetSecondaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261359)] ?? config.GetSecondaryLabel())); } catch { }
-            try { config.SetStrictFlag(Convert.ToBoolean(recvData[StringLookup.Get(1219261319)] ?? config.GetStrictFlag())); } catch { }
+            try { config.SetDpi(Convert.ToSingle(recvData[StringLookup.Get(1219260972)] ?? config.GetDpi())); } catch { }
+            try { config.SetLabelWidth(Convert.ToSingle(recvData[StringLookup.Get(1219260978)] ?? config.GetLabelWidth())); } catch { }
+            try { config.SetForceLabelWidth(Convert.ToBoolean(recvData[StringLookup.Get(1219260939)] ?? config.GetForceLabelWidth())); } catch { }
+            try { config.SetLabelHeight(Convert.ToSingle(recvData[StringLookup.Get(1219261413)] ?? config.GetLabelHeight())); } catch { }
+            try { config.SetForceLabelHeight(Convert.ToBoolean(recvData[StringLookup.Get(1219261435)] ?? config.GetForceLabelHeight())); } catch { }
+            try { config.SetRibbonColor(Convert.ToString(recvData[StringLookup.Get(1219261394)] ?? config.GetRibbonColor())); } catch { }
+            try { config.SetLabelBackColor(Convert.ToString(recvData[StringLookup.Get(1219261359)] ?? config.GetLabelBackColor())); } catch { }
+            try { config.SetAntiAlias(Convert.ToBoolean(recvData[StringLookup.Get(1219261319)] ?? config.GetAntiAlias())); } catch { }
 
-            try { config.SetTertiaryLabel(Convert.ToString(recvData[StringLookup.Get(1219261335)] ?? config.GetTertiaryLabel())); } catch { }
-            try { config.SetOverrideText(Convert.ToString(recvData[StringLookup.Get(1219261336)] ?? config.GetOverrideText())); } catch { }
-            try { config.SetFallbackLabel(Convert.ToString(recvData[StringLookup.Get(1219261289)] ?? config.GetFallbackLabel())); } catch { }
-            try { config.SetLabelText(Convert.ToString(recvData[StringLookup.Get(1219261254)] ?? config.GetLabelText())); } catch { }
+            try { config.SetOutputTarget(Convert.ToString(recvData[StringLookup.Get(1219261335)] ?? config.GetOutputTarget())); } catch { }
+            try { config.SetSavePath(Convert.ToString(recvData[StringLookup.Get(1219261336)] ?? config.GetSavePath())); } catch { }
+            try { config.SetOutputFormat(Convert.ToString(recvData[StringLookup.Get(1219261289)] ?? config.GetOutputFormat())); } catch { }
+            try { config.SetPostUrl(Convert.ToString(recvData[StringLookup.Get(1219261254)] ?? config.GetPostUrl())); } catch { }
 
-            try { config.SetRetryLimit(Convert.ToInt32(recvData[StringLookup.Get(1219261270)] ?? config.GetRetryLimit())); } catch { }
-            try { config.SetTimeoutMs(Convert.ToInt32(recvData[StringLookup.Get(1219261231)] ?? config.GetTimeoutMs())); } catch { }
+            try { config.SetCompressionQuality(Convert.ToInt32(recvData[StringLookup.Get(1219261270)] ?? config.GetCompressionQuality())); } catch { }
+            try { config.SetCodePage(Convert.ToInt32(recvData[StringLookup.Get(1219261231)] ?? config.GetCodePage())); } catch { }
 
 
             bool zpl_is_base64 = false;
@@ -286,7 +286,7 @@ sealed class LabelPrinter
             if (!string.IsNullOrWhiteSpace(zpl_data))
             {
                 // Decode from base64 if required, then sanitize the ZPL text
-                string rawZpl = zpl_is_base64 ? Encoding.GetEncoding(config.GetTimeoutMs()).GetString(Convert.FromBase64String(zpl_data)) : zpl_data;
+                string rawZpl = zpl_is_base64 ? Encoding.GetEncoding(config.GetCodePage()).GetString(Convert.FromBase64String(zpl_data)) : zpl_data;
                 string zplToProcess = JoinContent(rawZpl);
                 return zplToProcess;
             }

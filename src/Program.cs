@@ -50,7 +50,7 @@ public sealed class Program {
         // commands write to the same daily rolling file, keeping 31 files of at most 1 GiB each.
         Log.Logger = new LoggerConfiguration()
                   .MinimumLevel.Information()
-                  .WriteTo.File(AppSettings.ResolveCachePath(), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31, fileSizeLimitBytes: 1024 * 1024 * 1024)
+                  .WriteTo.File(AppSettings.ResolveLogFilePath(), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31, fileSizeLimitBytes: 1024 * 1024 * 1024)
                   .CreateLogger();
         // With no arguments the process runs as a service; any argument turns it into a one-shot
         // command line tool.
@@ -69,7 +69,7 @@ public sealed class Program {
         var settings = AppSettings.Load();
         // The CLI talks to the running server over loopback on the saved port, so it reaches the
         // service only while that port matches what the service bound.
-        var baseUrl = $"http://localhost:{settings.GetBaseCount()}";
+        var baseUrl = $"http://localhost:{settings.GetPort()}";
 
         var action = args[0].ToLowerInvariant();
         string? command;
@@ -102,7 +102,7 @@ public sealed class Program {
         }
 
         if (action == "-printtest") {
-            System.Console.WriteLine(settings.GetBaseCount());
+            System.Console.WriteLine(settings.GetPort());
             return;
         }
 
@@ -113,14 +113,14 @@ public sealed class Program {
             try {
                 // Any connection failure is treated as "not listening".
                 using var tcp = new TcpClient();
-                tcp.Connect("127.0.0.1", settings.GetBaseCount());
+                tcp.Connect("127.0.0.1", settings.GetPort());
                 inUse = tcp.Connected;
             } catch { /* ignore */ }
             if (inUse) {
-                Console.WriteLine($"Listening on port {settings.GetBaseCount()}");
+                Console.WriteLine($"Listening on port {settings.GetPort()}");
                 Environment.Exit(0);
             } else {
-                Console.WriteLine($"Not listening on port {settings.GetBaseCount()}");
+                Console.WriteLine($"Not listening on port {settings.GetPort()}");
                 Environment.Exit(1);
             }
             return;
@@ -138,7 +138,7 @@ public sealed class Program {
 
             // Re-setting the current port skips the availability probe, since the running server
             // itself would make that port look busy.
-            if (newPortValue != settings.GetBaseCount() && !PlatformHelper.IsPortAvailable(newPortValue)) {
+            if (newPortValue != settings.GetPort() && !PlatformHelper.IsPortAvailable(newPortValue)) {
                 Console.WriteLine($"Can not change the connection port to {newPortValue} because it is already in use."); 
                 Environment.Exit(1);
                 return;
@@ -149,15 +149,15 @@ public sealed class Program {
                 using (var client = new HttpClient()) {
                     client.Timeout = TimeSpan.FromSeconds(5);
                     var query = new StringBuilder("?port=" + newPortValue);
-                    query.Append("&ip=").Append((int)settings.GetPrimaryScale());
-                    query.Append("&printTest=").Append(settings.GetSecondaryScale().ToString(System.Globalization.CultureInfo.CurrentCulture));
-                    query.Append("&verbose=").Append(settings.GetTertiaryScale().ToString(System.Globalization.CultureInfo.CurrentCulture));
-                    query.Append("&printer=").Append(settings.GetEnabledFlag());
-                    query.Append("&name=").Append(settings.GetVerboseFlag());
-                    query.Append("&userName=").Append(Uri.EscapeDataString(settings.GetPrimaryLabel() ?? string.Empty));
-                    query.Append("&password=").Append(Uri.EscapeDataString(settings.GetSecondaryLabel() ?? string.Empty));
-                    query.Append("&").Append(StringLookup.Get(1219262817)).Append("=").Append(settings.GetStrictFlag());
-                    query.Append("&key=").Append(settings.GetTimeoutMs());
+                    query.Append("&ip=").Append((int)settings.GetDpi());
+                    query.Append("&printTest=").Append(settings.GetLabelWidth().ToString(System.Globalization.CultureInfo.CurrentCulture));
+                    query.Append("&verbose=").Append(settings.GetLabelHeight().ToString(System.Globalization.CultureInfo.CurrentCulture));
+                    query.Append("&printer=").Append(settings.GetForceLabelWidth());
+                    query.Append("&name=").Append(settings.GetForceLabelHeight());
+                    query.Append("&userName=").Append(Uri.EscapeDataString(settings.GetRibbonColor() ?? string.Empty));
+                    query.Append("&password=").Append(Uri.EscapeDataString(settings.GetLabelBackColor() ?? string.Empty));
+                    query.Append("&").Append(StringLookup.Get(1219262817)).Append("=").Append(settings.GetAntiAlias());
+                    query.Append("&key=").Append(settings.GetCodePage());
 
                     // The request carries the new port plus the other saved settings so the
                     // running server can apply them in one call.
@@ -179,7 +179,7 @@ public sealed class Program {
             // Reached only when the HTTP call threw (server down or timed out); the port is then
             // written to the settings file so the next service start picks it up.
             if (!portSet) {
-                settings.SetBaseCount(newPortValue);
+                settings.SetPort(newPortValue);
                 settings.Save();
                 Console.WriteLine($"ZPLServer is not started. New port {newPortValue} saved; start the service to use ZPLServer on the new port.");
             }
@@ -252,29 +252,29 @@ public sealed class WorkerService: BackgroundService {
         try {
             // A stored port of zero or below means none has been chosen yet, so a free one is
             // taken.
-            if (settings.GetBaseCount() <= 0) {
-                settings.SetBaseCount(PlatformHelper.GetFreeTcpPort());
+            if (settings.GetPort() <= 0) {
+                settings.SetPort(PlatformHelper.GetFreeTcpPort());
                 settings.Save();
             }
 
-            _server = new WebRoutes(settings.GetBaseCount());
+            _server = new WebRoutes(settings.GetPort());
 
             // A port of zero from the router means it could not bind the preferred port; a new
             // server is built on a free port instead.
             if (_server.router.GetPort() == 0) {
                 var port =  PlatformHelper.GetFreeTcpPort();
-                Log.Warning("Preferred port {PreferredPort} is unavailable. Falling back to {Port}.", settings.GetBaseCount(), port); 
+                Log.Warning("Preferred port {PreferredPort} is unavailable. Falling back to {Port}.", settings.GetPort(), port); 
                 _server = new WebRoutes(port);
             }
 
             // The port actually bound is saved back so the CLI commands, which read the settings
             // file, connect to the right port.
-            if (_server.router.GetPort() != settings.GetBaseCount()) {
-                settings.SetBaseCount(_server.router.GetPort());
+            if (_server.router.GetPort() != settings.GetPort()) {
+                settings.SetPort(_server.router.GetPort());
                 settings.Save();
             }
             
-            Log.Information("Zpl Server started on port {Port}", settings.GetBaseCount());
+            Log.Information("Zpl Server started on port {Port}", settings.GetPort());
             // Keep running until host is stopped
             await Task.Delay(Timeout.Infinite, stoppingToken);
         } catch (OperationCanceledException) {

@@ -38,14 +38,14 @@ internal sealed class WebRoutes
                     AppSettings settings = AppSettings.Load();
                     try
                     {
-                        settings.GetNotesText();
+                        settings.GetFontsJson();
                         string templatesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
                         if (templatesJson.Trim() == StringLookup.Get(1219262674))
                         {
-                            settings.SetNotesText(StringLookup.Get(1219262674)); //Save the templates list
-                            if (Directory.Exists(AppSettings.BackupDirectory))
+                            settings.SetFontsJson(StringLookup.Get(1219262674)); //Save the templates list
+                            if (Directory.Exists(AppSettings.FontsDirectory))
                             { //Remove old templates
-                                string[] oldFiles = Directory.GetFiles(AppSettings.BackupDirectory);
+                                string[] oldFiles = Directory.GetFiles(AppSettings.FontsDirectory);
                                 for (int index = 0; index < oldFiles.Length; index++)
                                 {
                                     string oldFile = oldFiles[index];
@@ -104,7 +104,7 @@ internal sealed class WebRoutes
                                             bytesRead += read;
                                         }
                                         // Save file
-                                        string savePath = AppSettings.BackupDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263258));
+                                        string savePath = AppSettings.FontsDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263258));
                                         string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                         try
                                         {
@@ -119,7 +119,7 @@ internal sealed class WebRoutes
                                     fileChunk.SetLength(0); // Ready for next
                                 }
                                 fileChunk.Dispose();
-                                settings.SetNotesText(templatesJson); //Update templates list based on the new templates
+                                settings.SetFontsJson(templatesJson); //Update templates list based on the new templates
                             }
                         }
                     }
@@ -235,27 +235,27 @@ internal sealed class WebRoutes
             string html = ResourceTable.SecondKey // HTML template
                 .Replace(StringLookup.Get(1219264139), Program.ProductName)
                 .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
-                .Replace(StringLookup.Get(1219264108), settings.GetBaseCount().ToString()) // Printer port
-                .Replace(StringLookup.Get(1219264113), ((int)settings.GetPrimaryScale()).ToString())
-                .Replace(StringLookup.Get(1219264069), settings.GetSecondaryScale().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.Get(1219264080), settings.GetTertiaryScale().ToString(CultureInfo.CurrentCulture))
-                .Replace(StringLookup.Get(1219264044), HttpUtility.HtmlEncode(settings.GetPrimaryLabel()))
-                .Replace(StringLookup.Get(1219264056), HttpUtility.HtmlEncode(settings.GetSecondaryLabel()))
-                .Replace(StringLookup.Get(1219264022), settings.GetStrictFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
-                .Replace(StringLookup.Get(1219264511), settings.GetVerboseFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
-                .Replace(StringLookup.Get(1219264468), settings.GetEnabledFlag() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264108), settings.GetPort().ToString()) // Printer port
+                .Replace(StringLookup.Get(1219264113), ((int)settings.GetDpi()).ToString())
+                .Replace(StringLookup.Get(1219264069), settings.GetLabelWidth().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264080), settings.GetLabelHeight().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264044), HttpUtility.HtmlEncode(settings.GetRibbonColor()))
+                .Replace(StringLookup.Get(1219264056), HttpUtility.HtmlEncode(settings.GetLabelBackColor()))
+                .Replace(StringLookup.Get(1219264022), settings.GetAntiAlias() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264511), settings.GetForceLabelHeight() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
+                .Replace(StringLookup.Get(1219264468), settings.GetForceLabelWidth() ? StringLookup.Get(1219264488) : StringLookup.Get(1219264484))
                 .Replace(StringLookup.Get(1219264428), encodings.ToString()) // List of available encodings
-                .Replace(StringLookup.Get(1219264390), settings.GetTimeoutMs().ToString())
-                .Replace(StringLookup.Get(1219264402), HttpUtility.HtmlEncode(settings.GetTertiaryLabel()))
-                .Replace(StringLookup.Get(1219264357), HttpUtility.HtmlEncode(settings.GetFallbackLabel()))
-                .Replace(StringLookup.Get(1219264368), HttpUtility.HtmlEncode(settings.GetOverrideText().Replace(StringLookup.Get(1219264335), StringLookup.Get(1219264343))))
-                .Replace(StringLookup.Get(1219264348), HttpUtility.HtmlEncode(settings.GetLabelText()))
-                .Replace(StringLookup.Get(1219264298), settings.GetRetryLimit().ToString(CultureInfo.CurrentCulture))
+                .Replace(StringLookup.Get(1219264390), settings.GetCodePage().ToString())
+                .Replace(StringLookup.Get(1219264402), HttpUtility.HtmlEncode(settings.GetOutputTarget()))
+                .Replace(StringLookup.Get(1219264357), HttpUtility.HtmlEncode(settings.GetOutputFormat()))
+                .Replace(StringLookup.Get(1219264368), HttpUtility.HtmlEncode(settings.GetSavePath().Replace(StringLookup.Get(1219264335), StringLookup.Get(1219264343))))
+                .Replace(StringLookup.Get(1219264348), HttpUtility.HtmlEncode(settings.GetPostUrl()))
+                .Replace(StringLookup.Get(1219264298), settings.GetCompressionQuality().ToString(CultureInfo.CurrentCulture))
                 .Replace(StringLookup.Get(1219264257), settings.GetMachineId())
                 .Replace(StringLookup.Get(1219264286), AppSettings.GetUserName())
                 .Replace(StringLookup.Get(1219262703), HttpUtility.HtmlEncode(settings.ReadSettingsFile()))
-                .Replace(StringLookup.Get(1219262714), String.IsNullOrWhiteSpace(settings.GetNotesText()) ? StringLookup.Get(1219262674) : settings.GetNotesText())
-                .Replace(StringLookup.Get(1219262683), String.IsNullOrWhiteSpace(settings.GetCommentText()) ? StringLookup.Get(1219262674) : settings.GetCommentText())
+                .Replace(StringLookup.Get(1219262714), String.IsNullOrWhiteSpace(settings.GetFontsJson()) ? StringLookup.Get(1219262674) : settings.GetFontsJson())
+                .Replace(StringLookup.Get(1219262683), String.IsNullOrWhiteSpace(settings.GetImagesJson()) ? StringLookup.Get(1219262674) : settings.GetImagesJson())
                 .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty)
                 .Replace(StringLookup.Get(1219262602), ResourceTable.FirstKey + StringLookup.Get(1219262562) + settings.GetMachineId())
                 .Replace(StringLookup.Get(1219262591), String.IsNullOrWhiteSpace(settings.ReadSettingsFile()) ? StringLookup.Get(1219262552) : StringLookup.Get(1219262551));
@@ -298,9 +298,9 @@ internal sealed class WebRoutes
             try
             { // Printer port
                 int port = int.Parse(request[StringLookup.Get(1219262923)]);
-                if (port != settings.GetBaseCount())
+                if (port != settings.GetPort())
                 {
-                    settings.SetBaseCount(port);
+                    settings.SetPort(port);
                     portChanged = true;
                 }
             }
@@ -309,46 +309,46 @@ internal sealed class WebRoutes
             }
             try
             {
-                settings.SetPrimaryScale(float.Parse(request[StringLookup.Get(1219262950)]));
+                settings.SetDpi(float.Parse(request[StringLookup.Get(1219262950)]));
             }
             catch
             {
             }
             try
             {
-                settings.SetSecondaryScale(float.Parse(request[StringLookup.Get(1219262956)], CultureInfo.CurrentCulture));
+                settings.SetLabelWidth(float.Parse(request[StringLookup.Get(1219262956)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
-            settings.SetEnabledFlag(bool.Parse(request[StringLookup.Get(1219262942)]));
+            settings.SetForceLabelWidth(bool.Parse(request[StringLookup.Get(1219262942)]));
             try
             {
-                settings.SetTertiaryScale(float.Parse(request[StringLookup.Get(1219262973)], CultureInfo.CurrentCulture));
+                settings.SetLabelHeight(float.Parse(request[StringLookup.Get(1219262973)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
-            settings.SetVerboseFlag(bool.Parse(request[StringLookup.Get(1219262888)]));
+            settings.SetForceLabelHeight(bool.Parse(request[StringLookup.Get(1219262888)]));
             Uri.UnescapeDataString(request[StringLookup.Get(1219262851)]);
             try
             {
-                settings.SetPrimaryLabel(HttpUtility.UrlDecode(request[StringLookup.Get(1219262851)]));
+                settings.SetRibbonColor(HttpUtility.UrlDecode(request[StringLookup.Get(1219262851)]));
             }
             catch
             {
             }
             try
             {
-                settings.SetSecondaryLabel(HttpUtility.UrlDecode(request[StringLookup.Get(1219262865)]));
+                settings.SetLabelBackColor(HttpUtility.UrlDecode(request[StringLookup.Get(1219262865)]));
             }
             catch
             {
             }
-            settings.SetStrictFlag(bool.Parse(request[StringLookup.Get(1219262817)]));
+            settings.SetAntiAlias(bool.Parse(request[StringLookup.Get(1219262817)]));
             try
             {
-                settings.SetTimeoutMs(int.Parse(request[StringLookup.Get(1219262833)]));
+                settings.SetCodePage(int.Parse(request[StringLookup.Get(1219262833)]));
             }
             catch
             {
@@ -358,9 +358,9 @@ internal sealed class WebRoutes
             {
                 try
                 {
-                    if (!router.Start2(settings.GetBaseCount()))
+                    if (!router.Start2(settings.GetPort()))
                         throw new Exception(StringLookup.Get(1219263788));
-                    Log.Information(StringLookup.Get(1219262799) + settings.GetBaseCount());
+                    Log.Information(StringLookup.Get(1219262799) + settings.GetPort());
                 }
                 catch (Exception ex)
                 {
@@ -383,25 +383,25 @@ internal sealed class WebRoutes
             if (request[StringLookup.Get(1219263209)] == null)
                 return 400;
             AppSettings settings = AppSettings.Load();
-            settings.SetTertiaryLabel(request[StringLookup.Get(1219263209)] ?? string.Empty);
+            settings.SetOutputTarget(request[StringLookup.Get(1219263209)] ?? string.Empty);
             try
             {
-                settings.SetOverrideText(HttpUtility.UrlDecode(request[StringLookup.Get(1219263226)]) ?? string.Empty);
+                settings.SetSavePath(HttpUtility.UrlDecode(request[StringLookup.Get(1219263226)]) ?? string.Empty);
             }
             catch
             {
             }
-            settings.SetFallbackLabel(request[StringLookup.Get(1219263179)] ?? string.Empty);
+            settings.SetOutputFormat(request[StringLookup.Get(1219263179)] ?? string.Empty);
             try
             {
-                settings.SetRetryLimit(int.Parse(request[StringLookup.Get(1219263192)], CultureInfo.CurrentCulture));
+                settings.SetCompressionQuality(int.Parse(request[StringLookup.Get(1219263192)], CultureInfo.CurrentCulture));
             }
             catch
             {
             }
             try
             {
-                settings.SetLabelText(HttpUtility.UrlDecode(request[StringLookup.Get(1219263153)]) ?? string.Empty);
+                settings.SetPostUrl(HttpUtility.UrlDecode(request[StringLookup.Get(1219263153)]) ?? string.Empty);
             }
             catch
             {
@@ -474,7 +474,7 @@ internal sealed class WebRoutes
             {
                 StringBuilder options = new StringBuilder(StringLookup.Get(1219263460));
                 options.AppendLine();
-                string folder = AppSettings.CacheDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263485));
+                string folder = AppSettings.LogDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219263485));
                 DirectoryInfo directory = new DirectoryInfo(folder);
                 foreach (FileInfo file in directory.GetFiles().OrderByDescending(f => f.Name))
                 {
@@ -505,7 +505,7 @@ internal sealed class WebRoutes
             string templateName = request[StringLookup.Get(1219263383)];
             if (string.IsNullOrWhiteSpace(templateName))
                 return 200;
-            string folder = AppSettings.CacheDirectory;
+            string folder = AppSettings.LogDirectory;
             if (folder == null)
             {
                 Log.Error(StringLookup.Get(1219263384));
@@ -555,14 +555,14 @@ internal sealed class WebRoutes
             AppSettings settings = AppSettings.Load();
             try
             {
-                settings.GetCommentText();
+                settings.GetImagesJson();
                 string imagesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
                 if (imagesJson.Trim() == StringLookup.Get(1219262674))
                 {
-                    settings.SetCommentText(StringLookup.Get(1219262674)); //Save the images list
-                    if (Directory.Exists(AppSettings.ArchiveDirectory))
+                    settings.SetImagesJson(StringLookup.Get(1219262674)); //Save the images list
+                    if (Directory.Exists(AppSettings.ImagesDirectory))
                     { //Remove old images
-                        string[] oldFiles = Directory.GetFiles(AppSettings.ArchiveDirectory);
+                        string[] oldFiles = Directory.GetFiles(AppSettings.ImagesDirectory);
                         for (int index = 0; index < oldFiles.Length; index++)
                         {
                             string oldFile = oldFiles[index];
@@ -621,7 +621,7 @@ internal sealed class WebRoutes
                                     bytesRead += read;
                                 }
                                 // Save file
-                                string savePath = AppSettings.ArchiveDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219261629));
+                                string savePath = AppSettings.ImagesDirectory ?? throw new InvalidOperationException(StringLookup.Get(1219261629));
                                 string fullPath = Path.Combine(savePath, PlatformHelper.CleanFileName(fileName));
                                 try
                                 {
@@ -636,7 +636,7 @@ internal sealed class WebRoutes
                             fileChunk.SetLength(0); // Ready for next
                         }
                         fileChunk.Dispose();
-                        settings.SetCommentText(imagesJson); //Update images list based on the new images
+                        settings.SetImagesJson(imagesJson); //Update images list based on the new images
                     }
                 }
             }

@@ -31,13 +31,13 @@ public class CommandLineTests
 
     private static string SettingsFileText()
     {
-        return File.ReadAllText(Path.Combine(Path.GetDirectoryName(AppSettings.CacheDirectory), StringLookup.Get(1219263540)));
+        return File.ReadAllText(Path.Combine(Path.GetDirectoryName(AppSettings.LogDirectory), StringLookup.Get(1219263540)));
     }
 
     [Fact]
     public void ListeningTellsWhetherSettingsPortIsTaken()
     {
-        int port = AppSettings.Load().GetBaseCount();
+        int port = AppSettings.Load().GetPort();
         TcpListener listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         try
@@ -101,7 +101,7 @@ public class CommandLineTests
     [Fact]
     public void PrintTestPrintsSettingsPort()
     {
-        Assert.Equal(AppSettings.Load().GetBaseCount().ToString(), Run(null, "-printtest").output.Trim());
+        Assert.Equal(AppSettings.Load().GetPort().ToString(), Run(null, "-printtest").output.Trim());
     }
 
     [Fact]
@@ -118,7 +118,7 @@ public class CommandLineTests
         string opened = Path.Combine(folder, "opened");
         File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
         File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        string baseUrl = $"http://localhost:{AppSettings.Load().GetBaseCount()}";
+        string baseUrl = $"http://localhost:{AppSettings.Load().GetPort()}";
 
         Assert.Equal(0, Run(folder, "-start").exitCode);
         Assert.Equal(0, Run(folder, "-printername").exitCode);

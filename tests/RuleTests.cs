@@ -67,18 +67,18 @@ public class AppSettingsTests
     public void MissingKeysLoadAsEmptyValuesNotDefaults()
     {
         AppSettings settings = AppSettings.FromHashtable(new Hashtable());
-        Assert.Equal(0, settings.GetBaseCount());
-        Assert.Equal(string.Empty, settings.GetPrimaryLabel());
-        Assert.Equal(1, settings.GetRetryLimit());
+        Assert.Equal(0, settings.GetPort());
+        Assert.Equal(string.Empty, settings.GetRibbonColor());
+        Assert.Equal(1, settings.GetCompressionQuality());
     }
 
     [Fact]
-    public void RetryLimitIsRaisedToOne()
+    public void CompressionQualityIsRaisedToOne()
     {
         Hashtable table = new Hashtable();
         table[StringLookup.Get(1219263192)] = -5;
-        Assert.Equal(1, AppSettings.FromHashtable(table).GetRetryLimit());
+        Assert.Equal(1, AppSettings.FromHashtable(table).GetCompressionQuality());
         table[StringLookup.Get(1219263192)] = 7;
-        Assert.Equal(7, AppSettings.FromHashtable(table).GetRetryLimit());
+        Assert.Equal(7, AppSettings.FromHashtable(table).GetCompressionQuality());
     }
 }

@@ -79,7 +79,7 @@ public class ServerTests
     [Fact]
     public async Task ServiceListensOnSettingsPort()
     {
-        int port = AppSettings.Load().GetBaseCount();
+        int port = AppSettings.Load().GetPort();
         WorkerService service = new WorkerService();
         await service.StartAsync(CancellationToken.None);
         try
@@ -104,7 +104,7 @@ public class ServerTests
     [InlineData(1219263882, false)]
     public void UploadSavesFilesUnderCleanNamesAndEmptyListClearsFolder(int route, bool fonts)
     {
-        string folder = fonts ? AppSettings.BackupDirectory : AppSettings.ArchiveDirectory;
+        string folder = fonts ? AppSettings.FontsDirectory : AppSettings.ImagesDirectory;
         string[] names = { "sub/first.bin", "second.bin" };
         byte[][] contents = { new byte[] { 1, 2, 3 }, Encoding.ASCII.GetBytes("second file") };
         MemoryStream body = new MemoryStream();
@@ -172,7 +172,7 @@ public class ServerTests
     [Fact]
     public void LogViewAnswersWithFileText()
     {
-        File.WriteAllText(Path.Combine(AppSettings.CacheDirectory, "view.log"), "logged line");
+        File.WriteAllText(Path.Combine(AppSettings.LogDirectory, "view.log"), "logged line");
         WithServer(routes =>
         {
             string response = Send(routes, StringLookup.Get(1219263909), Query((1219263383, "view.log")));
@@ -208,7 +208,7 @@ public class ServerTests
     public void RenderKeepsSavedCodePageWhenPayloadOmitsIt()
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        Encoding codePage = Encoding.GetEncoding(AppSettings.Load().GetTimeoutMs());
+        Encoding codePage = Encoding.GetEncoding(AppSettings.Load().GetCodePage());
         MultipartBody label = LabelPrinter.BuildLabel("{\"" + StringLookup.Get(1219261211) + "\":\"^XA^FD\u00e9^XZ\"}");
         Assert.Equal(codePage.GetBytes("^XA^FD\u00e9^XZ"), label.GetChunks()[0]);
     }
