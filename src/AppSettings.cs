@@ -11,20 +11,20 @@ using System.Web;
 using Serilog;
 
 /// <summary>
-/// Holds one inbound upload: the query parameters parsed once at construction, form fields, a
-/// growing body buffer and an optional attachment.
+/// Holds one inbound upload: the query parameters parsed once at construction, headers, a growing
+/// body buffer and an optional attachment.
 /// </summary>
 internal sealed class UploadRequest {
     private string endpoint;
     private NameValueCollection query;
-    private NameValueCollection formFields;
+    private NameValueCollection headers;
     private System.IO.MemoryStream body;
     private System.IO.MemoryStream attachment;
 
     internal UploadRequest(string endpoint, string queryString) {
         this.endpoint = endpoint;
         query = System.Web.HttpUtility.ParseQueryString(queryString);
-        formFields = new NameValueCollection();
+        headers = new NameValueCollection();
         body = new System.IO.MemoryStream();
     }
 
@@ -42,8 +42,8 @@ internal sealed class UploadRequest {
         }
     }
 
-    internal NameValueCollection GetFormFields() {
-        return formFields;
+    internal NameValueCollection GetHeaders() {
+        return headers;
     }
 
     public System.IO.MemoryStream GetBodyStream() {
@@ -64,8 +64,8 @@ internal sealed class UploadRequest {
     /// <summary>
     /// Add keeps duplicates, so a repeated name collects several values.
     /// </summary>
-    public void AddFormField(string name, string value) {
-        formFields.Add(name, value);
+    public void AddHeader(string name, string value) {
+        headers.Add(name, value);
     }
 
     /// <summary>
@@ -639,39 +639,39 @@ internal sealed class AppSettings {
 }
 
 /// <summary>
-/// The boundary strings start from fixed lookup values, and the chunk list is replaced, not copied,
-/// by SetChunks.
+/// The content type and file extension start from fixed lookup values, and the page list is
+/// replaced, not copied, by SetPages.
 /// </summary>
 internal sealed class MultipartBody {
-    private System.Collections.Generic.List<byte[]> chunks = new System.Collections.Generic.List<byte[]>();
-    private string boundaryStart = StringLookup.Get(1219259518);
-    private string boundaryEnd = StringLookup.Get(1219259874);
+    private System.Collections.Generic.List<byte[]> pages = new System.Collections.Generic.List<byte[]>();
+    private string contentType = StringLookup.Get(1219259518);
+    private string fileExtension = StringLookup.Get(1219259874);
 
     public MultipartBody() {
     }
 
-    internal System.Collections.Generic.List<byte[]> GetChunks() {
-        return chunks;
+    internal System.Collections.Generic.List<byte[]> GetPages() {
+        return pages;
     }
 
-    internal void SetChunks(System.Collections.Generic.List<byte[]> value) {
-        chunks = value;
+    internal void SetPages(System.Collections.Generic.List<byte[]> value) {
+        pages = value;
     }
 
-    internal string GetBoundaryStart() {
-        return boundaryStart;
+    internal string GetContentType() {
+        return contentType;
     }
 
-    internal void SetBoundaryStart(string value) {
-        boundaryStart = value;
+    internal void SetContentType(string value) {
+        contentType = value;
     }
 
-    internal string GetBoundaryEnd() {
-        return boundaryEnd;
+    internal string GetFileExtension() {
+        return fileExtension;
     }
 
-    internal void SetBoundaryEnd(string value) {
-        boundaryEnd = value;
+    internal void SetFileExtension(string value) {
+        fileExtension = value;
     }
 }
 
@@ -691,7 +691,7 @@ internal interface ICursor {
     void Reset();
 }
 
-internal delegate int RequestFilter(UploadRequest request);
+internal delegate int RequestHandler(UploadRequest request);
 
 internal interface ITypedPartSource<T0> : IPartSource {
     ITypedCursor<T0> GetEnumerator();

@@ -1,16 +1,16 @@
 /// <summary>
-/// Holds name, owner and scope as given. No setter checks its value, so null and empty strings are
-/// kept.
+/// Holds the name, content type and base64 content as given. No setter checks its value, so null
+/// and empty strings are kept.
 /// </summary>
 internal sealed class AssetFile
 {
     private string name;
-    private string owner;
-    private string scope;
-    public AssetFile(string name, string owner, string scope)
+    private string contentType;
+    private string content;
+    public AssetFile(string name, string contentType, string content)
     {
-        SetOwner(owner);
-        SetScope(scope);
+        SetContentType(contentType);
+        SetContent(content);
         SetName(name);
     }
     internal string GetName()
@@ -21,20 +21,20 @@ internal sealed class AssetFile
     {
         name = value;
     }
-    internal string GetOwner()
+    internal string GetContentType()
     {
-        return owner;
+        return contentType;
     }
-    internal void SetOwner(string value)
+    internal void SetContentType(string value)
     {
-        owner = value;
+        contentType = value;
     }
-    internal string GetScope()
+    internal string GetContent()
     {
-        return scope;
+        return content;
     }
-    internal void SetScope(string value)
+    internal void SetContent(string value)
     {
-        scope = value;
+        content = value;
     }
 }

@@ -12,7 +12,7 @@ internal sealed class HttpServer
     private TcpListener listener;
     private bool stopping;
 
-    private Dictionary<string, RequestFilter> routes = new Dictionary<string, RequestFilter>();
+    private Dictionary<string, RequestHandler> routes = new Dictionary<string, RequestHandler>();
     private Dictionary<int, string> statusTexts = new Dictionary<int, string>();
 
     public HttpServer()
@@ -41,7 +41,7 @@ internal sealed class HttpServer
         return 0;
     }
 
-    public bool Start2(int port)
+    public bool Start(int port)
     {
         if (listener != null)
         {
@@ -83,9 +83,9 @@ internal sealed class HttpServer
         }
     }
 
-    public void AddRoute(string path, RequestFilter filter)
+    public void AddRoute(string path, RequestHandler handler)
     {
-        routes[path] = filter;
+        routes[path] = handler;
     }
 
     private void AcceptLoop()
@@ -182,18 +182,18 @@ internal sealed class HttpServer
                     request.SetAttachmentStream(body);
                     if (headers.ContainsKey(StringLookup.Get(1219263288)))
                     {
-                        request.GetFormFields().Add(StringLookup.Get(1219263288), headers[StringLookup.Get(1219263288)]);
+                        request.GetHeaders().Add(StringLookup.Get(1219263288), headers[StringLookup.Get(1219263288)]);
                     }
                 }
 
-                request.AddFormField(StringLookup.Get(1219262448), StringLookup.Get(1219262412));
+                request.AddHeader(StringLookup.Get(1219262448), StringLookup.Get(1219262412));
                 int status = routes.ContainsKey(path) ? routes[path](request) : 404;
                 WriteText(StringLookup.Get(1219262431) + status + StringLookup.Get(1219262383) + statusTexts.GetValueOrDefault(status) + StringLookup.Get(1219262080), stream);
                 WriteText(StringLookup.Get(1219262391) + Program.ProductName + StringLookup.Get(1219262080), stream);
-                request.AddFormField(StringLookup.Get(1219262439), request.GetBodyStream().Length.ToString());
-                for (int index = 0; index < request.GetFormFields().Count; index++)
+                request.AddHeader(StringLookup.Get(1219262439), request.GetBodyStream().Length.ToString());
+                for (int index = 0; index < request.GetHeaders().Count; index++)
                 {
-                    WriteText(request.GetFormFields().GetKey(index) + StringLookup.Get(1219262342) + request.GetFormFields().Get(index) + StringLookup.Get(1219262080), stream);
+                    WriteText(request.GetHeaders().GetKey(index) + StringLookup.Get(1219262342) + request.GetHeaders().Get(index) + StringLookup.Get(1219262080), stream);
                 }
 
                 WriteText(StringLookup.Get(1219262080), stream);

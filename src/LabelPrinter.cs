@@ -21,7 +21,7 @@ sealed class LabelPrinter
                 return;
             }
             MultipartBody result = ProcessCommands(zpl, zplToProcess, config);
-            if (result == null || result.GetChunks().Count == 0)
+            if (result == null || result.GetPages().Count == 0)
             {
                 WriteDebugAndContinue(rawData, StringLookup.Get(1219260475));
                 return;
@@ -86,9 +86,9 @@ sealed class LabelPrinter
 
             MultipartBody result = new MultipartBody();
 
-            result.SetChunks(printerOutputs.Cast<byte[]>().ToList());
-            result.SetBoundaryStart(imageContentType);
-            result.SetBoundaryEnd(fileExtension);
+            result.SetPages(printerOutputs.Cast<byte[]>().ToList());
+            result.SetContentType(imageContentType);
+            result.SetFileExtension(fileExtension);
 
             return result;
         }
@@ -114,14 +114,14 @@ sealed class LabelPrinter
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(30);
 
-                for (int i = 0; i < result.GetChunks().Count; i++)
+                for (int i = 0; i < result.GetPages().Count; i++)
                 {
 
-                    var fileContent = new ByteArrayContent(result.GetChunks()[i]);
-                    fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(result.GetBoundaryStart());
+                    var fileContent = new ByteArrayContent(result.GetPages()[i]);
+                    fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(result.GetContentType());
                     fileContent.Headers.Add(StringLookup.Get(1219262226), i.ToString());
-                    fileContent.Headers.Add(StringLookup.Get(1219260654), result.GetChunks().Count.ToString());
-                    fileContent.Headers.Add(StringLookup.Get(1219260666), result.GetBoundaryEnd().ToUpper());
+                    fileContent.Headers.Add(StringLookup.Get(1219260654), result.GetPages().Count.ToString());
+                    fileContent.Headers.Add(StringLookup.Get(1219260666), result.GetFileExtension().ToUpper());
 
                     var response = await httpClient.PostAsync(postURL, fileContent);
                     if (response.IsSuccessStatusCode)
@@ -141,7 +141,7 @@ sealed class LabelPrinter
         });
     }
 
-    private static void SendCupsOrSave(MultipartBody cPLJobResult, AppSettings config, ZPLPrinter zpl, string rawData)
+    private static void SendCupsOrSave(MultipartBody result, AppSettings config, ZPLPrinter zpl, string rawData)
     {
         try
         {
@@ -156,12 +156,12 @@ sealed class LabelPrinter
                 Directory.CreateDirectory(folder);
             }
 
-            int total = cPLJobResult.GetChunks().Count;
+            int total = result.GetPages().Count;
             int digits = total.ToString().Length;
             for (int i = 0; i < total; i++)
             {
-                string saveFileName = total > 1 ? $"{saveFilePath}{StringLookup.Get(1219260740)}{i.ToString().PadLeft(digits, '0')}{StringLookup.Get(1219260748)}{cPLJobResult.GetBoundaryEnd()}" : saveFilePath + StringLookup.Get(1219260748) + cPLJobResult.GetBoundaryEnd();
-                File.WriteAllBytes(saveFileName, cPLJobResult.GetChunks()[i]);
+                string saveFileName = total > 1 ? $"{saveFilePath}{StringLookup.Get(1219260740)}{i.ToString().PadLeft(digits, '0')}{StringLookup.Get(1219260748)}{result.GetFileExtension()}" : saveFilePath + StringLookup.Get(1219260748) + result.GetFileExtension();
+                File.WriteAllBytes(saveFileName, result.GetPages()[i]);
                 Serilog.Log.Information(StringLookup.Get(1219260756) + saveFileName);
             }
         }

@@ -19,27 +19,27 @@ internal sealed class WebRoutes
         try
         {
             #region Assign URL handlers
-            router.AddRoute(StringLookup.Get(1219263520), new RequestFilter(HandleInfoPage));
-            router.AddRoute(StringLookup.Get(1219263540), new RequestFilter(HandleInfoPage));
-            router.AddRoute(StringLookup.Get(1219263495), new RequestFilter(HandlePrinterSettings));
-            router.AddRoute(StringLookup.Get(1219263509), new RequestFilter(HandleHostSettings));
-            router.AddRoute(StringLookup.Get(1219263973), new RequestFilter(HandleServerSettings));
-            router.AddRoute(StringLookup.Get(1219263986), new RequestFilter(HandleResource));
-            router.AddRoute(StringLookup.Get(1219263936), new RequestFilter(HandleResource));
-            router.AddRoute(StringLookup.Get(1219263966), new RequestFilter(HandleSettingsView));
-            router.AddRoute(StringLookup.Get(1219263909), new RequestFilter(HandleEdit));
-            router.AddRoute(StringLookup.Get(1219263924), new RequestFilter(HandleAbout));
-            router.AddRoute(StringLookup.Get(1219263931), new RequestFilter((UploadRequest request) =>
+            router.AddRoute(StringLookup.Get(1219263520), new RequestHandler(HandleInfoPage));
+            router.AddRoute(StringLookup.Get(1219263540), new RequestHandler(HandleInfoPage));
+            router.AddRoute(StringLookup.Get(1219263495), new RequestHandler(HandlePrinterSettings));
+            router.AddRoute(StringLookup.Get(1219263509), new RequestHandler(HandleHostSettings));
+            router.AddRoute(StringLookup.Get(1219263973), new RequestHandler(HandleServerSettings));
+            router.AddRoute(StringLookup.Get(1219263986), new RequestHandler(HandleResource));
+            router.AddRoute(StringLookup.Get(1219263936), new RequestHandler(HandleResource));
+            router.AddRoute(StringLookup.Get(1219263966), new RequestHandler(HandleSettingsView));
+            router.AddRoute(StringLookup.Get(1219263909), new RequestHandler(HandleEdit));
+            router.AddRoute(StringLookup.Get(1219263924), new RequestHandler(HandleAbout));
+            router.AddRoute(StringLookup.Get(1219263931), new RequestHandler((UploadRequest request) =>
             {
                 try
                 {
-                    if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.Get(1219263288)]))
+                    if (String.IsNullOrWhiteSpace(request.GetHeaders()[StringLookup.Get(1219263288)]))
                         return 400;
                     AppSettings settings = AppSettings.Load();
                     try
                     {
                         settings.GetFontsJson();
-                        string templatesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
+                        string templatesJson = request.GetHeaders()[StringLookup.Get(1219263288)];
                         if (templatesJson.Trim() == StringLookup.Get(1219262674))
                         {
                             settings.SetFontsJson(StringLookup.Get(1219262674)); //Save the templates list
@@ -137,14 +137,14 @@ internal sealed class WebRoutes
                 return 200;
             }
             ));
-            router.AddRoute(StringLookup.Get(1219263882), new RequestFilter(HandleImages));
-            router.AddRoute(StringLookup.Get(1219263896), new RequestFilter((UploadRequest request) =>
+            router.AddRoute(StringLookup.Get(1219263882), new RequestHandler(HandleImages));
+            router.AddRoute(StringLookup.Get(1219263896), new RequestHandler((UploadRequest request) =>
             {
                 try
                 {
                     if (request.GetAttachmentStream() == null || request.GetAttachmentStream().Length == 0)
                     {
-                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(StringLookup.Get(1219261500));
                         return 400;
                     }
@@ -152,40 +152,40 @@ internal sealed class WebRoutes
                     string labelCode = Encoding.UTF8.GetString(request.GetAttachmentStream().ToArray());
                     if (!LabelPrinter.IsZplText(labelCode))
                     {
-                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(StringLookup.Get(1219261944));
                         return 400;
                     }
                     MultipartBody label = LabelPrinter.BuildLabel(labelCode);
-                    if (label == null || label.GetChunks() == null || label.GetChunks().Count == 0)
+                    if (label == null || label.GetPages() == null || label.GetPages().Count == 0)
                     {
-                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(StringLookup.Get(1219261866));
                         return 500;
                     }
-                    if (label.GetChunks().Count == 1)
+                    if (label.GetPages().Count == 1)
                     {
-                        request.AddFormField(StringLookup.Get(1219263043), label.GetBoundaryStart());
-                        request.AddFormField(StringLookup.Get(1219261767), StringLookup.Get(1219261789) + label.GetBoundaryEnd() + StringLookup.Get(1219264218));
-                        request.GetBodyStream().Write(label.GetChunks()[0], 0, label.GetChunks()[0].Length);
+                        request.AddHeader(StringLookup.Get(1219263043), label.GetContentType());
+                        request.AddHeader(StringLookup.Get(1219261767), StringLookup.Get(1219261789) + label.GetFileExtension() + StringLookup.Get(1219264218));
+                        request.GetBodyStream().Write(label.GetPages()[0], 0, label.GetPages()[0].Length);
                     }
                     else
                     {
                         StringBuilder response = new StringBuilder(StringLookup.Get(1219261756));
-                        response.Append(label.GetBoundaryEnd().ToUpper());
+                        response.Append(label.GetFileExtension().ToUpper());
                         response.Append(StringLookup.Get(1219261706));
-                        response.Append(label.GetChunks().Count);
+                        response.Append(label.GetPages().Count);
                         response.Append(StringLookup.Get(1219261723));
-                        for (int index = 0; index < label.GetChunks().Count; index++)
+                        for (int index = 0; index < label.GetPages().Count; index++)
                         {
                             if (index > 0)
                                 response.Append(',');
                             response.Append('"');
-                            response.Append(Convert.ToBase64String(label.GetChunks()[index]));
+                            response.Append(Convert.ToBase64String(label.GetPages()[index]));
                             response.Append('"');
                         }
                         response.Append(StringLookup.Get(1219262185));
-                        request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                        request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(response.ToString());
                     }
                     return 200;
@@ -193,14 +193,14 @@ internal sealed class WebRoutes
                 catch (Exception ex)
                 {
                     Log.Error(StringLookup.Get(1219262206) + ex.Message + StringLookup.Get(1219262165) + ex.StackTrace);
-                    request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
+                    request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                     request.WriteText(StringLookup.Get(1219262171));
                     return 500;
                 }
             }
             ));
             #endregion
-            if (router.Start2(port))
+            if (router.Start(port))
             {
                 Log.Information(StringLookup.Get(1219263767) + router.GetPort().ToString());
             }
@@ -358,7 +358,7 @@ internal sealed class WebRoutes
             {
                 try
                 {
-                    if (!router.Start2(settings.GetPort()))
+                    if (!router.Start(settings.GetPort()))
                         throw new Exception(StringLookup.Get(1219263788));
                     Log.Information(StringLookup.Get(1219262799) + settings.GetPort());
                 }
@@ -446,12 +446,12 @@ internal sealed class WebRoutes
             AssetFile asset = resources.Entries.SingleOrDefault(entry => request.GetEndpoint() == entry.GetName());
             if (asset != null)
             {
-                request.AddFormField(StringLookup.Get(1219263043), asset.GetOwner());
-                byte[] content = Convert.FromBase64String(asset.GetScope());
+                request.AddHeader(StringLookup.Get(1219263043), asset.GetContentType());
+                byte[] content = Convert.FromBase64String(asset.GetContent());
                 request.GetBodyStream().Write(content, 0, content.Length);
             }
             else if (request.GetEndpoint().EndsWith(StringLookup.Get(1219263070)) == true)
-                request.AddFormField(StringLookup.Get(1219263043), StringLookup.Get(1219263012));
+                request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219263012));
         }
         catch (Exception ex)
         {
@@ -550,13 +550,13 @@ internal sealed class WebRoutes
     {
         try
         {
-            if (String.IsNullOrWhiteSpace(request.GetFormFields()[StringLookup.Get(1219263288)]))
+            if (String.IsNullOrWhiteSpace(request.GetHeaders()[StringLookup.Get(1219263288)]))
                 return 400;
             AppSettings settings = AppSettings.Load();
             try
             {
                 settings.GetImagesJson();
-                string imagesJson = request.GetFormFields()[StringLookup.Get(1219263288)];
+                string imagesJson = request.GetHeaders()[StringLookup.Get(1219263288)];
                 if (imagesJson.Trim() == StringLookup.Get(1219262674))
                 {
                     settings.SetImagesJson(StringLookup.Get(1219262674)); //Save the images list

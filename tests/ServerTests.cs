@@ -210,7 +210,7 @@ public class ServerTests
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         Encoding codePage = Encoding.GetEncoding(AppSettings.Load().GetCodePage());
         MultipartBody label = LabelPrinter.BuildLabel("{\"" + StringLookup.Get(1219261211) + "\":\"^XA^FD\u00e9^XZ\"}");
-        Assert.Equal(codePage.GetBytes("^XA^FD\u00e9^XZ"), label.GetChunks()[0]);
+        Assert.Equal(codePage.GetBytes("^XA^FD\u00e9^XZ"), label.GetPages()[0]);
     }
 
     [Fact]
