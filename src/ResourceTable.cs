@@ -14,11 +14,11 @@ internal sealed class ResourceTable
 
     internal static string FirstKey = StringLookup.Get(1219255313);
 
-    internal static string SecondKey = StringLookup.Get(1219255754);
+    internal static string InfoPageTemplate = StringLookup.Get(1219255754);
 
-    internal static string ThirdKey = StringLookup.Get(1219234206);
+    internal static string LogViewTemplate = StringLookup.Get(1219234206);
 
-    internal static string FourthKey = StringLookup.Get(1219232700);
+    internal static string AboutPageTemplate = StringLookup.Get(1219232700);
 
     internal static string PayloadText = StringLookup.Get(1219275410);
 }

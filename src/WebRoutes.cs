@@ -22,12 +22,12 @@ internal sealed class WebRoutes
             router.AddRoute(StringLookup.Get(1219263520), new RequestHandler(HandleInfoPage));
             router.AddRoute(StringLookup.Get(1219263540), new RequestHandler(HandleInfoPage));
             router.AddRoute(StringLookup.Get(1219263495), new RequestHandler(HandlePrinterSettings));
-            router.AddRoute(StringLookup.Get(1219263509), new RequestHandler(HandleHostSettings));
+            router.AddRoute(StringLookup.Get(1219263509), new RequestHandler(HandleOutputSettings));
             router.AddRoute(StringLookup.Get(1219263973), new RequestHandler(HandleServerSettings));
             router.AddRoute(StringLookup.Get(1219263986), new RequestHandler(HandleResource));
             router.AddRoute(StringLookup.Get(1219263936), new RequestHandler(HandleResource));
-            router.AddRoute(StringLookup.Get(1219263966), new RequestHandler(HandleSettingsView));
-            router.AddRoute(StringLookup.Get(1219263909), new RequestHandler(HandleEdit));
+            router.AddRoute(StringLookup.Get(1219263966), new RequestHandler(HandleLogView));
+            router.AddRoute(StringLookup.Get(1219263909), new RequestHandler(HandleLogFile));
             router.AddRoute(StringLookup.Get(1219263924), new RequestHandler(HandleAbout));
             router.AddRoute(StringLookup.Get(1219263931), new RequestHandler((UploadRequest request) =>
             {
@@ -39,12 +39,12 @@ internal sealed class WebRoutes
                     try
                     {
                         settings.GetFontsJson();
-                        string templatesJson = request.GetHeaders()[StringLookup.Get(1219263288)];
-                        if (templatesJson.Trim() == StringLookup.Get(1219262674))
+                        string fontsJson = request.GetHeaders()[StringLookup.Get(1219263288)];
+                        if (fontsJson.Trim() == StringLookup.Get(1219262674))
                         {
-                            settings.SetFontsJson(StringLookup.Get(1219262674)); //Save the templates list
+                            settings.SetFontsJson(StringLookup.Get(1219262674)); //Save the fonts list
                             if (Directory.Exists(AppSettings.FontsDirectory))
-                            { //Remove old templates
+                            { //Remove old fonts
                                 string[] oldFiles = Directory.GetFiles(AppSettings.FontsDirectory);
                                 for (int index = 0; index < oldFiles.Length; index++)
                                 {
@@ -55,21 +55,21 @@ internal sealed class WebRoutes
                         }
                         else
                         {
-                            // Templates uploaded below
+                            // Fonts uploaded below
                             byte[] sizeBytes;
                             long bytesRead;
-                            List<string> templateFilesToUpload = new List<string>();
-                            ArrayList entries = (ArrayList)JsonHelper.Parse(templatesJson);
+                            List<string> fontFilesToUpload = new List<string>();
+                            ArrayList entries = (ArrayList)JsonHelper.Parse(fontsJson);
                             foreach (Hashtable entry in entries)
                             {
-                                templateFilesToUpload.Add(entry[StringLookup.Get(1219263255)].ToString());
+                                fontFilesToUpload.Add(entry[StringLookup.Get(1219263255)].ToString());
                             }
-                            if (templateFilesToUpload.Count > 0)
+                            if (fontFilesToUpload.Count > 0)
                             {
                                 MemoryStream fileChunk;
                                 fileChunk = new MemoryStream();
                                 request.GetAttachmentStream().Position = 0; // Reset stream
-                                foreach (string fileName in templateFilesToUpload)
+                                foreach (string fileName in fontFilesToUpload)
                                 {
                                     #region Incoming stream deserialization
                                     // Read 4-byte length prefix
@@ -89,7 +89,7 @@ internal sealed class WebRoutes
                                     }
                                     var fileSize = BitConverter.ToUInt32(sizeBytes, 0);
                                     #endregion
-                                    #region Template handling
+                                    #region Font handling
                                     if (fileSize > 0)
                                     {
                                         // Stream the file into a MemoryStream in chunks
@@ -119,7 +119,7 @@ internal sealed class WebRoutes
                                     fileChunk.SetLength(0); // Ready for next
                                 }
                                 fileChunk.Dispose();
-                                settings.SetFontsJson(templatesJson); //Update templates list based on the new templates
+                                settings.SetFontsJson(fontsJson); //Update fonts list based on the new fonts
                             }
                         }
                     }
@@ -232,7 +232,7 @@ internal sealed class WebRoutes
             }
             encodings.AppendLine(StringLookup.Get(1219264186));
             AppSettings settings = AppSettings.Load();
-            string html = ResourceTable.SecondKey // HTML template
+            string html = ResourceTable.InfoPageTemplate // HTML template
                 .Replace(StringLookup.Get(1219264139), Program.ProductName)
                 .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
                 .Replace(StringLookup.Get(1219264108), settings.GetPort().ToString()) // Printer port
@@ -376,7 +376,7 @@ internal sealed class WebRoutes
         }
         return (200);
     }
-    private int HandleHostSettings(UploadRequest request)
+    private int HandleOutputSettings(UploadRequest request)
     {
         try
         {
@@ -459,14 +459,14 @@ internal sealed class WebRoutes
         }
         return (200);
     }
-    private int HandleSettingsView(UploadRequest request)
+    private int HandleLogView(UploadRequest request)
     {
         try
         {
             string selected = request[StringLookup.Get(1219262986)];
             if (selected == null)
                 selected = string.Empty;
-            string html = ResourceTable.ThirdKey // HTML template
+            string html = ResourceTable.LogViewTemplate // HTML template
                 .Replace(StringLookup.Get(1219264139), Program.ProductName + StringLookup.Get(1219262992))
                 .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
                 .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty);
@@ -496,14 +496,14 @@ internal sealed class WebRoutes
         }
         return (200);
     }
-    private int HandleEdit(UploadRequest request)
+    private int HandleLogFile(UploadRequest request)
     {
         try
         {
             if (request[StringLookup.Get(1219263383)] == null)
                 return 400;
-            string templateName = request[StringLookup.Get(1219263383)];
-            if (string.IsNullOrWhiteSpace(templateName))
+            string logName = request[StringLookup.Get(1219263383)];
+            if (string.IsNullOrWhiteSpace(logName))
                 return 200;
             string folder = AppSettings.LogDirectory;
             if (folder == null)
@@ -511,7 +511,7 @@ internal sealed class WebRoutes
                 Log.Error(StringLookup.Get(1219263384));
                 return 500;
             }
-            string path = Path.Combine(folder, Path.GetFileName(templateName)); // Safe path by constraining the template name to the templates folder
+            string path = Path.Combine(folder, Path.GetFileName(logName)); // Safe path by constraining the log name to the log folder
             if (File.Exists(path))
             {
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -533,7 +533,7 @@ internal sealed class WebRoutes
     {
         try
         {
-            string html = ResourceTable.FourthKey // HTML template
+            string html = ResourceTable.AboutPageTemplate // HTML template
                 .Replace(StringLookup.Get(1219264139), Program.ProductName + StringLookup.Get(1219263268))
                 .Replace(StringLookup.Get(1219264156), Program.ProductVersion) // Version number as string
                 .Replace(StringLookup.Get(1219262654), ResourceTable.FirstKey ?? string.Empty)
