@@ -218,7 +218,7 @@ internal sealed class HttpServer
                 }
                 finally
                 {
-                    ((IDisposable)restStream).Dispose();
+                    restStream.Dispose();
                 }
 
                 byte[] data = new byte[firstLineBytes.Length + rest.Length];
@@ -267,12 +267,12 @@ internal sealed class HttpServer
             return false;
         }
 
-        if (data[0] != 123)
+        if (data[0] != '{')
         {
             return false;
         }
 
-        return data[data.Length - 1] == 125;
+        return data[data.Length - 1] == '}';
     }
 
     private void WriteText(string text, Stream stream)
@@ -298,12 +298,12 @@ internal sealed class HttpServer
         int value;
         while ((value = stream.ReadByte()) != -1)
         {
-            if (value == 10)
+            if (value == '\n')
             {
                 break;
             }
 
-            if (value != 13)
+            if (value != '\r')
             {
                 bytes.Add((byte)value);
             }

@@ -68,7 +68,7 @@ internal sealed class JsonHelper
     public static bool Succeeded()
     {
         // errorIndex starts at -1, so this reports true before any Parse call.
-        return (instance.errorIndex == -1) ? true : false;
+        return instance.errorIndex == -1;
     }
 
     public static int GetErrorIndex()
@@ -281,21 +281,21 @@ internal sealed class JsonHelper
                 // Recognised escapes map to their literal or control character. Any other escaped
                 // character is dropped together with its backslash.
                 if (c == '"')
-                    s.Append((char)34);
+                    s.Append('"');
                 else if (c == '\\')
-                    s.Append((char)92);
+                    s.Append('\\');
                 else if (c == '/')
-                    s.Append((char)47);
+                    s.Append('/');
                 else if (c == 'b')
-                    s.Append((char)8);
+                    s.Append('\b');
                 else if (c == 'f')
-                    s.Append((char)12);
+                    s.Append('\f');
                 else if (c == 'n')
-                    s.Append((char)10);
+                    s.Append('\n');
                 else if (c == 'r')
-                    s.Append((char)13);
+                    s.Append('\r');
                 else if (c == 't')
-                    s.Append((char)9);
+                    s.Append('\t');
                 else if (c == 'u')
                 {
                     int remainingLength = json.Length - index;
@@ -588,11 +588,11 @@ internal sealed class JsonHelper
             {
                 builder.Append(StringLookup.Get(1219264343));
             }
-            else if (c == 8)
+            else if (c == '\b')
             {
                 builder.Append(StringLookup.Get(1219262296));
             }
-            else if (c == 12)
+            else if (c == '\f')
             {
                 builder.Append(StringLookup.Get(1219262241));
             }

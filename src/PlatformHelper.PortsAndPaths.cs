@@ -61,22 +61,22 @@ sealed partial class PlatformHelper
             Environment.MachineName
         );
 
-        string savePath3 = default;
+        string formattedPath = default;
         string savePathOutput = default;
         
         try
         {
             string sanitizedPath = savePath.Replace(StringLookup.Get(1219264335), StringLookup.Get(1219264343));
-            savePath3 = SmartFormat.Smart.Format(sanitizedPath, ctxValues);
+            formattedPath = SmartFormat.Smart.Format(sanitizedPath, ctxValues);
 
-            savePath3 = savePath3.Replace(StringLookup.Get(1219264343), StringLookup.Get(1219264335));
+            formattedPath = formattedPath.Replace(StringLookup.Get(1219264343), StringLookup.Get(1219264335));
 
 
-            savePath3 = savePath3.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+            formattedPath = formattedPath.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
 
-            if (!Path.IsPathRooted(savePath3)) throw new Exception(StringLookup.Get(1219319632));
+            if (!Path.IsPathRooted(formattedPath)) throw new Exception(StringLookup.Get(1219319632));
 
-            savePathOutput = Path.GetFullPath(savePath3);
+            savePathOutput = Path.GetFullPath(formattedPath);
         }
         catch (Exception ex)
         {
@@ -96,11 +96,10 @@ sealed partial class PlatformHelper
 
     public static bool LooksLikeDirectory(string path)
     {
-        var txt = path;
-        if (string.IsNullOrWhiteSpace(txt))
+        if (string.IsNullOrWhiteSpace(path))
             return false;
 
-        if (txt.EndsWith(Path.DirectorySeparatorChar.ToString()) || txt.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
+        if (path.EndsWith(Path.DirectorySeparatorChar.ToString()) || path.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
             return true;
 
         return string.IsNullOrEmpty(Path.GetExtension(path));

@@ -38,7 +38,6 @@ internal sealed class WebRoutes
                     AppSettings settings = AppSettings.Load();
                     try
                     {
-                        settings.GetFontsJson();
                         string fontsJson = request.GetHeaders()[StringLookup.Get(1219263288)];
                         if (fontsJson.Trim() == StringLookup.Get(1219262674))
                         {
@@ -97,7 +96,7 @@ internal sealed class WebRoutes
                                         bytesRead = 0;
                                         while (bytesRead < fileSize)
                                         {
-                                            int toTake = (int)Math.Min((long)buffer.Length, fileSize - bytesRead);
+                                            int toTake = (int)Math.Min(buffer.Length, fileSize - bytesRead);
                                             int read = request.GetAttachmentStream().Read(buffer, 0, toTake);
                                             if (read == 0) break;
                                             fileChunk.Write(buffer, 0, read);
@@ -555,7 +554,6 @@ internal sealed class WebRoutes
             AppSettings settings = AppSettings.Load();
             try
             {
-                settings.GetImagesJson();
                 string imagesJson = request.GetHeaders()[StringLookup.Get(1219263288)];
                 if (imagesJson.Trim() == StringLookup.Get(1219262674))
                 {
@@ -614,7 +612,7 @@ internal sealed class WebRoutes
                                 bytesRead = 0;
                                 while (bytesRead < fileSize)
                                 {
-                                    int toTake = (int)Math.Min((long)buffer.Length, fileSize - bytesRead);
+                                    int toTake = (int)Math.Min(buffer.Length, fileSize - bytesRead);
                                     int read = request.GetAttachmentStream().Read(buffer, 0, toTake);
                                     if (read == 0) break;
                                     fileChunk.Write(buffer, 0, read);
