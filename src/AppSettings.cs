@@ -675,33 +675,4 @@ internal sealed class MultipartBody {
     }
 }
 
-internal interface IPartSource {
-    ICursor GetPart();
-}
-
-internal interface IFlushable {
-    void Flush();
-}
-
-internal interface ICursor {
-    bool MoveNext();
-
-    object GetCurrent();
-
-    void Reset();
-}
-
 internal delegate int RequestHandler(UploadRequest request);
-
-internal interface ITypedPartSource<T0> : IPartSource {
-    ITypedCursor<T0> GetEnumerator();
-}
-
-/// <summary>
-/// The new GetCurrent hides the untyped ICursor member, so callers through this interface get T0
-/// without a cast.
-/// </summary>
-internal interface ITypedCursor<T0> : ICursor, IFlushable {
-    [System.Runtime.CompilerServices.SpecialName]
-    new T0 GetCurrent();
-}
