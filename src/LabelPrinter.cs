@@ -9,7 +9,7 @@ sealed class LabelPrinter
         {
             AppSettings config = AppSettings.Load();
 
-            string zplToProcess = IsZplText(rawData) ? BuildZPLFromJson(rawData, config) : JoinContent(rawData);
+            string zplToProcess = IsJsonText(rawData) ? BuildZPLFromJson(rawData, config) : JoinContent(rawData);
 
             using ZPLPrinter zpl = CreateAndConfigureZPLPrinter(config);
 
@@ -33,7 +33,7 @@ sealed class LabelPrinter
             }
             else
             {
-                SendCupsOrSave(result, config, zpl, rawData);
+                SaveToFiles(result, config, zpl, rawData);
             }
         }
         catch (Exception ex)
@@ -141,7 +141,7 @@ sealed class LabelPrinter
         });
     }
 
-    private static void SendCupsOrSave(MultipartBody result, AppSettings config, ZPLPrinter zpl, string rawData)
+    private static void SaveToFiles(MultipartBody result, AppSettings config, ZPLPrinter zpl, string rawData)
     {
         try
         {
@@ -340,7 +340,7 @@ sealed class LabelPrinter
         return sb.ToString();
     }
 
-    internal static bool IsZplText(string rawText)
+    internal static bool IsJsonText(string rawText)
     {
         string txt = rawText?.Trim() ?? string.Empty;
         return txt.StartsWith(StringLookup.Get(1219259896)) && txt.EndsWith(StringLookup.Get(1219259840));

@@ -149,7 +149,7 @@ internal sealed class WebRoutes
                     }
                     request.GetAttachmentStream().Position = 0;
                     string labelCode = Encoding.UTF8.GetString(request.GetAttachmentStream().ToArray());
-                    if (!LabelPrinter.IsZplText(labelCode))
+                    if (!LabelPrinter.IsJsonText(labelCode))
                     {
                         request.AddHeader(StringLookup.Get(1219263043), StringLookup.Get(1219261477));
                         request.WriteText(StringLookup.Get(1219261944));

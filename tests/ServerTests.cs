@@ -132,7 +132,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void PrinterSettingsNeedScalesAndMoveServerToNewPort()
+    public void PrinterSettingsNeedDpiAndLabelSizeAndMoveServerToNewPort()
     {
         int newPort = FreePort();
         WithServer(routes =>
