@@ -463,7 +463,7 @@ internal sealed class AppSettings {
     }
 
     /// <summary>
-    /// When the cache directory is unusable, this falls back to a file in the system temp folder,
+    /// When the log directory is unusable, this falls back to a file in the system temp folder,
     /// so the result is never null.
     /// </summary>
     internal static string ResolveLogFilePath() {
